@@ -1,0 +1,1501 @@
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
+using MailVault.Core.Localization;
+using MimeKit;
+using Microsoft.Data.Sqlite;
+
+namespace MailVault.Core;
+
+/// <summary>
+/// Das komplette Archiv: genau EINE SQLite-Datei mit der gesamten Ordnerstruktur (Ordner mit
+/// unbegrenzter Verschachtelung), den Kopfdaten der E-Mails und den komprimierten originalen
+/// Nachrichten - plus dem Volltextindex.
+///
+/// Verschlüsselung: Optional ist die Datei SQLCipher-verschlüsselt; der Datenbankschlüssel liegt
+/// geschützt im Schlüsselring (<see cref="KeyFileName"/>, siehe <see cref="KeyVault"/>).
+///
+/// Thread-Sicherheit: Alle Methoden synchronisieren intern (lock).
+/// </summary>
+public sealed class MailArchive : IDisposable
+{
+    public const string DbFileName = "archive.db";
+    public const string KeyFileName = "archive.keys.json";
+
+    /// <summary>
+    /// Schemaversion (Tabelle meta, Schlüssel schema_version). Ein Archiv mit höherer Version öffnet
+    /// diese Programmversion nicht.
+    /// </summary>
+    private const int SchemaVersion = 2;
+
+    private const string SchemaSql = @"CREATE TABLE IF NOT EXISTS meta(key TEXT PRIMARY KEY, value TEXT);
+CREATE TABLE IF NOT EXISTS folders(
+    id INTEGER PRIMARY KEY,
+    parent_id INTEGER REFERENCES folders(id) ON DELETE CASCADE,
+    name TEXT NOT NULL);
+CREATE INDEX IF NOT EXISTS ix_folders_parent ON folders(parent_id);
+CREATE TABLE IF NOT EXISTS messages(
+    id INTEGER PRIMARY KEY,
+    folder_id INTEGER NOT NULL REFERENCES folders(id) ON DELETE CASCADE,
+    message_id TEXT,
+    header_hash TEXT NOT NULL,
+    date_utc INTEGER NOT NULL,
+    arc_date_utc INTEGER NOT NULL,
+    size INTEGER NOT NULL,
+    priority INTEGER NOT NULL DEFAULT 3,
+    has_attachments INTEGER NOT NULL DEFAULT 0,
+    from_addr TEXT NOT NULL DEFAULT '',
+    to_addr TEXT NOT NULL DEFAULT '',
+    cc_addr TEXT NOT NULL DEFAULT '',
+    subject TEXT NOT NULL DEFAULT '');
+CREATE UNIQUE INDEX IF NOT EXISTS ux_messages_hash ON messages(header_hash);
+CREATE INDEX IF NOT EXISTS ix_messages_folder_date ON messages(folder_id, date_utc);
+CREATE INDEX IF NOT EXISTS ix_messages_date ON messages(date_utc);
+CREATE TABLE IF NOT EXISTS blobs(
+    message_id INTEGER PRIMARY KEY REFERENCES messages(id) ON DELETE CASCADE,
+    data BLOB NOT NULL,
+    format INTEGER NOT NULL DEFAULT 1,
+    dict INTEGER NOT NULL DEFAULT 0);
+-- Je Archiv gelerntes zstd-Wörterbuch für die Nachrichtenskelette
+CREATE TABLE IF NOT EXISTS dicts(
+    id INTEGER PRIMARY KEY,
+    trained_on INTEGER NOT NULL,
+    created_utc TEXT NOT NULL,
+    data BLOB NOT NULL);
+-- Single-Instance-Speicher: jeder große MIME-Teil (Anhang, Bild) nur einmal, refs = Anzahl Nachrichten
+CREATE TABLE IF NOT EXISTS parts(
+    id INTEGER PRIMARY KEY,
+    hash BLOB NOT NULL UNIQUE,
+    refs INTEGER NOT NULL,
+    compressed INTEGER NOT NULL,
+    size INTEGER NOT NULL,
+    data BLOB NOT NULL);
+CREATE TABLE IF NOT EXISTS message_parts(
+    message_id INTEGER NOT NULL,
+    part_id INTEGER NOT NULL,
+    PRIMARY KEY (message_id, part_id)) WITHOUT ROWID;
+CREATE TRIGGER IF NOT EXISTS trg_messages_delete AFTER DELETE ON messages BEGIN
+    DELETE FROM fts WHERE rowid = old.id;
+END;
+CREATE TRIGGER IF NOT EXISTS trg_messages_delete_parts AFTER DELETE ON messages BEGIN
+    UPDATE parts SET refs = refs - 1 WHERE id IN (SELECT part_id FROM message_parts WHERE message_id = old.id);
+    DELETE FROM parts WHERE refs <= 0 AND id IN (SELECT part_id FROM message_parts WHERE message_id = old.id);
+    DELETE FROM message_parts WHERE message_id = old.id;
+END;";
+
+    private const string FtsSql = @"CREATE VIRTUAL TABLE IF NOT EXISTS fts USING fts5(
+    subject, fromto, body, att_names, att_content,
+    content = '', contentless_delete = 1,
+    tokenize = 'unicode61 remove_diacritics 2');";
+
+    /// <summary>Ab so vielen Nachrichten wird ein Wörterbuch gelernt.</summary>
+    internal static int DictionaryTrainThreshold = 200;
+
+    public string DataDirectory { get; }
+
+    private SqliteConnection _cn;
+    private string? _dbKey;
+    private readonly object _sync = new();
+    private Dictionary<long, (long? Parent, string Name)> _folders = new();
+    private readonly Dictionary<int, byte[]> _dictCache = new();
+    private (int Id, byte[] Data)? _dict;
+    private string DbPath => Path.Combine(DataDirectory, DbFileName);
+    private string KeyPath => Path.Combine(DataDirectory, KeyFileName);
+
+    /// <summary>Ob das Archiv per Passwort geschützt ist.</summary>
+    public bool IsProtected => _dbKey != null;
+
+    static MailArchive()
+    {
+        SQLitePCL.Batteries_V2.Init();
+    }
+
+    private MailArchive(string dir, string? dbKey)
+    {
+        DataDirectory = dir;
+        _dbKey = dbKey;
+        _cn = OpenConnection(DbPath, dbKey);
+        try
+        {
+            EnsureSchema();
+            LoadFolders();
+        }
+        catch
+        {
+            _cn.Dispose();
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Ob im Verzeichnis ein Schlüsselring (oder dessen Sicherung) liegt. Schließt vorher eine
+    /// unterbrochene Umverschlüsselung ab.
+    /// </summary>
+    public static bool IsProtectedArchive(string dir)
+    {
+        RecoverInterruptedOperation(dir);
+        var keyPath = Path.Combine(dir, KeyFileName);
+        return File.Exists(keyPath) || File.Exists(keyPath + ".backup");
+    }
+
+    /// <summary>Ob die Datenbank verschlüsselt ist, der Schlüsselring aber fehlt.</summary>
+    public static bool IsKeyFileMissing(string dir)
+    {
+        if (IsProtectedArchive(dir)) return false;
+        var dbPath = Path.Combine(dir, DbFileName);
+        return File.Exists(dbPath) && new FileInfo(dbPath).Length >= 16 && !LooksPlain(dbPath);
+    }
+
+    /// <summary>Ob die Datei mit dem Kopf einer unverschlüsselten SQLite-Datenbank beginnt.</summary>
+    private static bool LooksPlain(string path)
+    {
+        var header = new byte[16];
+        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        return fs.Read(header) == 16 && header.AsSpan().SequenceEqual("SQLite format 3\0"u8);
+    }
+
+    /// <summary>
+    /// Räumt nach einem Abbruch während des Umverschlüsselns auf: stellt die Datenbankdatei wieder her,
+    /// übernimmt einen vorgemerkten Schlüsselring und entfernt Zwischendateien.
+    /// </summary>
+    internal static void RecoverInterruptedOperation(string dir)
+    {
+        var dbPath = Path.Combine(dir, DbFileName);
+        if (!File.Exists(dbPath))
+        {
+            if (File.Exists(dbPath + ".new"))
+                File.Move(dbPath + ".new", dbPath);
+            else if (File.Exists(dbPath + ".bak"))
+                File.Move(dbPath + ".bak", dbPath);
+        }
+        if (!File.Exists(dbPath)) return;
+
+        var keyPath = Path.Combine(dir, KeyFileName);
+        var pending = keyPath + ".pending";
+        if (File.Exists(pending))
+        {
+            if (!File.Exists(keyPath) && !LooksPlain(dbPath))
+                KeyVault.Save(KeyVault.Load(pending), keyPath);
+            KeyVault.Delete(pending);
+        }
+        if (File.Exists(dbPath + ".new")) File.Delete(dbPath + ".new");
+        if (File.Exists(dbPath + ".bak"))
+        {
+            if ((File.Exists(keyPath) || File.Exists(keyPath + ".backup")) && LooksPlain(dbPath))
+                KeyVault.Delete(keyPath);
+            WipeAndDelete(dbPath + ".bak");
+        }
+    }
+
+    /// <summary>Überschreibt die Datei mit Nullen und löscht sie; Fehler werden ignoriert.</summary>
+    private static void WipeAndDelete(string path)
+    {
+        try
+        {
+            var length = new FileInfo(path).Length;
+            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Write))
+            {
+                var zeros = new byte[81920];
+                for (long written = 0; written < length; written += zeros.Length)
+                    fs.Write(zeros, 0, (int)Math.Min(zeros.Length, length - written));
+                fs.Flush(true);
+            }
+            File.Delete(path);
+        }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
+    }
+
+    public static MailArchive Open(string dir, string? password = null)
+    {
+        Directory.CreateDirectory(dir);
+        if (!IsProtectedArchive(dir))
+        {
+            if (IsKeyFileMissing(dir))
+                throw new KeyFileMissingException(CoreText.T("Key_Missing"));
+            return new MailArchive(dir, null);
+        }
+        if (password == null)
+            throw new CryptographicException(CoreText.T("Archive_PasswordRequired"));
+        var kf = KeyVault.Load(Path.Combine(dir, KeyFileName));
+        return new MailArchive(dir, KeyVault.UnlockWithPassword(kf, password));
+    }
+
+    /// <summary>
+    /// Öffnet das Archiv nach vergessenem Passwort mit dem Wiederherstellungsschlüssel und setzt ein
+    /// neues Passwort im Schlüsselring.
+    /// </summary>
+    public static MailArchive OpenWithRecoveryKey(string dir, string recoveryKey, string newPassword)
+    {
+        var kfPath = Path.Combine(dir, KeyFileName);
+        var kf = KeyVault.Load(kfPath);
+        var dbKey = KeyVault.UnlockWithRecoveryKey(kf, recoveryKey);
+        var archive = new MailArchive(dir, dbKey);
+        KeyVault.SetPassword(kf, dbKey, newPassword);
+        KeyVault.Save(kf, kfPath);
+        return archive;
+    }
+
+    /// <summary>
+    /// Stellt einen verlorenen Schlüsselring wieder her: entsperrt ihn mit dem Wiederherstellungsschlüssel,
+    /// prüft durch Öffnen, dass er zu diesem Archiv gehört, setzt ein neues Passwort und speichert ihn.
+    /// </summary>
+    public static MailArchive RestoreKeyFile(string dir, KeyVault.KeyFile kf, string recoveryKey, string newPassword)
+    {
+        var dbKey = KeyVault.UnlockWithRecoveryKey(kf, recoveryKey);
+        MailArchive archive;
+        try
+        {
+            archive = new MailArchive(dir, dbKey);
+        }
+        catch (SqliteException ex)
+        {
+            throw new CryptographicException(CoreText.T("Key_OtherArchive"), ex);
+        }
+        KeyVault.SetPassword(kf, dbKey, newPassword);
+        KeyVault.Save(kf, Path.Combine(dir, KeyFileName));
+        return archive;
+    }
+
+    /// <summary>
+    /// Öffnet ein anderes Archiv zum Übernehmen seiner Nachrichten. Entsperrt wird über den Schlüssel
+    /// eines Schlüsselblatts, den Wiederherstellungsschlüssel oder das Passwort.
+    /// </summary>
+    internal static MailArchive OpenCopyForImport(string dir, string? password, string? recoveryKey, KeyVault.KeyFile? sheetKeyFile)
+    {
+        string? dbKey = null;
+        if (sheetKeyFile != null)
+        {
+            if (string.IsNullOrWhiteSpace(recoveryKey)) throw new CryptographicException(CoreText.T("Archive_PasswordRequired"));
+            dbKey = KeyVault.UnlockWithRecoveryKey(sheetKeyFile, recoveryKey);
+        }
+        else if (IsProtectedArchive(dir))
+        {
+            var kf = KeyVault.Load(Path.Combine(dir, KeyFileName));
+            dbKey = !string.IsNullOrWhiteSpace(recoveryKey)
+                ? KeyVault.UnlockWithRecoveryKey(kf, recoveryKey)
+                : (password is { Length: > 0 } ? KeyVault.UnlockWithPassword(kf, password)
+                   : throw new CryptographicException(CoreText.T("Archive_PasswordRequired")));
+        }
+        else if (IsKeyFileMissing(dir))
+        {
+            throw new KeyFileMissingException(CoreText.T("Key_Missing"));
+        }
+        try
+        {
+            return new MailArchive(dir, dbKey);
+        }
+        catch (SqliteException ex) when (dbKey != null)
+        {
+            throw new CryptographicException(CoreText.T("Key_OtherArchive"), ex);
+        }
+    }
+
+    /// <summary>
+    /// Id, Ordner und Header-Hash aller Nachrichten, nach Ordner und Datum sortiert.
+    /// </summary>
+    internal List<(long Id, long FolderId, string HeaderHash)> ListMessageHashes()
+    {
+        lock (_sync)
+        {
+            var list = new List<(long, long, string)>();
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = "SELECT id, folder_id, header_hash FROM messages ORDER BY folder_id, date_utc, id";
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) list.Add((r.GetInt64(0), r.GetInt64(1), r.GetString(2)));
+            return list;
+        }
+    }
+
+    // --- Connection, Schema ---
+
+    private static SqliteConnection OpenConnection(string path, string? key)
+    {
+        var cn = new SqliteConnection(new SqliteConnectionStringBuilder
+        {
+            DataSource = path,
+            Pooling = false, // die Datei muss beim Umverschlüsseln wirklich geschlossen werden
+            Mode = SqliteOpenMode.ReadWriteCreate,
+        }.ToString());
+        cn.Open();
+        if (key != null)
+        {
+            // PRAGMA muss ganz vorn stehen; SQLCipher im Format-4-Modus.
+            Exec(cn, $"PRAGMA cipher='sqlcipher'; PRAGMA legacy=4; PRAGMA key='{Quote(key)}';");
+            // Ein falscher Schlüssel fällt erst bei dieser Abfrage auf.
+            Exec(cn, "SELECT COUNT(*) FROM sqlite_master;");
+        }
+        Exec(cn, "PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL; PRAGMA foreign_keys=ON; PRAGMA temp_store=MEMORY;");
+        return cn;
+    }
+
+    private static string Quote(string s) => s.Replace("'", "''");
+
+    private static string QuoteIdentifier(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
+
+    private static string AttachUri(string path) =>
+        "file:" + string.Concat(path.Replace('\\', '/').Select(c => c switch { '%' => "%25", '?' => "%3f", '#' => "%23", ' ' => "%20", '\'' => "''", _ => c.ToString() })) +
+        "?cipher=sqlcipher&legacy=4";
+
+    private void EnsureSchema()
+    {
+        lock (_sync)
+        {
+            var ftsBefore = false;
+            var stored = StoredSchemaVersionUnlocked();
+            if (stored > SchemaVersion)
+                throw new InvalidOperationException(CoreText.F("Archive_NewerFormat", stored, SchemaVersion));
+            if (stored is > 0 and < SchemaVersion)
+            {
+                BackupBeforeMigrationUnlocked(stored.Value);
+            }
+            using (var cmd = _cn.CreateCommand())
+            {
+                cmd.CommandText = "SELECT sql FROM sqlite_master WHERE name = 'fts'";
+                if (cmd.ExecuteScalar() is string ftsDef && !ftsDef.Contains("contentless_delete", StringComparison.OrdinalIgnoreCase))
+                {
+                    // Migration: FTS-Tabelle älterer Versionen ohne contentless_delete neu anlegen
+                    Exec(_cn, "DROP TABLE fts;");
+                    ftsBefore = true;
+                }
+                cmd.CommandText = "SELECT COUNT(*) FROM pragma_table_info('blobs') WHERE name = 'format'";
+                var hasBlobs = TableExists("blobs");
+                if (hasBlobs && Convert.ToInt64(cmd.ExecuteScalar(), CultureInfo.InvariantCulture) == 0) // Migration: Blob-Format für ältere Datenbanken
+                    Exec(_cn, "ALTER TABLE blobs ADD COLUMN format INTEGER NOT NULL DEFAULT 1;");
+                cmd.CommandText = "SELECT COUNT(*) FROM pragma_table_info('blobs') WHERE name = 'dict'";
+                if (hasBlobs && Convert.ToInt64(cmd.ExecuteScalar(), CultureInfo.InvariantCulture) == 0) // Migration: Wörterbuchskennung
+                    Exec(_cn, "ALTER TABLE blobs ADD COLUMN dict INTEGER NOT NULL DEFAULT 0;");
+            }
+            Exec(_cn, FtsSql);
+            Exec(_cn, SchemaSql);
+            Exec(_cn, $"INSERT OR REPLACE INTO meta(key, value) VALUES ('schema_version', '{SchemaVersion}');");
+            Exec(_cn, $"INSERT OR IGNORE INTO meta(key, value) VALUES ('created_utc', '{DateTime.UtcNow:O}');");
+            LoadDictionaryUnlocked();
+            if (ftsBefore)
+                RebuildIndex();
+        }
+    }
+
+    public static int CurrentSchemaVersion => SchemaVersion;
+
+    /// <summary>Schemaversion der Datenbank, oder <c>null</c> wenn keine bekannt ist.</summary>
+    private int? StoredSchemaVersionUnlocked()
+    {
+        if (!TableExists("meta")) return null;
+        using var cmd = _cn.CreateCommand();
+        cmd.CommandText = "SELECT value FROM meta WHERE key = 'schema_version'";
+        return int.TryParse(cmd.ExecuteScalar() as string, out var v) ? v : null;
+    }
+
+    /// <summary>
+    /// Sichert die Datenbank vor der Formatanpassung ("archive.db.vor-update-format1.bak" neben der
+    /// Datenbank); liegt ein Schlüsselring daneben, wird er ebenso gesichert. WAL-Inhalte werden vorher
+    /// in die Datenbank übernommen.
+    /// </summary>
+    private void BackupBeforeMigrationUnlocked(int fromVersion)
+    {
+        var backup = DbPath + $".vor-update-format{fromVersion}.bak";
+        if (File.Exists(backup)) return;
+        Exec(_cn, "PRAGMA wal_checkpoint(TRUNCATE);");
+        File.Copy(DbPath, backup);
+        var keyring = Path.Combine(DataDirectory, KeyFileName);
+        if (File.Exists(keyring))
+            File.Copy(keyring, keyring + $".vor-update-format{fromVersion}.bak", true);
+    }
+
+    private bool TableExists(string name)
+    {
+        using var cmd = _cn.CreateCommand();
+        cmd.CommandText = "SELECT 1 FROM sqlite_master WHERE type = 'table' AND name = $n";
+        cmd.Parameters.AddWithValue("$n", name);
+        return cmd.ExecuteScalar() != null;
+    }
+
+    private void LoadFolders()
+    {
+        var map = new Dictionary<long, (long?, string)>();
+        using var cmd = _cn.CreateCommand();
+        cmd.CommandText = "SELECT id, parent_id, name FROM folders";
+        using var r = cmd.ExecuteReader();
+        while (r.Read())
+            map[r.GetInt64(0)] = (r.IsDBNull(1) ? null : r.GetInt64(1), r.GetString(2));
+        _folders = map;
+    }
+
+    // --- Ordner ---
+
+    /// <summary>Legt den gegebenen Ordnerpfad an (vorhandene Ordner werden wiederverwendet) und liefert die Id des inneren Ordners.</summary>
+    public long EnsureFolderPath(IReadOnlyList<string> path)
+    {
+        if (path.Count == 0) throw new ArgumentException(CoreText.T("Archive_EmptyPath"), nameof(path));
+        lock (_sync)
+        {
+            long? parent = null;
+            foreach (var raw in path)
+            {
+                var name = string.IsNullOrWhiteSpace(raw) ? "(ohne Namen)" : raw.Trim();
+                var hit = _folders.FirstOrDefault(kv => kv.Value.Parent == parent &&
+                    string.Equals(kv.Value.Name, name, StringComparison.OrdinalIgnoreCase));
+                if (hit.Value.Name != null)
+                {
+                    parent = hit.Key;
+                    continue;
+                }
+                using var cmd = _cn.CreateCommand();
+                cmd.CommandText = "INSERT INTO folders(parent_id, name) VALUES ($p, $n) RETURNING id";
+                cmd.Parameters.AddWithValue("$p", (object?)parent ?? DBNull.Value);
+                cmd.Parameters.AddWithValue("$n", name);
+                var id = (long)cmd.ExecuteScalar()!;
+                _folders[id] = (parent, name);
+                parent = id;
+            }
+            return parent!.Value;
+        }
+    }
+
+    /// <summary>Der Ordnerpfad einer Id, durch "/" getrennt, z.B. "Archiv/Konto/Posteingang".</summary>
+    public string GetFolderPath(long folderId)
+    {
+        lock (_sync) return FolderPathUnlocked(folderId);
+    }
+
+    private string FolderPathUnlocked(long folderId)
+    {
+        var parts = new Stack<string>();
+        long? current = folderId;
+        var guard = 0;
+        while (current != null && _folders.TryGetValue(current.Value, out var f) && guard++ < 256)
+        {
+            parts.Push(f.Name);
+            current = f.Parent;
+        }
+        return string.Join("/", parts);
+    }
+
+    public IReadOnlyList<string> GetFolderPathParts(long folderId)
+        => GetFolderPath(folderId).Split('/');
+
+    /// <summary>Ordnerbaum mit Nachrichtenanzahl (TotalCount = inklusive Unterordner).</summary>
+    public List<ArchiveFolder> GetFolderTree()
+    {
+        lock (_sync)
+        {
+            var counts = new Dictionary<long, long>();
+            using (var cmd = _cn.CreateCommand())
+            {
+                cmd.CommandText = "SELECT folder_id, COUNT(*) FROM messages GROUP BY folder_id";
+                using var r = cmd.ExecuteReader();
+                while (r.Read()) counts[r.GetInt64(0)] = r.GetInt64(1);
+            }
+
+            var nodes = _folders.ToDictionary(kv => kv.Key, kv => new ArchiveFolder
+            {
+                Id = kv.Key,
+                ParentId = kv.Value.Parent,
+                Name = kv.Value.Name,
+                MessageCount = counts.GetValueOrDefault(kv.Key),
+            });
+            var roots = new List<ArchiveFolder>();
+            foreach (var f in nodes.Values)
+            {
+                if (f.ParentId is { } pid && nodes.TryGetValue(pid, out var parent))
+                    parent.Children.Add(f);
+                else
+                    roots.Add(f);
+            }
+            foreach (var r in roots) ComputeTotals(r);
+            roots.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.CurrentCultureIgnoreCase));
+            return roots;
+        }
+    }
+
+    internal static long ComputeTotals(ArchiveFolder f)
+    {
+        f.Children.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.CurrentCultureIgnoreCase));
+        f.TotalCount = f.MessageCount + f.Children.Sum(ComputeTotals);
+        return f.TotalCount;
+    }
+
+    public void RenameFolder(long folderId, string newName)
+    {
+        newName = newName.Trim();
+        if (newName.Length == 0 || newName.Contains('/')) throw new ArgumentException(CoreText.T("Archive_InvalidFolderName"));
+        lock (_sync)
+        {
+            var parent = _folders[folderId].Parent;
+            if (_folders.Any(kv => kv.Key != folderId && kv.Value.Parent == parent && string.Equals(kv.Value.Name, newName, StringComparison.OrdinalIgnoreCase)))
+                throw new InvalidOperationException(CoreText.F("Archive_FolderExists", newName));
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = "UPDATE folders SET name = $n WHERE id = $id";
+            cmd.Parameters.AddWithValue("$n", newName);
+            cmd.Parameters.AddWithValue("$id", folderId);
+            cmd.ExecuteNonQuery();
+            _folders[folderId] = (parent, newName);
+        }
+    }
+
+    /// <summary>Löscht den Ordner inklusive Unterordner und allen Nachrichten; liefert die Anzahl gelöschter Nachrichten.</summary>
+    public int DeleteFolder(long folderId)
+    {
+        lock (_sync)
+        {
+            var ids = DescendantsUnlocked(folderId);
+            using var tx = _cn.BeginTransaction();
+            using var cmd = _cn.CreateCommand();
+            cmd.Transaction = tx;
+            // Nachrichten zuerst: Trigger räumen FTS und Teilepool auf
+            cmd.CommandText = $"DELETE FROM messages WHERE folder_id IN ({string.Join(",", ids)})";
+            var deleted = cmd.ExecuteNonQuery();
+            cmd.CommandText = $"DELETE FROM folders WHERE id IN ({string.Join(",", ids)})";
+            cmd.ExecuteNonQuery();
+            tx.Commit();
+            foreach (var id in ids) _folders.Remove(id);
+            return deleted;
+        }
+    }
+
+    private List<long> DescendantsUnlocked(long folderId)
+    {
+        var result = new List<long> { folderId };
+        for (var i = 0; i < result.Count; i++)
+            result.AddRange(_folders.Where(kv => kv.Value.Parent == result[i]).Select(kv => kv.Key));
+        return result;
+    }
+
+    // --- Nachrichten ---
+
+    /// <summary>Ob der Header-Hash schon im Archiv liegt.</summary>
+    public bool ContainsHash(string headerHash)
+    {
+        lock (_sync)
+        {
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = "SELECT 1 FROM messages WHERE header_hash = $h LIMIT 1";
+            cmd.Parameters.AddWithValue("$h", headerHash);
+            return cmd.ExecuteScalar() != null;
+        }
+    }
+
+    /// <summary>
+    /// Fügt eine Nachricht in den Ordner ein. Liefert die Nachrichten-Id oder <c>null</c>, wenn der Header-Hash schon vorhanden ist.
+    /// Kopfdaten, Inhalt und Volltextindex werden in einer Transaktion geschrieben.
+    /// </summary>
+    public long? StoreMessage(long folderId, byte[] raw, MimeMessage? parsed = null, string? headerHash = null)
+    {
+        var msg = parsed ?? MimeMessage.Load(new MemoryStream(raw, false));
+        headerHash ??= MessageIndexer.ComputeHeaderHash(msg.Headers, raw.Length);
+        var idx = MessageIndexer.Index(msg);
+        if (ContainsHash(headerHash)) return null;
+        var blob = PrepareBlob(raw); // Zerlegung, Pooling und Kompression laufen ohne Sperre
+        long id;
+        lock (_sync)
+        {
+            using var tx = _cn.BeginTransaction();
+            using var cmd = _cn.CreateCommand();
+            cmd.Transaction = tx;
+            cmd.CommandText = @"INSERT OR IGNORE INTO messages(folder_id, message_id, header_hash, date_utc, arc_date_utc, size,
+    priority, has_attachments, from_addr, to_addr, cc_addr, subject)
+VALUES ($f, $mid, $h, $d, $a, $s, $p, $att, $from, $to, $cc, $subj)
+RETURNING id";
+            cmd.Parameters.AddWithValue("$f", folderId);
+            cmd.Parameters.AddWithValue("$mid", (object?)idx.MessageId ?? DBNull.Value);
+            cmd.Parameters.AddWithValue("$h", headerHash);
+            cmd.Parameters.AddWithValue("$d", ToUnix(idx.DateUtc));
+            cmd.Parameters.AddWithValue("$a", ToUnix(DateTime.UtcNow));
+            cmd.Parameters.AddWithValue("$s", raw.LongLength);
+            cmd.Parameters.AddWithValue("$p", idx.Priority);
+            cmd.Parameters.AddWithValue("$att", idx.HasAttachments ? 1 : 0);
+            cmd.Parameters.AddWithValue("$from", idx.From);
+            cmd.Parameters.AddWithValue("$to", idx.To);
+            cmd.Parameters.AddWithValue("$cc", idx.Cc);
+            cmd.Parameters.AddWithValue("$subj", idx.Subject);
+            if (cmd.ExecuteScalar() is not long newId) // Hash inzwischen vorhanden (Wettlauf)
+            {
+                tx.Rollback();
+                return null;
+            }
+            SaveBlobUnlocked(tx, newId, blob);
+            InsertFts(cmd, newId, idx);
+            tx.Commit();
+            id = newId;
+        }
+        MaybeTrainDictionary(); // außerhalb der Sperre: Training braucht selbst Zugriff
+        return id;
+    }
+
+    // --- Wörterbuch für die Nachrichtenskelette ---
+
+    private void LoadDictionaryUnlocked()
+    {
+        using var cmd = _cn.CreateCommand();
+        cmd.CommandText = "SELECT id, data FROM dicts ORDER BY id DESC LIMIT 1";
+        using var r = cmd.ExecuteReader();
+        _dict = r.Read()
+            ? (r.GetInt32(0), (byte[])r.GetValue(1))
+            : null;
+        _dictCache.Clear();
+    }
+
+    private byte[] GetDictUnlocked(int id)
+    {
+        if (_dictCache.TryGetValue(id, out var dict)) return dict;
+        using var cmd = _cn.CreateCommand();
+        cmd.CommandText = "SELECT data FROM dicts WHERE id = $id";
+        cmd.Parameters.AddWithValue("$id", id);
+        dict = cmd.ExecuteScalar() as byte[]
+               ?? throw new InvalidDataException(CoreText.F("Archive_DictionaryMissing", id));
+        _dictCache[id] = dict;
+        return dict;
+    }
+
+    /// <summary>Zerlegt und komprimiert eine Nachricht - die rechnerisch schwere Stufe, liegt bewusst ausserhalb der Archivsperre.</summary>
+    private PreparedBlob PrepareBlob(byte[] raw)
+    {
+        var encoded = MessageStorage.Encode(raw);
+        // gleiche Teile, die in einer Nachricht mehrfach vorkommen, nur einmal behandeln
+        var parts = encoded.Parts.DistinctBy(p => Convert.ToHexString(p.Hash)).ToList();
+        HashSet<string> existing;
+        (int Id, byte[] Data)? dict;
+        lock (_sync)
+        {
+            existing = ExistingPartHashesUnlocked(parts.Select(p => p.Hash));
+            dict = _dict;
+        }
+        var prepared = new List<PreparedPart>();
+        foreach (var part in parts)
+        {
+            if (existing.Contains(Convert.ToHexString(part.Hash)))
+            {
+                prepared.Add(new PreparedPart(part.Hash, part.Decoded, null, 0));
+            }
+            else
+            {
+                var (data, codec) = MessageStorage.PackPart(part.Decoded);
+                prepared.Add(new PreparedPart(part.Hash, part.Decoded, data, codec));
+            }
+        }
+        var skeleton = MessageStorage.CompressSkeleton(encoded.Skeleton, dict?.Id ?? 0, dict?.Data);
+        return new PreparedBlob(skeleton, dict?.Id ?? 0, prepared);
+    }
+
+    private HashSet<string> ExistingPartHashesUnlocked(IEnumerable<byte[]> hashes)
+    {
+        var found = new HashSet<string>();
+        using var cmd = _cn.CreateCommand();
+        cmd.CommandText = "SELECT 1 FROM parts WHERE hash = $h";
+        var p = cmd.Parameters.Add("$h", SqliteType.Blob);
+        foreach (var h in hashes)
+        {
+            p.Value = h;
+            if (cmd.ExecuteScalar() != null) found.Add(Convert.ToHexString(h));
+        }
+        return found;
+    }
+
+    private void SaveBlobUnlocked(SqliteTransaction tx, long messageId, PreparedBlob blob)
+    {
+        using var cmd = _cn.CreateCommand();
+        cmd.Transaction = tx;
+        cmd.CommandText = @"UPDATE parts SET refs = refs - 1 WHERE id IN (SELECT part_id FROM message_parts WHERE message_id = $m);
+DELETE FROM parts WHERE refs <= 0 AND id IN (SELECT part_id FROM message_parts WHERE message_id = $m);
+DELETE FROM message_parts WHERE message_id = $m;";
+        cmd.Parameters.AddWithValue("$m", messageId);
+        cmd.ExecuteNonQuery();
+        foreach (var (hash, decoded, data, codec) in blob.Parts)
+        {
+            long? partId = null;
+            if (data == null)
+            {
+                cmd.Parameters.Clear();
+                cmd.CommandText = "UPDATE parts SET refs = refs + 1 WHERE hash = $h RETURNING id";
+                cmd.Parameters.AddWithValue("$h", hash);
+                partId = cmd.ExecuteScalar() as long?;
+            }
+            if (partId == null)
+            {
+                byte[] packed;
+                int packedCodec;
+                if (data == null)
+                {
+                    (packed, packedCodec) = MessageStorage.PackPart(decoded); // Teil wurde zwischenzeitlich entfernt: neu packen
+                }
+                else
+                {
+                    packed = data;
+                    packedCodec = codec;
+                }
+                cmd.Parameters.Clear();
+                cmd.CommandText = @"INSERT INTO parts(hash, refs, compressed, size, data) VALUES ($h, 1, $c, $s, $d)
+ON CONFLICT(hash) DO UPDATE SET refs = refs + 1
+RETURNING id";
+                cmd.Parameters.AddWithValue("$h", hash);
+                cmd.Parameters.AddWithValue("$c", packedCodec);
+                cmd.Parameters.AddWithValue("$s", decoded.Length);
+                cmd.Parameters.AddWithValue("$d", packed);
+                partId = (long)cmd.ExecuteScalar()!;
+            }
+            cmd.Parameters.Clear();
+            cmd.CommandText = "INSERT OR IGNORE INTO message_parts(message_id, part_id) VALUES ($m, $p)";
+            cmd.Parameters.AddWithValue("$m", messageId);
+            cmd.Parameters.AddWithValue("$p", partId);
+            cmd.ExecuteNonQuery();
+        }
+        cmd.Parameters.Clear();
+        cmd.CommandText = "INSERT OR REPLACE INTO blobs(message_id, data, format, dict) VALUES ($id, $data, $fmt, $dict)";
+        cmd.Parameters.AddWithValue("$id", messageId);
+        cmd.Parameters.AddWithValue("$data", blob.Skeleton);
+        cmd.Parameters.AddWithValue("$fmt", 3);
+        cmd.Parameters.AddWithValue("$dict", blob.DictId);
+        cmd.ExecuteNonQuery();
+    }
+
+    private byte[] ReadSkeletonUnlocked(byte[] data, int format) => format switch
+    {
+        2 => MessageStorage.Unbrotli(data),
+        3 => MessageStorage.DecompressSkeleton(data, GetDictUnlocked),
+        _ => throw new InvalidDataException(CoreText.F("Archive_UnknownFormat", format)),
+    };
+
+    private bool TrainDictionaryUnlocked()
+    {
+        var samples = new List<byte[]>();
+        using (var cmd = _cn.CreateCommand())
+        {
+            cmd.CommandText = "SELECT data, format FROM blobs WHERE format IN (2, 3) ORDER BY RANDOM() LIMIT 3000";
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) samples.Add(ReadSkeletonUnlocked((byte[])r.GetValue(0), r.GetInt32(1)));
+        }
+        var dict = MessageStorage.TrainDictionary(samples);
+        if (dict == null) return false;
+        using (var cmd = _cn.CreateCommand())
+        {
+            cmd.CommandText = "SELECT COUNT(*) FROM messages";
+            var count = (long)cmd.ExecuteScalar()!;
+            cmd.CommandText = "INSERT INTO dicts(trained_on, created_utc, data) VALUES ($n, $c, $d) RETURNING id";
+            cmd.Parameters.AddWithValue("$n", count);
+            cmd.Parameters.AddWithValue("$c", DateTime.UtcNow.ToString("O"));
+            cmd.Parameters.AddWithValue("$d", dict);
+            _dict = ((int)(long)cmd.ExecuteScalar()!, dict);
+        }
+        RecompressSkeletonsUnlocked();
+        return true;
+    }
+
+    /// <summary>
+    /// Packt alle Skelette, die ohne oder mit einem älteren Wörterbuch gespeichert sind, mit dem aktuellen
+    /// Wörterbuch neu und entfernt danach nicht mehr benutzte Wörterbücher.
+    /// </summary>
+    private void RecompressSkeletonsUnlocked()
+    {
+        if (_dict is not { } current) return;
+        var (dictId, dictData) = current;
+        var pending = new List<(long Id, byte[] Data, int Format)>();
+        using (var read = _cn.CreateCommand())
+        {
+            read.CommandText = "SELECT message_id, data, format FROM blobs WHERE format = 2 OR (format = 3 AND dict <> $d)";
+            read.Parameters.AddWithValue("$d", dictId);
+            using var r = read.ExecuteReader();
+            while (r.Read()) pending.Add((r.GetInt64(0), (byte[])r.GetValue(1), r.GetInt32(2)));
+        }
+        foreach (var chunk in pending.Chunk(500))
+        {
+            using var tx = _cn.BeginTransaction();
+            using var write = _cn.CreateCommand();
+            write.Transaction = tx;
+            write.CommandText = "UPDATE blobs SET data = $data, format = 3, dict = $d WHERE message_id = $id";
+            var pData = write.Parameters.Add("$data", SqliteType.Blob);
+            write.Parameters.AddWithValue("$d", dictId);
+            var pId = write.Parameters.Add("$id", SqliteType.Integer);
+            foreach (var (id, data, format) in chunk)
+            {
+                pData.Value = MessageStorage.CompressSkeleton(ReadSkeletonUnlocked(data, format), dictId, dictData);
+                pId.Value = id;
+                write.ExecuteNonQuery();
+            }
+            tx.Commit();
+        }
+        // nicht mehr benutzte Wörterbücher entfernen
+        Exec(_cn, $"DELETE FROM dicts WHERE id <> {dictId} AND id NOT IN (SELECT DISTINCT dict FROM blobs);");
+        _dictCache.Clear();
+    }
+
+    private void MaybeTrainDictionary()
+    {
+        if (_dict != null) return;
+        lock (_sync)
+        {
+            // erneut prüfen: ein anderer Aufruf kann inzwischen trainiert haben
+            if (_dict != null) return;
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = "SELECT COUNT(*) FROM blobs WHERE format IN (2, 3)";
+            if ((long)cmd.ExecuteScalar()! < DictionaryTrainThreshold) return;
+            if (!TrainDictionaryUnlocked()) DictionaryTrainThreshold *= 2; // zu wenig Vielfalt für ein Wörterbuch: Training verschieben
+        }
+    }
+
+    private static void InsertFts(SqliteCommand cmd, long id, IndexedMessage idx)
+    {
+        cmd.Parameters.Clear();
+        cmd.CommandText = "INSERT INTO fts(rowid, subject, fromto, body, att_names, att_content) VALUES ($id, $s, $ft, $b, $an, $ac)";
+        cmd.Parameters.AddWithValue("$id", id);
+        cmd.Parameters.AddWithValue("$s", idx.Subject);
+        cmd.Parameters.AddWithValue("$ft", string.Join(" ", idx.From, idx.To, idx.Cc, idx.Bcc));
+        cmd.Parameters.AddWithValue("$b", idx.Body);
+        cmd.Parameters.AddWithValue("$an", idx.AttachmentNames);
+        cmd.Parameters.AddWithValue("$ac", idx.AttachmentContent);
+        cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>Originalnachricht als Byte-Array, aus Skelett und gespeicherten Teilen zusammengesetzt.</summary>
+    public byte[] GetRawMessage(long messageId)
+    {
+        lock (_sync)
+        {
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = "SELECT data, format FROM blobs WHERE message_id = $id";
+            cmd.Parameters.AddWithValue("$id", messageId);
+            using var r = cmd.ExecuteReader();
+            if (!r.Read()) throw new KeyNotFoundException(CoreText.F("Archive_MessageNotFound", messageId));
+            var data = (byte[])r.GetValue(0);
+            var format = r.GetInt32(1);
+            if (format == 1) return MessageStorage.Unbrotli(data);
+            return MessageStorage.Assemble(ReadSkeletonUnlocked(data, format), LoadPartUnlocked);
+        }
+    }
+
+    /// <summary>Ein gespeicherter Teil, über seinen Hash geladen.</summary>
+    private byte[] LoadPartUnlocked(byte[] hash)
+    {
+        using var cmd = _cn.CreateCommand();
+        cmd.CommandText = "SELECT compressed, data FROM parts WHERE hash = $h";
+        cmd.Parameters.AddWithValue("$h", hash);
+        using var r = cmd.ExecuteReader();
+        if (!r.Read()) throw new InvalidDataException(CoreText.F("Archive_AttachmentMissing", Convert.ToHexString(hash)[..12]));
+        return MessageStorage.UnpackPart((byte[])r.GetValue(1), r.GetInt32(0));
+    }
+
+    public MimeMessage LoadMessage(long messageId) => MimeMessage.Load(new MemoryStream(GetRawMessage(messageId)));
+
+    /// <summary>Löscht die Nachrichten; liefert die Anzahl gelöschter Nachrichten.</summary>
+    public int DeleteMessages(IEnumerable<long> ids)
+    {
+        var list = ids.Distinct().ToList();
+        if (list.Count == 0) return 0;
+        lock (_sync)
+        {
+            using var tx = _cn.BeginTransaction();
+            var deleted = 0;
+            foreach (var chunk in list.Chunk(500))
+            {
+                using var cmd = _cn.CreateCommand();
+                cmd.Transaction = tx;
+                cmd.CommandText = $"DELETE FROM messages WHERE id IN ({string.Join(",", chunk)})";
+                deleted += cmd.ExecuteNonQuery();
+            }
+            tx.Commit();
+            return deleted;
+        }
+    }
+
+    // --- Suche und Abfrage ---
+
+    private const string SummaryColumns =
+        "m.id, m.folder_id, m.date_utc, m.arc_date_utc, m.from_addr, m.to_addr, m.subject, m.size, m.has_attachments, m.priority";
+
+    /// <summary>Nachrichtenliste eines Ordners, optional mit Unterordnern, neueste zuerst.</summary>
+    public List<MessageSummary> GetMessages(long folderId, bool recursive = false, int limit = 100_000)
+    {
+        lock (_sync)
+        {
+            var ids = recursive ? DescendantsUnlocked(folderId) : [folderId];
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = $"SELECT {SummaryColumns} FROM messages m " +
+                              $"WHERE m.folder_id IN ({string.Join(",", ids)}) " +
+                              "ORDER BY m.date_utc DESC LIMIT $lim";
+            cmd.Parameters.AddWithValue("$lim", limit);
+            return ReadSummaries(cmd);
+        }
+    }
+
+    /// <summary>Nachrichten-IDs eines Ordners (optional mit Unterordnern), chronologisch.</summary>
+    public List<long> GetMessageIds(long folderId, bool recursive)
+    {
+        lock (_sync)
+        {
+            var ids = recursive ? DescendantsUnlocked(folderId) : [folderId];
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = $"SELECT id FROM messages WHERE folder_id IN ({string.Join(",", ids)}) ORDER BY date_utc";
+            var list = new List<long>();
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) list.Add(r.GetInt64(0));
+            return list;
+        }
+    }
+
+    /// <summary>
+    /// Alle Ordner-Ids der gegebenen Ordner inklusive ihrer Unterordner (nicht gefundene
+    /// Ordner werden stillschweigend ignoriert).
+    /// </summary>
+    public HashSet<long> GetFolderIdsWithDescendants(IEnumerable<long> roots)
+    {
+        lock (_sync)
+        {
+            return roots.Where(_folders.ContainsKey).SelectMany(DescendantsUnlocked).ToHashSet();
+        }
+    }
+
+    /// <summary>
+    /// Kopfdatensätze (ohne Nachrichteninhalt) aller Nachrichten, chronologisch; liest nur Metadaten.
+    /// <paramref name="folderIds"/> beschränkt auf bestimmte Ordner; null = alle.
+    /// </summary>
+    public List<HeaderRow> GetHeaderRows(IReadOnlyCollection<long>? folderIds = null)
+    {
+        lock (_sync)
+        {
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = "SELECT id, folder_id, date_utc, from_addr, to_addr, cc_addr, subject, message_id, has_attachments FROM messages" + (folderIds == null ? "" : $" WHERE folder_id IN ({string.Join(",", folderIds.DefaultIfEmpty(-1))})") + " ORDER BY date_utc";
+            var rows = new List<HeaderRow>();
+            using var r = cmd.ExecuteReader();
+            while (r.Read())
+                rows.Add(new HeaderRow(r.GetInt64(0), r.GetInt64(1), FromUnix(r.GetInt64(2)), r.GetString(3), r.GetString(4), r.GetString(5), r.GetString(6), r.IsDBNull(7) ? null : r.GetString(7), r.GetInt64(8) != 0));
+            return rows;
+        }
+    }
+
+    public List<long> FindByMessageIds(IEnumerable<string> messageIds)
+    {
+        var ids = messageIds.Select(i => i.Trim().Trim('<', '>').ToLowerInvariant()).Where(i => i.Length > 0).Distinct().Take(500).ToList();
+        if (ids.Count == 0) return [];
+        lock (_sync)
+        {
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = "SELECT id FROM messages WHERE message_id IN (" + string.Join(",", ids.Select((_, i) => "$m" + i)) + ")";
+            for (var i = 0; i < ids.Count; i++) cmd.Parameters.AddWithValue("$m" + i, ids[i]);
+            var list = new List<long>();
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) list.Add(r.GetInt64(0));
+            return list;
+        }
+    }
+
+    /// <summary>Zusammenfassung einer Nachricht (null bei unbekannter Id).</summary>
+    public MessageSummary? GetSummary(long messageId)
+    {
+        lock (_sync)
+        {
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = $"SELECT {SummaryColumns} FROM messages m WHERE m.id = $id";
+            cmd.Parameters.AddWithValue("$id", messageId);
+            return ReadSummaries(cmd).FirstOrDefault();
+        }
+    }
+
+    /// <summary>Sucht nach Kriterien; sortiert nach Datum, mit FTS-Text und SortByRelevance nach Treffergenauigkeit.</summary>
+    public List<MessageSummary> Search(SearchCriteria c, int limit = 10_000)
+    {
+        var where = new List<string>();
+        var parms = new List<(string, object)>();
+        var from = "messages m";
+
+        var scopes = new List<string>();
+        if (c.InSubject) scopes.Add("subject");
+        if (c.InFromToCcBcc) scopes.Add("fromto");
+        if (c.InBody) scopes.Add("body");
+        if (c.InAttachmentNames) scopes.Add("att_names");
+        if (c.InAttachmentContents) scopes.Add("att_content");
+        var ftsExpr = SearchQueryBuilder.BuildFtsQuery(c.Query, scopes);
+        if (ftsExpr != null)
+        {
+            from = "fts JOIN messages m ON m.id = fts.rowid";
+            where.Add("fts MATCH $q");
+            parms.Add(("$q", ftsExpr));
+        }
+        else if (!string.IsNullOrWhiteSpace(c.Query))
+        {
+            return [];
+        }
+
+        if (!string.IsNullOrWhiteSpace(c.From)) { where.Add("m.from_addr LIKE $from"); parms.Add(("$from", Like(c.From))); }
+        if (!string.IsNullOrWhiteSpace(c.To)) { where.Add("(m.to_addr LIKE $to OR m.cc_addr LIKE $to)"); parms.Add(("$to", Like(c.To))); }
+        if (!string.IsNullOrWhiteSpace(c.Subject)) { where.Add("m.subject LIKE $subj"); parms.Add(("$subj", Like(c.Subject))); }
+        var (from2, to2) = ResolveDateRange(c, DateTime.Now);
+        if (from2 is { } df) { where.Add("m.date_utc >= $df"); parms.Add(("$df", ToUnix(df.ToUniversalTime()))); }
+        if (to2 is { } dt) { where.Add("m.date_utc < $dt"); parms.Add(("$dt", ToUnix(dt.ToUniversalTime()))); }
+        if (c.HasAttachments is { } ha) where.Add(ha ? "m.has_attachments = 1" : "m.has_attachments = 0");
+        if (c.SizeMinBytes is { } smin) { where.Add("m.size >= $smin"); parms.Add(("$smin", smin)); }
+        if (c.SizeMaxBytes is { } smax) { where.Add("m.size <= $smax"); parms.Add(("$smax", smax)); }
+        if (c.Priority is { } prio) { where.Add("m.priority = $prio"); parms.Add(("$prio", prio)); }
+
+        lock (_sync)
+        {
+            if (c.FolderId is { } folderId)
+            {
+                if (!_folders.ContainsKey(folderId)) return [];
+                var ids = c.FolderRecurse ? DescendantsUnlocked(folderId) : [folderId];
+                where.Add("m.folder_id IN (" + string.Join(",", ids) + ")");
+            }
+
+            if (c.AllowedFolderIds is { } allowed)
+            {
+                var permitted = allowed.Where(_folders.ContainsKey).SelectMany(DescendantsUnlocked).Distinct().ToList();
+                if (permitted.Count == 0) return [];
+                where.Add("m.folder_id IN (" + string.Join(",", permitted) + ")");
+            }
+
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = $"SELECT {SummaryColumns} FROM " + from +
+                              (where.Count > 0 ? " WHERE " + string.Join(" AND ", where) : "") +
+                              (ftsExpr != null && c.SortByRelevance ? " ORDER BY bm25(fts), m.date_utc DESC" : " ORDER BY m.date_utc DESC") +
+                              " LIMIT $lim";
+            foreach (var (name, value) in parms) cmd.Parameters.AddWithValue(name, value);
+            cmd.Parameters.AddWithValue("$lim", limit);
+            try
+            {
+                return ReadSummaries(cmd);
+            }
+            catch (SqliteException ex) when (ftsExpr != null)
+            {
+                throw new ArgumentException(CoreText.F("Archive_InvalidQuery", ex.Message), ex);
+            }
+        }
+    }
+
+    private static string Like(string s) => "%" + s.Trim().Replace("[", "").Replace("%", "").Replace("_", "") + "%";
+
+    /// <summary>Datumsspanne (lokale Uhrzeit, wie die Anzeige) aus einem Suchkriterium.</summary>
+    public static (DateTime? From, DateTime? To) ResolveDateRange(SearchCriteria c, DateTime now)
+    {
+        var today = now.Date;
+        // die Woche beginnt am Montag
+        var mondayOffset = ((int)today.DayOfWeek + 6) % 7;
+        var week = today.AddDays(-mondayOffset);
+        var month = new DateTime(today.Year, today.Month, 1);
+        var year = new DateTime(today.Year, 1, 1);
+        return c.DateRange switch
+        {
+            DateRangeType.Today => (today, today.AddDays(1)),
+            DateRangeType.Yesterday => (today.AddDays(-1), today),
+            DateRangeType.ThisWeek => (week, week.AddDays(7)),
+            DateRangeType.LastWeek => (week.AddDays(-7), week),
+            DateRangeType.ThisMonth => (month, month.AddMonths(1)),
+            DateRangeType.LastMonth => (month.AddMonths(-1), month),
+            DateRangeType.ThisYear => (year, year.AddYears(1)),
+            DateRangeType.LastYear => (year.AddYears(-1), year),
+            DateRangeType.OlderThanDays => (null, today.AddDays(-c.Days.GetValueOrDefault())),
+            DateRangeType.NotOlderThanDays => (today.AddDays(-c.Days.GetValueOrDefault()), null),
+            DateRangeType.Custom => (c.DateFrom?.Date, c.DateTo?.Date.AddDays(1)),
+            _ => (null, null),
+        };
+    }
+
+    private List<MessageSummary> ReadSummaries(SqliteCommand cmd)
+    {
+        var result = new List<MessageSummary>();
+        var paths = new Dictionary<long, string>(); // Ordnerpfad-Cache für mehrere Nachrichten im selben Ordner
+        using var r = cmd.ExecuteReader();
+        while (r.Read())
+        {
+            var fid = r.GetInt64(1);
+            if (!paths.TryGetValue(fid, out var path)) paths[fid] = path = FolderPathUnlocked(fid);
+            result.Add(new MessageSummary(
+                r.GetInt64(0), fid, path, FromUnix(r.GetInt64(2)), FromUnix(r.GetInt64(3)),
+                r.GetString(4), r.GetString(5), r.GetString(6), r.GetInt64(7),
+                r.GetInt64(8) != 0, r.GetInt32(9)));
+        }
+        return result;
+    }
+
+    // --- Statistik, Indexpflege ---
+
+    /// <summary>Kennzahlen des Archivs: Anzahl, Größe, Dateigröße, Zeitraum und Schutzstatus.</summary>
+    public ArchiveStats GetStats()
+    {
+        lock (_sync)
+        {
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = "SELECT COUNT(*), IFNULL(SUM(size),0), MIN(date_utc), MAX(date_utc), MAX(arc_date_utc) FROM messages";
+            using var r = cmd.ExecuteReader();
+            r.Read();
+            DateTime? D(int i) => r.IsDBNull(i) ? null : FromUnix(r.GetInt64(i));
+            long du = 0;
+            foreach (var f in new[] { DbPath, DbPath + "-wal" })
+                if (File.Exists(f)) du += new FileInfo(f).Length;
+            return new ArchiveStats(r.GetInt64(0), r.GetInt64(1), du, D(2), D(3), D(4), IsProtected);
+        }
+    }
+
+    /// <summary>
+    /// Baut den Volltextindex vollständig neu auf, aus den gespeicherten Original-E-Mails.
+    /// </summary>
+    public void RebuildIndex(IProgress<ProgressInfo>? progress = null, CancellationToken ct = default)
+    {
+        List<long> ids;
+        lock (_sync)
+        {
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = "SELECT id FROM messages ORDER BY id";
+            ids = [];
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) ids.Add(r.GetInt64(0));
+
+            Exec(_cn, "INSERT INTO fts(fts) VALUES('delete-all');");
+        }
+        for (var i = 0; i < ids.Count; i++)
+        {
+            ct.ThrowIfCancellationRequested();
+            IndexedMessage idx;
+            try
+            {
+                idx = MessageIndexer.Index(LoadMessage(ids[i])); // bewusst ausserhalb der Sperre: Laden und Indizieren dauern, andere Zugriffe sollen nicht blockieren
+            }
+            catch (Exception ex)
+            {
+                progress?.Report(new ProgressInfo(null, i + 1, ids.Count, CoreText.F("Archive_MessageError", ids[i], ex.Message)));
+                continue;
+            }
+            lock (_sync)
+            {
+                using var cmd = _cn.CreateCommand();
+                InsertFts(cmd, ids[i], idx);
+            }
+            if (i % 50 == 0 || i == ids.Count - 1)
+                progress?.Report(new ProgressInfo(CoreText.T("Archive_Reindexing"), i + 1, ids.Count, null));
+        }
+    }
+
+    /// <summary>Diagnose: Seitenanzahl, Seitengröße und freie Seiten der Datenbankdatei.</summary>
+    internal string PageStats()
+    {
+        lock (_sync)
+        {
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = "SELECT (SELECT page_count FROM pragma_page_count) || ' pages, ' || (SELECT page_size FROM pragma_page_size) || ' B/page, free ' || (SELECT freelist_count FROM pragma_freelist_count)";
+            return Convert.ToString(cmd.ExecuteScalar(), CultureInfo.InvariantCulture) ?? "";
+        }
+    }
+
+    /// <summary>Diagnose: Summe der Datenlängen je Tabelle (ohne virtuelle Tabellen).</summary>
+    internal Dictionary<string, long> StorageBreakdown()
+    {
+        lock (_sync)
+        {
+            var tables = new List<string>();
+            using (var cmd = _cn.CreateCommand())
+            {
+                cmd.CommandText = "SELECT name FROM sqlite_master WHERE type='table' AND sql NOT LIKE 'CREATE VIRTUAL%'";
+                using var r = cmd.ExecuteReader();
+                while (r.Read()) tables.Add(r.GetString(0));
+            }
+            var result = new Dictionary<string, long>();
+            foreach (var t in tables)
+            {
+                var columns = new List<string>();
+                using (var cmd = _cn.CreateCommand())
+                {
+                    cmd.CommandText = "SELECT name FROM pragma_table_info($t)";
+                    cmd.Parameters.AddWithValue("$t", t);
+                    using var r = cmd.ExecuteReader();
+                    while (r.Read()) columns.Add(r.GetString(0));
+                }
+                if (columns.Count == 0) continue;
+                using var cmd2 = _cn.CreateCommand();
+                var expr = string.Join(" + ", columns.Select(c => $"IFNULL(LENGTH({QuoteIdentifier(c)}),0)"));
+                cmd2.CommandText = $"SELECT IFNULL(SUM({expr}),0) FROM {QuoteIdentifier(t)}";
+                result[t] = Convert.ToInt64(cmd2.ExecuteScalar(), CultureInfo.InvariantCulture);
+            }
+            return result;
+        }
+    }
+
+    /// <summary>
+    /// Packt Nachrichten im alten Format ins aktuelle um, lernt bei Bedarf das Wörterbuch neu,
+    /// optimiert den Volltextindex und verkleinert die Datei.
+    /// </summary>
+    public void Compact(IProgress<ProgressInfo>? progress = null, CancellationToken ct = default)
+    {
+        List<long> ids;
+        lock (_sync)
+        {
+            ids = [];
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = "SELECT message_id FROM blobs WHERE format = 1";
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) ids.Add(r.GetInt64(0));
+        }
+        for (var i = 0; i < ids.Count; i++)
+        {
+            ct.ThrowIfCancellationRequested();
+            var blob = PrepareBlob(GetRawMessage(ids[i]));
+            lock (_sync)
+            {
+                using var tx = _cn.BeginTransaction();
+                SaveBlobUnlocked(tx, ids[i], blob);
+                tx.Commit();
+            }
+            if (i % 50 == 0 || i == ids.Count - 1)
+                progress?.Report(new ProgressInfo(CoreText.T("Archive_Converting"), i + 1, ids.Count, null));
+        }
+        lock (_sync)
+        {
+            progress?.Report(new ProgressInfo(CoreText.T("Archive_OptimizingCompression"), 0, 0, null));
+            using (var c = _cn.CreateCommand())
+            {
+                // noch kein Wörterbuch, oder das vorhandene wurde an deutlich weniger Nachrichten gelernt: neu lernen
+                c.CommandText = "SELECT (SELECT COUNT(*) FROM messages), IFNULL((SELECT trained_on FROM dicts ORDER BY id DESC LIMIT 1), 0)";
+                using var r = c.ExecuteReader();
+                r.Read();
+                long n = r.GetInt64(0), trained = r.GetInt64(1);
+                r.Close();
+                if (!((_dict == null ? n >= DictionaryTrainThreshold : n >= 1000 && trained * 5 < n) && TrainDictionaryUnlocked()))
+                    RecompressSkeletonsUnlocked(); // nach erfolgreichem Lernen ist das Neupacken schon erledigt
+            }
+            progress?.Report(new ProgressInfo(CoreText.T("Archive_Shrinking"), 0, 0, null));
+            Exec(_cn, "INSERT INTO fts(fts) VALUES('optimize');");
+            Exec(_cn, "VACUUM;");
+            Exec(_cn, "PRAGMA wal_checkpoint(TRUNCATE);");
+        }
+    }
+
+    /// <summary>Prüft die Dateistruktur, alle Nachrichten und alle gespeicherten Teile.</summary>
+    public ArchiveCheckResult CheckArchive(IProgress<ProgressInfo>? progress = null, CancellationToken ct = default)
+    {
+        var problems = new List<string>();
+        // höchstens 20 Probleme melden, danach nur noch eine Auslassungsmarke
+        void Problem(string text) { if (problems.Count < 20) problems.Add(text); else if (problems.Count == 20) problems.Add("…"); }
+
+        progress?.Report(new ProgressInfo(CoreText.T("Check_Structure"), 0, null, null));
+        if (!VerifyIntegrity(out var structureReport))
+            Problem(CoreText.F("Check_StructureProblem", structureReport));
+
+        List<(long Id, long Size)> messages;
+        List<byte[]> parts;
+        lock (_sync)
+        {
+            messages = [];
+            using (var c = _cn.CreateCommand())
+            {
+                c.CommandText = "SELECT id, size FROM messages ORDER BY id";
+                using var r = c.ExecuteReader();
+                while (r.Read()) messages.Add((r.GetInt64(0), r.GetInt64(1)));
+            }
+            parts = [];
+            using (var c = _cn.CreateCommand())
+            {
+                c.CommandText = "SELECT hash FROM parts";
+                using var r = c.ExecuteReader();
+                while (r.Read()) parts.Add((byte[])r.GetValue(0));
+            }
+        }
+        var total = messages.Count + parts.Count;
+        var done = 0;
+        foreach (var (id, size) in messages)
+        {
+            ct.ThrowIfCancellationRequested();
+            try
+            {
+                var raw = GetRawMessage(id);
+                if (raw.Length != size) Problem(CoreText.F("Check_SizeMismatch", id, (long)raw.Length, size));
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException) { Problem(CoreText.F("Check_MessageUnreadable", id, ex.Message)); }
+            if (++done % 50 == 0) progress?.Report(new ProgressInfo(CoreText.F("Check_Messages", done, messages.Count), done, total, null));
+        }
+        foreach (var hash in parts)
+        {
+            ct.ThrowIfCancellationRequested();
+            try
+            {
+                byte[] data;
+                lock (_sync) data = LoadPartUnlocked(hash);
+                if (!SHA256.HashData(data).AsSpan().SequenceEqual(hash)) Problem(CoreText.F("Check_PartDamaged", Convert.ToHexString(hash)[..12]));
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException) { Problem(CoreText.F("Check_PartDamaged", Convert.ToHexString(hash)[..12]) + " – " + ex.Message); }
+            if (++done % 50 == 0) progress?.Report(new ProgressInfo(CoreText.T("Check_Parts"), done, total, null));
+        }
+        progress?.Report(new ProgressInfo(null, total, total, null));
+        return new ArchiveCheckResult(DateTime.UtcNow, messages.Count, parts.Count, problems);
+    }
+
+    /// <summary>Integritätsprüfung der Datenbankdatei (PRAGMA integrity_check).</summary>
+    public bool VerifyIntegrity(out string details)
+    {
+        lock (_sync)
+        {
+            using var cmd = _cn.CreateCommand();
+            cmd.CommandText = "PRAGMA integrity_check";
+            details = Convert.ToString(cmd.ExecuteScalar(), CultureInfo.InvariantCulture) ?? "";
+            return details == "ok";
+        }
+    }
+
+    // --- Passwortschutz ---
+
+    /// <summary>
+    /// Aktiviert den Passwortschutz: erzeugt Datenbankschlüssel, Wiederherstellungsschlüssel und
+    /// Schlüsselring und verschlüsselt die Datenbank neu. Liefert den Wiederherstellungsschlüssel.
+    /// Der Schlüsselring wird vorher als ".pending" abgelegt, damit ein Abbruch wiederhergestellt werden kann.
+    /// </summary>
+    public string EnableProtection(string password)
+    {
+        if (IsProtected) throw new InvalidOperationException(CoreText.T("Archive_AlreadyProtected"));
+        var dbKey = KeyVault.NewDatabaseKey();
+        var recovery = KeyVault.NewRecoveryKey();
+        var keyFile = KeyVault.Create(dbKey, password, recovery);
+        var pendingPath = KeyPath + ".pending";
+        lock (_sync)
+        {
+            KeyVault.Save(keyFile, pendingPath);
+            ReEncrypt(dbKey);
+            KeyVault.Save(keyFile, KeyPath);
+            KeyVault.Delete(pendingPath);
+        }
+        return recovery;
+    }
+
+    public void ChangePassword(string currentPassword, string newPassword)
+    {
+        if (!IsProtected) throw new InvalidOperationException(CoreText.T("Archive_NotProtected"));
+        var ring = KeyVault.Load(KeyPath);
+        var dbKey = KeyVault.UnlockWithPassword(ring, currentPassword);
+        KeyVault.SetPassword(ring, dbKey, newPassword);
+        KeyVault.Save(ring, KeyPath);
+    }
+
+    /// <summary>Vermerkt im Schlüsselring, dass der Wiederherstellungsschlüssel gesichert wurde.</summary>
+    public void MarkRecoveryKeyExported()
+    {
+        if (!IsProtected) return;
+        var ring = KeyVault.Load(KeyPath);
+        ring.RecoveryKeyExported = true;
+        KeyVault.Save(ring, KeyPath);
+    }
+
+    public bool RecoveryKeyExported => !IsProtected || KeyVault.Load(KeyPath).RecoveryKeyExported;
+
+    /// <summary>Erzeugt einen neuen Wiederherstellungsschlüssel (der alte wird ungültig) und liefert ihn.</summary>
+    public string CreateNewRecoveryKey(string currentPassword)
+    {
+        if (!IsProtected) throw new InvalidOperationException(CoreText.T("Archive_NotProtected"));
+        var ring = KeyVault.Load(KeyPath);
+        var dbKey = KeyVault.UnlockWithPassword(ring, currentPassword);
+        var recovery = KeyVault.NewRecoveryKey();
+        KeyVault.SetRecoveryKey(ring, dbKey, recovery);
+        KeyVault.Save(ring, KeyPath);
+        return recovery;
+    }
+
+    /// <summary>Ob der Wiederherstellungsschlüssel zum Schlüsselring des Archivs passt.</summary>
+    public bool CheckRecoveryKey(string recoveryKey)
+        => IsProtected && KeyVault.CheckRecoveryKey(KeyVault.Load(KeyPath), recoveryKey);
+
+    /// <summary>Ob das Passwort den Schlüsselring des Archivs entsperrt.</summary>
+    public bool CheckPassword(string password)
+    {
+        if (!IsProtected) return false;
+        try { KeyVault.UnlockWithPassword(KeyVault.Load(KeyPath), password); return true; }
+        catch (CryptographicException) { return false; }
+    }
+
+    /// <summary>Der Schlüsselring des Archivs oder <c>null</c>, wenn es nicht geschützt ist.</summary>
+    public KeyVault.KeyFile? CurrentKeyFile => IsProtected ? KeyVault.Load(KeyPath) : null;
+
+    /// <summary>Hebt den Passwortschutz auf: entschlüsselt die Datenbank und löscht den Schlüsselring.</summary>
+    public void DisableProtection(string currentPassword)
+    {
+        if (!IsProtected) return;
+        KeyVault.UnlockWithPassword(KeyVault.Load(KeyPath), currentPassword);
+        lock (_sync)
+        {
+            ReEncrypt(null);
+            KeyVault.Delete(KeyPath);
+        }
+    }
+
+    /// <summary>
+    /// Kopiert die Datenbank in eine neue Datei mit dem neuen Schlüssel (null = unverschlüsselt), tauscht
+    /// die Dateien aus und öffnet die neue. Die alte Datei wird überschrieben und gelöscht.
+    /// </summary>
+    private void ReEncrypt(string? newKey)
+    {
+        var tmp = DbPath + ".new";
+        foreach (var f in new[] { tmp, tmp + "-wal", tmp + "-shm" })
+            if (File.Exists(f)) File.Delete(f);
+
+        using (var cn = OpenConnection(tmp, newKey))
+        {
+            Exec(cn, FtsSql);
+            Exec(cn, SchemaSql);
+        }
+        Exec(_cn, newKey == null
+            ? $"ATTACH DATABASE '{Quote(tmp)}' AS target KEY '';"
+            : $"ATTACH DATABASE '{AttachUri(tmp)}' AS target KEY '{Quote(newKey)}';");
+        try
+        {
+            var ftsTables = new List<string>();
+            using (var cmd = _cn.CreateCommand())
+            {
+                cmd.CommandText = "SELECT name FROM main.sqlite_master WHERE type = 'table' AND name LIKE 'fts\\_%' ESCAPE '\\'";
+                using var r = cmd.ExecuteReader();
+                while (r.Read()) ftsTables.Add(r.GetString(0));
+            }
+            var copy = new StringBuilder(
+                "BEGIN;\n" +
+                "INSERT INTO target.meta SELECT * FROM main.meta;\n" +
+                "INSERT INTO target.folders SELECT * FROM main.folders;\n" +
+                "INSERT INTO target.messages SELECT * FROM main.messages;\n" +
+                "INSERT INTO target.blobs(message_id, data, format, dict) SELECT message_id, data, format, dict FROM main.blobs;\n" +
+                "INSERT INTO target.dicts SELECT * FROM main.dicts;\n" +
+                "INSERT INTO target.parts SELECT * FROM main.parts;\n" +
+                "INSERT INTO target.message_parts SELECT * FROM main.message_parts;\n");
+            foreach (var t in ftsTables)
+                copy.Append($"DELETE FROM target.\"{t}\"; INSERT INTO target.\"{t}\" SELECT * FROM main.\"{t}\";\n");
+            copy.Append("COMMIT;");
+            Exec(_cn, copy.ToString());
+        }
+        finally
+        {
+            Exec(_cn, "DETACH DATABASE target;");
+        }
+        Exec(_cn, "PRAGMA wal_checkpoint(TRUNCATE);");
+        _cn.Close();
+        _cn.Dispose();
+        SqliteConnection.ClearAllPools();
+        var bak = DbPath + ".bak";
+        if (File.Exists(bak)) File.Delete(bak);
+        File.Move(DbPath, bak);
+        foreach (var suffix in new[] { "-wal", "-shm" })
+            if (File.Exists(DbPath + suffix)) File.Delete(DbPath + suffix);
+        File.Move(tmp, DbPath);
+        foreach (var suffix in new[] { "-wal", "-shm" })
+            if (File.Exists(tmp + suffix)) File.Delete(tmp + suffix);
+        _dbKey = newKey;
+        _cn = OpenConnection(DbPath, newKey);
+        LoadFolders();
+        LoadDictionaryUnlocked();
+        WipeAndDelete(bak);
+    }
+
+    // --- Hilfsfunktionen ---
+
+    private static void Exec(SqliteConnection cn, string sql)
+    {
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = sql;
+        cmd.ExecuteNonQuery();
+    }
+
+    private static long ToUnix(DateTime utc) => new DateTimeOffset(DateTime.SpecifyKind(utc, DateTimeKind.Utc)).ToUnixTimeSeconds();
+    private static DateTime FromUnix(long s) => DateTimeOffset.FromUnixTimeSeconds(s).UtcDateTime;
+
+    public void Dispose()
+    {
+        lock (_sync)
+        {
+            try { Exec(_cn, "PRAGMA wal_checkpoint(TRUNCATE);"); } catch (SqliteException) { }
+            _cn.Dispose();
+        }
+    }
+
+    private sealed record PreparedPart(byte[] Hash, byte[] Decoded, byte[]? Data, int Codec);
+
+    private sealed record PreparedBlob(byte[] Skeleton, int DictId, List<PreparedPart> Parts);
+}

@@ -1,0 +1,3 @@
+namespace MailVault.Core.Ai;
+
+public sealed record AiPrompt(string Title, string Prompt);

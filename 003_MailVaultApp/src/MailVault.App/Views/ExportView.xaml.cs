@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace MailVault.App.Views;
+
+public partial class ExportView : UserControl
+{
+    public ExportView() => InitializeComponent();
+}
