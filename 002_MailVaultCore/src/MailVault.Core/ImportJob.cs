@@ -5,22 +5,6 @@ using MimeKit.Utils;
 
 namespace MailVault.Core;
 
-/// <summary>Statistics for a completed import run.</summary>
-public sealed class ImportResult
-{
-    public int Archived { get; set; }
-    /// <summary>Already contained (hash match).</summary>
-    public int AlreadyArchived { get; set; }
-    /// <summary>Skipped because of the configured time filter.</summary>
-    public int Filtered { get; set; }
-    public int Errors { get; set; }
-    public bool Cancelled { get; set; }
-    public TimeSpan Duration { get; set; }
-
-    public override string ToString() =>
-        $"{Archived} {CoreText.T("Import_ResultArchived")}, {AlreadyArchived} {CoreText.T("Import_ResultDone")}, {Filtered} {CoreText.T("Import_ResultFiltered")}, {Errors} {CoreText.T("Import_ResultErrors")}, {Duration:mm\\:ss}";
-}
-
 /// <summary>Runs one import: reads all messages of a source and stores new ones in the archive.</summary>
 public static class ImportJob
 {

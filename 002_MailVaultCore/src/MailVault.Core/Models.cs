@@ -88,7 +88,9 @@ public sealed class SearchCriteria
 public sealed class ImportResult
 {
     public int Archived { get; set; }
+    /// <summary>Already contained (hash match).</summary>
     public int AlreadyArchived { get; set; }
+    /// <summary>Skipped because of the configured time filter.</summary>
     public int Filtered { get; set; }
     public int Errors { get; set; }
     public bool Cancelled { get; set; }
@@ -97,4 +99,47 @@ public sealed class ImportResult
     public override string ToString() =>
         MailVault.Core.Localization.CoreText.F("Result_Summary", Archived, AlreadyArchived, Filtered, Errors) +
         (Cancelled ? MailVault.Core.Localization.CoreText.T("Result_Cancelled") : "");
+}
+
+/// <summary>Progress of a long run: status line, counts and an optional log line.</summary>
+public sealed record ProgressInfo(string? Status = null, int Processed = 0, int? Total = null, string? LogLine = null);
+
+/// <summary>Header data of one message, without its content (MailArchive.GetHeaderRows).</summary>
+public sealed record HeaderRow(
+    long Id,
+    long FolderId,
+    DateTime DateUtc,
+    string From,
+    string To,
+    string Cc,
+    string Subject,
+    string? MessageId,
+    bool HasAttachments);
+
+public enum DateRangeType
+{
+    None,
+    Today,
+    Yesterday,
+    ThisWeek,
+    LastWeek,
+    ThisMonth,
+    LastMonth,
+    ThisYear,
+    LastYear,
+    OlderThanDays,
+    NotOlderThanDays,
+    Custom,
+}
+
+/// <summary>What opens a protected archive: its password, or the recovery key (with the key file from the emergency sheet).</summary>
+public sealed record ArchiveCredentials(string? Password, string? RecoveryKey = null, KeyVault.KeyFile? SheetKeyFile = null);
+
+/// <summary>What a folder holds (ArchiveImport.Inspect).</summary>
+public enum ArchiveFolderKind { NotAnArchive, Plain, Protected, KeyFileMissing }
+
+/// <summary>Writes one archived message as a PDF file.</summary>
+public interface IMessagePdfWriter
+{
+    Task WriteAsync(long messageId, string path, CancellationToken ct);
 }

@@ -1,5 +1,3 @@
-using MailVault.Core.Imap;
-
 namespace MailVault.Core;
 
 public sealed record MailServerSettings(
@@ -7,7 +5,7 @@ public sealed record MailServerSettings(
     int Port,
     ConnectionSecurity Security,
     string? UserName,
-    bool PasswordAllowed);
+    bool PasswordAllowed = true);
 
 /// <summary>
 /// Full IMAP + POP3 (+ optional SMTP submission) configuration recommended for an email address.
