@@ -30,7 +30,7 @@ public abstract class XstElement
 
     public object? PropertyValue(PropertyCanonicalName name)
     {
-        if (!Json.TryGetProperty("properties", out var props)) return null;
+        if (!Json.TryGetProperty("properties", out var props) || props.ValueKind != JsonValueKind.Object) return null;
         foreach (var p in props.EnumerateObject())
             if (Enum.TryParse<PropertyCanonicalName>(p.Name, out var n) && n == name)
                 return p.Value.ValueKind switch
