@@ -503,3 +503,6 @@ public sealed class AiArchiveTools
         return list.Mailboxes.Select(a => a.Address.ToLowerInvariant()).Where(a => a.Contains('@')).ToHashSet();
     }
 }
+
+/// <summary>A tool the model may call: name, description, input properties (JSON schema) and required ones.</summary>
+public sealed record AiToolSpec(string Name, string Description, JsonObject Properties, IReadOnlyList<string>? Required = null);
