@@ -1060,7 +1060,7 @@ RETURNING id";
         }
     }
 
-    private static string Like(string s) => "%" + s.Trim().Replace("[", "").Replace("%", "").Replace("_", "") + "%";
+    private static string Like(string s) => "%" + s.Trim().Replace("[", "").Replace("%", "") + "%"; // "_" stays: as a wildcard it still matches itself
 
     /// <summary>Datumsspanne (lokale Uhrzeit, wie die Anzeige) aus einem Suchkriterium.</summary>
     public static (DateTime? From, DateTime? To) ResolveDateRange(SearchCriteria c, DateTime now)
