@@ -114,7 +114,7 @@ public static class AutoConfig
                     smtp = new MailServerSettings(srv.Target.Value.TrimEnd('.'), srv.Port, sec, email);
                     break;
                 }
-                return new AutoConfigResult(imap, pop, CoreText.T(""), null, smtp);
+                return new AutoConfigResult(imap, pop, CoreText.T("AutoCfg_Srv"), null, smtp);
             }
         }
         catch (DnsResponseException) { }

@@ -73,12 +73,12 @@ public sealed class ImapSource : IMailSource, IAsyncDisposable
             var path = PathOf(f);
             if (!folderFilter(path)) continue;
 
-            progress?.Report(new ProgressInfo(CoreText.F("Source_ReadingFolder", string.Join("/", path)), 0, null, Log: CoreText.F("Source_FolderLog", f.FullName)));
+            progress?.Report(new ProgressInfo(CoreText.F("Source_ReadingFolder", string.Join("/", path)), 0, null, LogLine: CoreText.F("Source_FolderLog", f.FullName)));
 
             try { if (!f.IsOpen) await f.OpenAsync(FolderAccess.ReadOnly, ct); }
             catch (Exception ex) when (ex is ImapCommandException or FolderNotFoundException)
             {
-                progress?.Report(new ProgressInfo(Log: CoreText.F("Source_FolderOpenFailed", f.FullName, ex.Message)));
+                progress?.Report(new ProgressInfo(LogLine: CoreText.F("Source_FolderOpenFailed", f.FullName, ex.Message)));
                 continue;
             }
 

@@ -22,7 +22,7 @@ public sealed class Pop3Source : IMailSource
         if (_p.AcceptInvalidCertificates)
             _client.ServerCertificateValidationCallback = (_, _, _, _) => true;
 
-        var (port, sec) = ServerHelpers.Resolve(_p, defaultSslPort: 995, defaultPlainPort: 110);
+        var (port, sec) = ServerHelpers.Resolve(_p, sslPort: 995, plainPort: 110);
         await _client.ConnectAsync(_p.Host, port, sec, ct);
         await ServerHelpers.AuthenticateAsync(_client, _p, ct);
     }
@@ -50,16 +50,20 @@ public sealed class Pop3Source : IMailSource
             {
                 headers = await HeaderList.LoadAsync(s, ct);
             }
-            var sm = new SourceMessage { FolderPath = folder, Headers = headers };
-            sm.Size = sizes.Count > i ? sizes[i] : 0;
             string? d = headers[HeaderId.Date];
-            sm.Date = d is not null && MimeKit.Utils.DateUtils.TryParse(d, out var p) ? p : null;
             // capture i
             int index = i;
-            sm.LoadRawAsync = async t =>
+            var sm = new SourceMessage
             {
-                using var s = await _client.GetStreamAsync(index, headersOnly: false, t);
-                return await ServerHelpers.ToBytesAsync(s, t);
+                FolderPath = folder,
+                Headers = headers,
+                Size = sizes.Count > i ? sizes[i] : 0,
+                Date = d is not null && MimeKit.Utils.DateUtils.TryParse(d, out var p) ? p : null,
+                LoadRawAsync = async t =>
+                {
+                    using var s = await _client.GetStreamAsync(index, headersOnly: false, t);
+                    return await ServerHelpers.ToBytesAsync(s, t);
+                },
             };
             yield return sm;
         }

@@ -24,7 +24,7 @@ internal static class ServerHelpers
     {
         // Passwort-Profile melden sich mit Benutzername/Passwort an; alle anderen holen
         // ein Zugriffstoken und authentifizieren sich per XOAUTH2.
-        if (p.AuthMethod == ArchiveAuthMethod.Password)
+        if (p.AuthMethod == MailAuth.Password)
         {
             await client.AuthenticateAsync(p.UserName, p.Password, ct);
         }
