@@ -259,7 +259,7 @@ public sealed class WebArchiveServer : IAsyncDisposable
         app.MapGet("/index.html", (HttpContext ctx) => ServeStatic(ctx, "index.html"));
 
         // API.
-        app.MapPost("/api/login", Login);
+        app.MapPost("/api/login", (Delegate)Login); // not the RequestDelegate overload, which drops the result
         app.MapPost("/api/logout", Logout);
         app.MapGet("/api/me", (HttpContext ctx) =>
         {
@@ -542,7 +542,7 @@ public sealed class WebArchiveServer : IAsyncDisposable
             case null or "" or "all":
                 return true;
             case "30d":
-                c.DateRange = DateRangeType.Last30;
+                c.DateRange = DateRangeType.NotOlderThanDays;
                 c.Days = 30;
                 return true;
             case "thisyear":
@@ -626,7 +626,7 @@ public sealed class WebArchiveServer : IAsyncDisposable
             From = Get("from"),
             To = Get("to"),
             HasAttachments = IsTrue(q["attachments"]),
-            DateRange = dateFrom is not null || dateTo is not null ? DateRangeType.Custom : DateRangeType.AnyTime,
+            DateRange = dateFrom is not null || dateTo is not null ? DateRangeType.Custom : DateRangeType.None,
             DateFrom = dateFrom,
             DateTo = dateTo,
             SortByRelevance = sortMode == "relevance",
