@@ -244,6 +244,7 @@ public sealed class ArchiveScheduler
             if (error == null)
             {
                 p.LastSuccessUtc = now;
+                (p.LastError, p.LastResult) = (null, result!.ToString());
                 if (p.FailureNotifiedUtc != null)
                 {
                     (mailSubject, mailBody) = RecoveryMail(p, p.ConsecutiveFailures, result!);
@@ -254,7 +255,7 @@ public sealed class ArchiveScheduler
             }
             p.ConsecutiveFailures++;
             p.LastError = error;
-            if (!settings.Configured || !settings.OnError)
+            if (!settings.IsConfigured || !settings.Enabled)
                 return;
             var dayStart = ToUtc(TimeZoneInfo.ConvertTimeFromUtc(now, _zone).Date, _zone);
             if (p.FailureNotifiedUtc == null || p.FailureNotifiedUtc < dayStart)
@@ -326,7 +327,7 @@ public sealed class ArchiveScheduler
         {
             if (cur is OAuthException oauth && oauth.ReauthRequired)
                 return true;
-            if (cur is MailKit.Security.AuthenticationException && profile.AuthMethod != AuthMethod.Password)
+            if (cur is MailKit.Security.AuthenticationException && profile.AuthMethod != MailAuth.Password)
                 return true;
         }
         return false;
