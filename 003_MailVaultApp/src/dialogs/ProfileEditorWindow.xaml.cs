@@ -57,7 +57,7 @@ public partial class ProfileEditorWindow : Window
         };
     }
 
-    private bool IsServer => _profile.Type is ProfileType.ImapServer or ProfileType.Pop3Server;
+    private bool IsServer => _profile.Type is ProfileType.Imap or ProfileType.Pop3;
 
     private void LoadFromProfile()
     {
@@ -68,14 +68,14 @@ public partial class ProfileEditorWindow : Window
         ServerPanel.Visibility = IsServer ? Visibility.Visible : Visibility.Collapsed;
         ReadOnlyNote.Visibility = IsServer ? Visibility.Visible : Visibility.Collapsed;
         FilePanel.Visibility = IsServer ? Visibility.Collapsed : Visibility.Visible;
-        RecursiveBox.Visibility = p.Type == ProfileType.EmlDirectory ? Visibility.Visible : Visibility.Collapsed;
+        RecursiveBox.Visibility = p.Type == ProfileType.EmlFolder ? Visibility.Visible : Visibility.Collapsed;
         ThunderbirdProfileBox.Visibility = p.Type is ProfileType.Thunderbird or ProfileType.OutlookPst
             ? Visibility.Visible : Visibility.Collapsed;
         OutlookHint.Visibility = p.Type == ProfileType.OutlookPst ? Visibility.Visible : Visibility.Collapsed;
         FileHeader.Text = p.Type switch
         {
             ProfileType.Mbox => L.T("Profile_MboxFile"),
-            ProfileType.EmlDirectory => L.T("Profile_EmlFolder"),
+            ProfileType.EmlFolder => L.T("Profile_EmlFolder"),
             ProfileType.Thunderbird => L.T("Profile_ThunderbirdProfile"),
             ProfileType.OutlookPst => L.T("Profile_OutlookFile"),
             _ => L.T("Profile_Source"),
@@ -213,7 +213,7 @@ public partial class ProfileEditorWindow : Window
         }
 
         // A POP3 profile connects to the provider's POP3 host, every other one to IMAP.
-        HostBox.Text = _profile.Type == ProfileType.Pop3Server ? provider.Pop3Host : provider.ImapHost;
+        HostBox.Text = _profile.Type == ProfileType.Pop3 ? provider.Pop3Host : provider.ImapHost;
         PortBox.Text = "";
         SecurityBox.SelectedIndex = 1;
         IgnoreCertBox.IsChecked = false;
@@ -423,7 +423,7 @@ public partial class ProfileEditorWindow : Window
                 return L.T("Profile_MboxMissing");
             }
 
-            if (p.Type == ProfileType.EmlDirectory && !Directory.Exists(p.Path))
+            if (p.Type == ProfileType.EmlFolder && !Directory.Exists(p.Path))
             {
                 return L.T("Profile_FolderMissing");
             }
@@ -486,7 +486,7 @@ public partial class ProfileEditorWindow : Window
                 return;
             }
 
-            var isImap = _profile.Type == ProfileType.ImapServer;
+            var isImap = _profile.Type == ProfileType.Imap;
             var settings = isImap ? result.Imap : result.Pop3;
             if (settings == null)
             {
@@ -541,7 +541,7 @@ public partial class ProfileEditorWindow : Window
 
     private static string SecurityName(ConnectionSecurity security) => security switch
     {
-        ConnectionSecurity.Ssl => "SSL/TLS",
+        ConnectionSecurity.SslOnConnect => "SSL/TLS",
         ConnectionSecurity.StartTls => "STARTTLS",
         ConnectionSecurity.None => L.T("Profile_SecUnencrypted"),
         _ => L.T("Profile_SecAutomatic"),

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using MailVault.App.Localization;
 using MailVault.Core;
-using MailVault.Core.KeyVault;
+using static MailVault.Core.KeyVault;
 using Microsoft.Win32;
 
 namespace MailVault.App.Dialogs;
@@ -49,26 +49,26 @@ public partial class ImportArchiveWindow : Window
         SheetStatus.Text = "";
 
         try { _kind = ArchiveImport.Inspect(SourceDirectory); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _kind = ArchiveFolderKind.None; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _kind = ArchiveFolderKind.NotAnArchive; }
 
         // Under a different name, a folder containing the current archive is still the current
         // archive, and must not be importable into itself.
-        var same = _kind != ArchiveFolderKind.None && ArchiveImport.IsSameDirectory(SourceDirectory, _currentDir);
+        var same = _kind != ArchiveFolderKind.NotAnArchive && ArchiveImport.IsSameDirectory(SourceDirectory, _currentDir);
         FolderStatus.Text = same
             ? L.T("ImportArchive_IsCurrent")
             : _kind switch
             {
-                ArchiveFolderKind.UnencryptedArchive => L.T("ImportArchive_FoundPlain"),
-                ArchiveFolderKind.ProtectedArchive => L.T("ImportArchive_FoundProtected"),
-                ArchiveFolderKind.KeyMissing => L.T("ImportArchive_FoundKeyMissing"),
+                ArchiveFolderKind.Plain => L.T("ImportArchive_FoundPlain"),
+                ArchiveFolderKind.Protected => L.T("ImportArchive_FoundProtected"),
+                ArchiveFolderKind.KeyFileMissing => L.T("ImportArchive_FoundKeyMissing"),
                 _ => L.T("ImportArchive_NotFound"),
             };
         FolderStatus.SetResourceReference(Control.ForegroundProperty,
-            same || _kind == ArchiveFolderKind.None ? "DangerBrush" : "MutedTextBrush");
-        OkButton.IsEnabled = _kind != ArchiveFolderKind.None && !same;
+            same || _kind == ArchiveFolderKind.NotAnArchive ? "DangerBrush" : "MutedTextBrush");
+        OkButton.IsEnabled = _kind != ArchiveFolderKind.NotAnArchive && !same;
 
         // A source whose key file is missing can only be opened with its recovery key.
-        _recoveryMode = _kind == ArchiveFolderKind.KeyMissing;
+        _recoveryMode = _kind == ArchiveFolderKind.KeyFileMissing;
         UpdateAccessPanel();
     }
 
@@ -79,12 +79,12 @@ public partial class ImportArchiveWindow : Window
         if (AccessPanel is null) return;
         // Only a merge opens the source, and only a protected source needs credentials for it.
         var visible = MergeRadio.IsChecked == true &&
-            _kind is ArchiveFolderKind.ProtectedArchive or ArchiveFolderKind.KeyMissing;
+            _kind is ArchiveFolderKind.Protected or ArchiveFolderKind.KeyFileMissing;
         AccessPanel.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
         PasswordPanel.Visibility = _recoveryMode ? Visibility.Collapsed : Visibility.Visible;
         RecoveryPanel.Visibility = _recoveryMode ? Visibility.Visible : Visibility.Collapsed;
         // A missing key file can only be rebuilt from the key sheet.
-        SheetPanel.Visibility = _kind == ArchiveFolderKind.KeyMissing ? Visibility.Visible : Visibility.Collapsed;
+        SheetPanel.Visibility = _kind == ArchiveFolderKind.KeyFileMissing ? Visibility.Visible : Visibility.Collapsed;
         OkButton.Content = L.T(SwitchToArchive ? "ImportArchive_SwitchOk" : "ImportArchive_Ok");
     }
 
@@ -130,7 +130,7 @@ public partial class ImportArchiveWindow : Window
         var credentials = _recoveryMode
             ? new ArchiveCredentials(null, recovery, _sheetKeyFile)
             : new ArchiveCredentials(PasswordBox.Password);
-        if (_kind == ArchiveFolderKind.KeyMissing && _sheetKeyFile is null)
+        if (_kind == ArchiveFolderKind.KeyFileMissing && _sheetKeyFile is null)
         {
             ErrorText.Text = L.T("Login_SheetRequired");
             return;

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Input;
 using MailVault.App.Localization;
 using MailVault.Core;
-using MailVault.Core.KeyVault;
+using static MailVault.Core.KeyVault;
 using Microsoft.Win32;
 
 namespace MailVault.App.Dialogs;

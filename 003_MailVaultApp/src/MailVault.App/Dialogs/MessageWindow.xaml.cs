@@ -13,7 +13,7 @@ public partial class MessageWindow : Window
     public MessageWindow(long messageId)
     {
         InitializeComponent();
-        var summary = AppState.Current.Archive!.GetSummary(messageId);
+        var summary = AppState.Archive.GetSummary(messageId);
         if (summary is not null)
             Title = string.IsNullOrWhiteSpace(summary.Subject) ? L.T("Common_NoSubject") : summary.Subject;
         Preview.MessageId = messageId;

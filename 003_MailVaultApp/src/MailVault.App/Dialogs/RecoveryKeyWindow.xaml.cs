@@ -6,7 +6,7 @@ using System.Windows.Media;
 using MailVault.App.Localization;
 using MailVault.App.Services;
 using MailVault.Core;
-using MailVault.Core.KeyVault;
+using static MailVault.Core.KeyVault;
 
 namespace MailVault.App.Dialogs;
 

@@ -23,7 +23,7 @@ public partial class WebUserWindow : Window
     private readonly WebUser? _existing; // null = new
     private readonly List<FolderAccessItem> _items = [];
 
-    public WebUserWindow(WebUser? existing)
+    public WebUserWindow(WebUser? existing = null)
     {
         InitializeComponent();
         _existing = existing;

@@ -10,7 +10,7 @@ namespace MailVault.App.Services;
 public static class AiHtml
 {
     const string BaseCss = """
-        :root { color-scheme: light dark; --paper:#faf9f7; --shelf:var(--shelf); --surface:#fff; --line:var(--line); --ink:#1f2328; --ink2:var(--ink2); --accent:#2c5b8e; --accent-soft:#e7edf4; --danger:var(--danger); --bar:#9db6d3; }
+        :root { color-scheme: light dark; --paper:#faf9f7; --shelf:#f1efeb; --surface:#fff; --line:#dcd9d3; --ink:#1f2328; --ink2:#5f6670; --accent:#2c5b8e; --accent-soft:#e7edf4; --danger:#b3261e; --bar:#9db6d3; }
         @media (prefers-color-scheme: dark) { :root { --paper:#1b1c1e; --shelf:#232427; --surface:#26272a; --line:#36383c; --ink:#e8e6e2; --ink2:#a4a8af; --accent:#86aedb; --accent-soft:#2a3644; --danger:#f08a84; --bar:#4f6d90; } }
         body { font-family: 'Segoe UI Variable Text', 'Segoe UI', sans-serif; font-size: 14px; color: var(--ink); background: var(--paper); margin: 0; }
         ::selection { background: var(--accent-soft); }

@@ -54,7 +54,7 @@ public static class AppState
     }
 
     /// <summary>Whether any profile archives on a schedule — the app then stays resident in the tray.</summary>
-    public static bool HasScheduledProfiles => Profiles.All.Any(p => p.Schedule != ImportSchedule.Off);
+    public static bool HasScheduledProfiles => Profiles.All.Any(p => p.Schedule != ScheduleKind.None);
 
     public static void NotifyArchiveChanged() => OnUi(() => ArchiveChanged?.Invoke());
     public static void NotifyProfilesChanged() => OnUi(() => ProfilesChanged?.Invoke());

@@ -20,10 +20,10 @@ public partial class ArchiveViewModel : ObservableObject
     [
         new(ProfileType.Imap, L.T("Source_ImapTitle"), L.T("Source_ImapDesc"), "\uE715"),
         new(ProfileType.Pop3, L.T("Source_Pop3Title"), L.T("Source_Pop3Desc"), "\uE8BD"),
-        new(ProfileType.Outlook, "Microsoft Outlook", L.T("Source_OutlookDesc"), "\uE715"),
+        new(ProfileType.OutlookPst, "Microsoft Outlook", L.T("Source_OutlookDesc"), "\uE715"),
         new(ProfileType.Thunderbird, "Mozilla Thunderbird", L.T("Source_ThunderbirdDesc"), "\uE8F1"),
         new(ProfileType.EmlFolder, L.T("Source_EmlTitle"), L.T("Source_EmlDesc"), "\uE8B7"),
-        new(ProfileType.MboxFile, L.T("Profile_MboxFile"), L.T("Source_MboxDesc"), "\uE7B8"),
+        new(ProfileType.Mbox, L.T("Profile_MboxFile"), L.T("Source_MboxDesc"), "\uE7B8"),
     ];
 
     [ObservableProperty]

@@ -6,9 +6,6 @@ using MailVault.Core;
 
 namespace MailVault.App.ViewModels;
 
-/// <summary>The app's screens.</summary>
-public enum Page { Start, Archive, Export, Search, Settings, Folder, Ai }
-
 /// <summary>The main window's ViewModel: navigation, folder tree, status bar.</summary>
 public partial class MainViewModel : ObservableObject
 {
@@ -72,7 +69,7 @@ public partial class MainViewModel : ObservableObject
         if (node == null) return;
         var list = new MessageListViewModel(
             AppState.Archive.GetFolderPath(node.Id),
-            () => AppState.Archive.GetMessages(node.Id, onlyActive: true, limit: 100000));
+            () => AppState.Archive.GetMessages(node.Id, recursive: true, limit: 100000));
         CurrentPageKind = Page.Folder;
         CurrentPage = list;
         _ = list.RefreshAsync();

@@ -101,7 +101,7 @@ public partial class StartViewModel : ObservableObject
         });
         CheckDetail = L.T("Start_CheckStarting");
         try { await ArchiveCheckService.RunAsync(progress); }
-        catch (Exception ex) { Ui.Error(ex.Describe()); }
+        catch (Exception ex) { Ui.Error(ErrorText.Describe(ex)); }
         Refresh();
     }
 

@@ -125,7 +125,7 @@ public partial class UpdateViewModel : ObservableObject
     [RelayCommand]
     private void InstallApp()
     {
-        App.Current.InstallFromThisCopy(auto: true);
+        App.Current.InstallFromThisCopy(fromRunningApp: true);
     }
 
     partial void OnChannelIndexChanged(int value)

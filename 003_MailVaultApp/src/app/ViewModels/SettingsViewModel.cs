@@ -151,7 +151,7 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private async Task EnableProtectionAsync()
     {
-        var dialog = new PasswordDialog(L.T("Settings_ProtectTitle"), requireCurrent: false, confirmNew: true) { Owner = Application.Current.MainWindow };
+        var dialog = new PasswordDialog(L.T("Settings_ProtectTitle"), askCurrent: false, askNew: true) { Owner = Application.Current.MainWindow };
         if (dialog.ShowDialog() != true) return;
 
         string? recovery = null;
@@ -165,7 +165,7 @@ public partial class SettingsViewModel : ObservableObject
 
         if (recovery is not null)
         {
-            var recoveryWindow = new RecoveryKeyWindow(recovery, AppState.Archive.CurrentKeyFile, DataDirectory, required: false) { Owner = Application.Current.MainWindow };
+            var recoveryWindow = new RecoveryKeyWindow(recovery, AppState.Archive.CurrentKeyFile, DataDirectory, replaced: false) { Owner = Application.Current.MainWindow };
             recoveryWindow.ShowDialog();
             if (recoveryWindow.Exported) AppState.Archive.MarkRecoveryKeyExported();
         }
@@ -177,7 +177,7 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private void ChangePassword()
     {
-        var dialog = new PasswordDialog(L.T("Settings_ChangePasswordTitle"), requireCurrent: true, confirmNew: true) { Owner = Application.Current.MainWindow };
+        var dialog = new PasswordDialog(L.T("Settings_ChangePasswordTitle"), askCurrent: true, askNew: true) { Owner = Application.Current.MainWindow };
         if (dialog.ShowDialog() != true) return;
         try
         {
@@ -193,7 +193,7 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private void DisableProtection()
     {
-        var dialog = new PasswordDialog(L.T("Settings_RemoveProtectionTitle"), requireCurrent: true, confirmNew: false) { Owner = Application.Current.MainWindow };
+        var dialog = new PasswordDialog(L.T("Settings_RemoveProtectionTitle"), askCurrent: true, askNew: false) { Owner = Application.Current.MainWindow };
         if (dialog.ShowDialog() != true) return;
 
         var pw = dialog.CurrentPassword;
@@ -211,14 +211,14 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private void NewRecoveryKey()
     {
-        var dialog = new PasswordDialog(L.T("Settings_NewRecoveryKeyTitle"), requireCurrent: true, confirmNew: false) { Owner = Application.Current.MainWindow };
+        var dialog = new PasswordDialog(L.T("Settings_NewRecoveryKeyTitle"), askCurrent: true, askNew: false) { Owner = Application.Current.MainWindow };
         if (dialog.ShowDialog() != true) return;
 
         string recovery;
         try { recovery = AppState.Archive.CreateNewRecoveryKey(dialog.CurrentPassword); }
         catch (System.Security.Cryptography.CryptographicException) { Ui.Error(L.T("Login_WrongPassword")); return; }
 
-        var window = new RecoveryKeyWindow(recovery, AppState.Archive.CurrentKeyFile, DataDirectory, required: true) { Owner = Application.Current.MainWindow };
+        var window = new RecoveryKeyWindow(recovery, AppState.Archive.CurrentKeyFile, DataDirectory, replaced: true) { Owner = Application.Current.MainWindow };
         window.ShowDialog();
         if (window.Exported) AppState.Archive.MarkRecoveryKeyExported();
         Refresh();
