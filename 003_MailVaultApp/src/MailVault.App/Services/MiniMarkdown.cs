@@ -57,7 +57,7 @@ public static partial class MiniMarkdown
             else if (line.StartsWith('#'))
             {
                 Close();
-                var level = Math.Clamp(line.TakeWhile(c => c == '#').Count() + 1, 2, 4);
+                var level = Math.Clamp(line.TakeWhile(c => c == '#').Count(), 2, 4);
                 sb.Append($"<h{level}>{Inline(line.TrimStart('#').Trim())}</h{level}>");
             }
             else if (line.StartsWith('|'))
