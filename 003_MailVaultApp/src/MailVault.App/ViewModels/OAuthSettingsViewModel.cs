@@ -28,14 +28,12 @@ public partial class OAuthSettingsViewModel : ObservableObject
     [RelayCommand]
     private void Save()
     {
-        AppState.Settings.OAuth = new OAuthClientSettings
-        {
-            MicrosoftClientId = MicrosoftClientId.Trim(),
-            GoogleClientId = GoogleClientId.Trim(),
-            GoogleClientSecret = GoogleClientSecret.Trim(),
-        };
+        var o = AppState.Settings.OAuth ??= new();
+        o.MicrosoftClientId = MicrosoftClientId.Trim();
+        o.GoogleClientId = GoogleClientId.Trim();
+        o.GoogleClientSecret = GoogleClientSecret.Trim();
         AppState.Settings.Save();
-        OAuthProviders.ApplyUserClients(AppState.Settings.OAuth);
+        OAuthProviders.ApplyUserClients(o);
         StatusText = L.T("OAuth_Saved");
     }
 }
