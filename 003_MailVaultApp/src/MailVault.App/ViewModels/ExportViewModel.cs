@@ -49,6 +49,14 @@ public partial class ExportViewModel : ObservableObject
     public void RefreshFolders()
     {
         long? selected = SelectedFolder?.Id;
+        var list = FolderList();
+        FolderChoices = new ObservableCollection<FolderChoice>(list);
+        SelectedFolder = list.FirstOrDefault(f => f.Id == selected) ?? list[0];
+    }
+
+    /// <summary>The whole archive, then every folder indented under its parent (also the search page's list).</summary>
+    internal static List<FolderChoice> FolderList()
+    {
         var list = new List<FolderChoice> { new(null, L.T("Ai_WholeArchive"), "") };
         void Add(ArchiveFolder f, int depth)
         {
@@ -59,8 +67,7 @@ public partial class ExportViewModel : ObservableObject
 
         foreach (var root in AppState.Archive.GetFolderTree())
             Add(root, 0);
-        FolderChoices = new ObservableCollection<FolderChoice>(list);
-        SelectedFolder = list.FirstOrDefault(f => f.Id == selected) ?? list[0];
+        return list;
     }
 
     [RelayCommand]

@@ -74,13 +74,7 @@ public partial class SearchViewModel : ObservableObject
     public void RefreshFolders()
     {
         long? selected = Folder?.Id;
-        var list = new List<FolderChoice> { new(null, L.T("Ai_WholeArchive"), "") };
-        void Add(ArchiveFolder f, int depth)
-        {
-            list.Add(new FolderChoice(f.Id, new string(' ', depth * 4) + $"{f.Name} ({f.TotalCount:N0})", AppState.Archive.GetFolderPath(f.Id)));
-            foreach (var child in f.Children) Add(child, depth + 1);
-        }
-        foreach (var root in AppState.Archive.GetFolderTree()) Add(root, 0);
+        var list = ExportViewModel.FolderList();
         Folders = new ObservableCollection<FolderChoice>(list);
         Folder = list.FirstOrDefault(f => f.Id == selected) ?? list[0];
     }
