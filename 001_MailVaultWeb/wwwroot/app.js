@@ -17,7 +17,14 @@ async function api(path, options = {}) {
 
 function showError(e) { $('error').textContent = e.message; }
 
+// Nothing of the previous user stays for the next one to see.
 function showLogin() {
+  view = null;
+  offset = 0;
+  $('messages').replaceChildren();
+  $('position').textContent = '';
+  $('body').src = 'about:blank';
+  $('reader').hidden = true;
   $('app').hidden = true;
   $('login').hidden = false;
   $('login').user.focus();
@@ -136,8 +143,6 @@ $('login').addEventListener('submit', async ev => {
 
 $('logout').addEventListener('click', async () => {
   try { await api('/api/logout', { method: 'POST' }); } catch (e) { }
-  $('messages').replaceChildren();
-  $('reader').hidden = true;
   showLogin();
 });
 

@@ -65,7 +65,7 @@ internal static class MailRenderer
         @"<(script|iframe|object|embed|frame|frameset|base|form|link)\b[^>]*>(.*?</\1\s*>)?|</?(script|iframe|object|embed|frame|frameset|form)\b[^>]*>|<meta[^>]+http-equiv[^>]*>",
         RegexOptions.IgnoreCase | RegexOptions.Singleline);
     private static readonly Regex CidRef = new(@"cid:([^""'\s\)>]+)", RegexOptions.IgnoreCase);
-    private static readonly Regex UrlRegex = new(@"(https?://[^\s<>&""]+)");
+    private static readonly Regex UrlRegex = new(@"(https?://(?:[^\s<>&""]|&amp;)+)"); // after HTML encoding: "&" stands as "&amp;"
 
     public static string BuildHtml(MimeMessage msg)
     {

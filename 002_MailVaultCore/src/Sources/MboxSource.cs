@@ -30,6 +30,10 @@ public sealed class MboxSource(string path, IReadOnlyList<string> folderPath) : 
             using var ms = new MemoryStream();
             await msg.WriteToAsync(ms, ct);
             var raw = ms.ToArray();
+            // MimeKit keeps the blank line before the end of the file in the last message (the others
+            // lose theirs to the next "From " line): drop it, so that the last is stored as exactly.
+            if (parser.IsEndOfStream)
+                raw = raw.AsSpan().EndsWith("\r\n\r\n"u8) ? raw[..^2] : raw.AsSpan().EndsWith("\n\n"u8) ? raw[..^1] : raw;
             yield return new SourceMessage
             {
                 FolderPath = folderPath,

@@ -27,6 +27,7 @@ public class OutlookPstTests
         File.WriteAllText(pst, JsonSerializer.Serialize(root));
         using var archive = MailArchive.Open(dir.Sub("archive"));
         var result = await ImportJob.RunAsync(archive, Profile(pst), null, default);
+        Assert.Equal(0, (await ImportJob.RunAsync(archive, Profile(pst), null, default)).Archived); // a second import stores nothing new
         var mails = archive.GetMessages(archive.EnsureFolderPath(["PST"]), recursive: true)
             .ToDictionary(s => s.Subject ?? "", s => (s.FolderPath, archive.LoadMessage(s.Id)));
         return (result, mails);
@@ -136,7 +137,7 @@ public class OutlookPstTests
         Assert.Contains("cid:logo@x", html.HtmlBody);
         Assert.Equal("logo.png", html.BodyParts.OfType<MimePart>().Single(p => p.ContentId == "logo@x").FileName);
         Assert.Equal("application/pdf", html.Attachments.OfType<MimePart>().Single(p => p.FileName == "report.pdf").ContentType.MimeType);
-        var inner = html.BodyParts.OfType<MessagePart>().Single().Message;
+        var inner = html.Attachments.OfType<MessagePart>().Single().Message;
         Assert.Equal(("inner", "inner"), (inner.Subject, inner.TextBody.Trim()));
 
         var rtf = mails["rtf"].Msg.TextBody.ReplaceLineEndings("\n").TrimEnd();

@@ -8,11 +8,11 @@ namespace MailVault.Tests.Scheduler;
 public class FailureMailTests
 {
     [Fact]
-    public async Task First_failure_mails_at_once_the_day_stays_quiet_the_next_day_reminds_and_recovery_mails_once()
+    public async Task Failure_mail_waits_for_the_threshold_reminds_after_the_repeat_hours_and_recovery_mails_once()
     {
         using var rig = new Rig();
         using var smtp = new SmtpSink();
-        rig.Notification = Rig.Settings(smtp.Port);
+        rig.Notification = Rig.Settings(smtp.Port) with { FailureThreshold = 3, RepeatHours = 2 };
         var p = rig.Mbox("Old mail"); // its file is missing
         Task<ProfileRunOutcome> RunAfter(double hours)
         {
@@ -20,12 +20,14 @@ public class FailureMailTests
             return rig.Scheduler.RunNowAsync(p, null, default);
         }
 
-        var first = await RunAfter(0);
+        Assert.False((await RunAfter(0)).NotificationSent);
+        Assert.False((await RunAfter(1)).NotificationSent);
+        var first = await RunAfter(1); // the third failure in a row
         Assert.True(first.NotificationSent);
         Assert.Equal(first.Error, first.Profile.LastError);
-        Assert.False((await RunAfter(10)).NotificationSent); // 20:00 local, same day
-        var reminder = await RunAfter(4.5); // 00:30 local, the next day (still the 10th in UTC)
-        Assert.Equal((true, 3), (reminder.NotificationSent, reminder.Profile.ConsecutiveFailures));
+        Assert.False((await RunAfter(1.5)).NotificationSent);
+        var reminder = await RunAfter(0.5); // two hours after the mail
+        Assert.Equal((true, 5), (reminder.NotificationSent, reminder.Profile.ConsecutiveFailures));
 
         Rig.WriteMbox(p, 1, 2);
         var recovered = await RunAfter(1);
@@ -42,7 +44,7 @@ public class FailureMailTests
     }
 
     [Fact]
-    public async Task A_failure_mail_that_could_not_go_out_goes_with_the_next_failure_and_none_while_disabled()
+    public async Task A_failure_mail_that_could_not_go_out_goes_with_the_next_failure_and_none_while_disabled_or_recovery_mails_off()
     {
         using var rig = new Rig();
         using var smtp = new SmtpSink();
@@ -61,6 +63,10 @@ public class FailureMailTests
         rig.Now = rig.Now.AddDays(1);
         var quiet = await rig.Scheduler.RunNowAsync(p, null, default);
         Assert.Equal((false, null, 3), (quiet.NotificationSent, quiet.NotificationError, quiet.Profile.ConsecutiveFailures));
+
+        rig.Notification = rig.Notification with { Enabled = true, NotifyOnRecovery = false };
+        Rig.WriteMbox(p, 1);
+        Assert.False((await rig.Scheduler.RunNowAsync(p, null, default)).NotificationSent);
         Assert.Single(smtp.Received);
     }
 

@@ -37,7 +37,7 @@ internal sealed class Rig : IDisposable
     public static NotificationSettings Settings(int port) => new()
     {
         Enabled = true, SmtpHost = "127.0.0.1", SmtpPort = port, Security = ConnectionSecurity.None,
-        From = "notify@example.test", To = "me@example.test",
+        From = "notify@example.test", To = "me@example.test", FailureThreshold = 1,
     };
 
     public void Dispose()

@@ -40,6 +40,8 @@ public class FileImportTests
         Assert.Equal((3, 0, 0), (first.Archived, first.AlreadyArchived, first.Errors));
         Assert.Equal("Old mail:Mail 1 | Old mail:Mail 2 | Old mail:Mail 3", Stored(a));
         Assert.Contains("Body 2", a.LoadMessage(a.GetHeaderRows().Single(r => r.Subject == "Mail 2").Id).TextBody);
+        int Size(string subject) => a.GetRawMessage(a.GetHeaderRows().Single(r => r.Subject == subject).Id).Length;
+        Assert.Equal(Size("Mail 2"), Size("Mail 3")); // the last message as exactly as the others
 
         var second = await ImportJob.RunAsync(a, p, null, default);
         Assert.Equal((0, 3), (second.Archived, second.AlreadyArchived));

@@ -88,6 +88,8 @@ public class WebArchiveTests(WebTestServer t) : IClassFixture<WebTestServer>
         Assert.Contains("<img src=\"data:image/png;base64,iVBORw==\">", html);
         Assert.StartsWith("sandbox", body.Headers.GetValues("Content-Security-Policy").Single());
         Assert.DoesNotContain("http", body.Headers.GetValues("Content-Security-Policy").Single());
+        // a link in plain text takes the whole address, "&" too
+        Assert.Contains("<a href=\"https://example.com/pay?a=1&amp;b=2\"", await c.GetStringAsync($"/api/messages/{t.Plain}/body"));
 
         var file = await c.GetAsync($"/api/messages/{t.Html}/attachments/{att.GetProperty("index").GetInt32()}");
         Assert.Equal(Pdf, await file.Content.ReadAsByteArrayAsync());

@@ -26,7 +26,7 @@ public sealed class WebTestServer : IAsyncLifetime, IAsyncDisposable
         Inbox = Archive.EnsureFolderPath(["Inbox"]);
         Sub = Archive.EnsureFolderPath(["Inbox", "Sub"]);
         Private = Archive.EnsureFolderPath(["Private"]);
-        Plain = Store(Inbox, Mail("Alice <alice@example.com>", "Invoice March", new DateTime(2024, 3, 1), new TextPart("plain") { Text = "Please pay the invoice." }));
+        Plain = Store(Inbox, Mail("Alice <alice@example.com>", "Invoice March", new DateTime(2024, 3, 1), new TextPart("plain") { Text = "Please pay the invoice: https://example.com/pay?a=1&b=2" }));
         var b = new BodyBuilder { HtmlBody = "<p>Hi<script>alert(1)</script><img src=\"cid:logo\"></p>" };
         b.LinkedResources.Add("logo.png", new byte[] { 137, 80, 78, 71 }).ContentId = "logo";
         b.Attachments.Add("report.pdf", Pdf);

@@ -23,9 +23,10 @@ public sealed record ProfileRunOutcome(
 /// while it runs, and <see cref="NextRunUtc(ArchiveProfile)"/> says when a
 /// profile gets acted on.
 ///
-/// Failure policy: a first failure sends at once; the rest of that day stays
-/// quiet; the next day brings a reminder. A recovery sends once. Persisting
-/// <c>FailureNotifiedUtc</c> is what makes this hold across restarts.
+/// Failure policy (<see cref="NotificationSettings"/>): the failure mail goes out when the
+/// failures in a row reach <c>FailureThreshold</c>; while they go on, a reminder follows once
+/// <c>RepeatHours</c> have passed since the last mail. A recovery sends once, if
+/// <c>NotifyOnRecovery</c>. Persisting <c>FailureNotifiedUtc</c> is what makes this hold across restarts.
 /// </remarks>
 public sealed class ArchiveScheduler
 {
@@ -247,7 +248,8 @@ public sealed class ArchiveScheduler
                 (p.LastError, p.LastResult) = (null, result!.ToString());
                 if (p.FailureNotifiedUtc != null)
                 {
-                    (mailSubject, mailBody) = RecoveryMail(p, p.ConsecutiveFailures, result!);
+                    if (settings.NotifyOnRecovery)
+                        (mailSubject, mailBody) = RecoveryMail(p, p.ConsecutiveFailures, result!);
                     p.FailureNotifiedUtc = null;
                 }
                 p.ConsecutiveFailures = 0;
@@ -257,12 +259,13 @@ public sealed class ArchiveScheduler
             p.LastError = error;
             if (!settings.IsConfigured || !settings.Enabled)
                 return;
-            var dayStart = ToUtc(TimeZoneInfo.ConvertTimeFromUtc(now, _zone).Date, _zone);
-            if (p.FailureNotifiedUtc == null || p.FailureNotifiedUtc < dayStart)
+            var reminder = p.FailureNotifiedUtc != null;
+            if (reminder ? now - p.FailureNotifiedUtc >= TimeSpan.FromHours(settings.RepeatHours)
+                         : p.ConsecutiveFailures >= settings.FailureThreshold)
             {
                 (mailSubject, mailBody) = signInRequired
-                    ? SignInMail(p, error, reminder: p.FailureNotifiedUtc != null)
-                    : FailureMail(p, error, reminder: p.FailureNotifiedUtc != null);
+                    ? SignInMail(p, error, reminder)
+                    : FailureMail(p, error, reminder);
                 p.FailureNotifiedUtc = now;
             }
         }) ?? profile;

@@ -62,7 +62,8 @@ internal static partial class OutlookMessageConverter
 
     private static HeaderList Synthesize(XstMessage m)
     {
-        var mime = new MimeMessage();
+        // Ohne Kopfzeilen beginnen: new MimeMessage() erfindet Message-Id und Date, die das Element nicht hat.
+        var mime = new MimeMessage(Enumerable.Empty<Header>());
         var from = Sender(m);
         if (from != null) mime.From.Add(from);
         AddRecipients(mime.To, m.Recipients.To, m.To);
@@ -184,7 +185,7 @@ internal static partial class OutlookMessageConverter
                     {
                         var subMime = new MimeMessage(BuildHeaders(sub).Select(h => h.Clone()));
                         subMime.Body = BuildBody(sub, depth + 1);
-                        builder.Attachments.Add(new MessagePart { Message = subMime });
+                        builder.Attachments.Add(new MessagePart { Message = subMime, ContentDisposition = new ContentDisposition(ContentDisposition.Attachment) });
                     }
                 }
                 else if (att.IsFile)

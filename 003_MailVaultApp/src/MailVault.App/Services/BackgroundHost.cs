@@ -36,11 +36,11 @@ public sealed class BackgroundHost : IDisposable
         _timer.Start();
     }
 
-    /// <summary>Runs the profiles that are due; returns at once while another run holds the scheduler.</summary>
+    /// <summary>Runs the profiles that are due, off the UI thread as "Run now"; returns at once while another run holds the scheduler.</summary>
     private async Task RunDueAsync()
     {
         if (_cts.IsCancellationRequested) return;
-        await AppState.Scheduler.RunDueAsync(_cts.Token);
+        await Task.Run(() => AppState.Scheduler.RunDueAsync(_cts.Token));
     }
 
     public void ShowInfo(string title, string text) =>
