@@ -323,7 +323,8 @@ END;";
             // PRAGMA muss ganz vorn stehen; SQLCipher im Format-4-Modus.
             Exec(cn, $"PRAGMA cipher='sqlcipher'; PRAGMA legacy=4; PRAGMA key='{Quote(key)}';");
             // Ein falscher Schlüssel fällt erst bei dieser Abfrage auf.
-            Exec(cn, "SELECT COUNT(*) FROM sqlite_master;");
+            try { Exec(cn, "SELECT COUNT(*) FROM sqlite_master;"); }
+            catch { cn.Dispose(); throw; }
         }
         Exec(cn, "PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL; PRAGMA foreign_keys=ON; PRAGMA temp_store=MEMORY;");
         return cn;

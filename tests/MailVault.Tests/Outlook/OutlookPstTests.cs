@@ -128,7 +128,7 @@ public class OutlookPstTests
                     new { displayName = "Fwd", message = M("inner") },
                 },
             },
-            new { subject = "rtf", body = new { format = "Rtf", bytes = B64(@"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 Gr\'fc\'dfe\par Zeile \u8364?}") } },
+            new { subject = "rtf", body = new { format = "Rtf", bytes = B64(@"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 Gr\'fc\'dfe\par Zeile \u8364? \u252\'fcber}") } },
             new { subject = "signed", properties = new { PidTagMessageClass = "IPM.Note.SMIME.MultipartSigned" }, attachments = new[] { new { data = B64(signed) } } },
             new { subject = "encrypted", properties = new { PidTagMessageClass = "IPM.Note.SMIME" }, attachments = new[] { new { data = Convert.ToBase64String([0x30, 0x80, 1, 2]) } } },
         ])));
@@ -141,7 +141,7 @@ public class OutlookPstTests
         Assert.Equal(("inner", "inner"), (inner.Subject, inner.TextBody.Trim()));
 
         var rtf = mails["rtf"].Msg.TextBody.ReplaceLineEndings("\n").TrimEnd();
-        Assert.Equal("Grüße\nZeile €", rtf);
+        Assert.Equal("Grüße\nZeile € über", rtf);
 
         Assert.Equal("signed text", Assert.IsType<MultipartSigned>(mails["signed"].Msg.Body)[0] is TextPart p ? p.Text.Trim() : null);
         Assert.Equal(SecureMimeType.EnvelopedData, Assert.IsType<ApplicationPkcs7Mime>(mails["encrypted"].Msg.Body).SecureMimeType);

@@ -8,7 +8,7 @@ namespace MailVault.Tests.Scheduler;
 public class FailureMailTests
 {
     [Fact]
-    public async Task Failure_mail_waits_for_the_threshold_reminds_after_the_repeat_hours_and_recovery_mails_once()
+    public async Task Failure_mail_waits_for_the_threshold_reminds_after_the_repeat_hours_and_recovery_mails_once_and_a_cancelled_run_changes_neither()
     {
         using var rig = new Rig();
         using var smtp = new SmtpSink();
@@ -30,6 +30,12 @@ public class FailureMailTests
         Assert.Equal((true, 5), (reminder.NotificationSent, reminder.Profile.ConsecutiveFailures));
 
         Rig.WriteMbox(p, 1, 2);
+        using (var cts = new CancellationTokenSource())
+        {
+            var cancelled = await rig.Scheduler.RunNowAsync(p, new CancelOnReport(cts), cts.Token);
+            Assert.Equal((true, false, null, 5), (cancelled.Result!.Cancelled, cancelled.NotificationSent,
+                cancelled.Profile.LastSuccessUtc, cancelled.Profile.ConsecutiveFailures));
+        }
         var recovered = await RunAfter(1);
         Assert.Equal((true, null, recovered.Result!.ToString(), 0), (recovered.NotificationSent, recovered.Profile.LastError,
             recovered.Profile.LastResult, recovered.Profile.ConsecutiveFailures));
@@ -41,6 +47,12 @@ public class FailureMailTests
         Assert.Equal(["me@example.test"], smtp.Received[0].To);
         Assert.Contains(first.Error!, smtp.Received[0].Message.TextBody);
         Assert.Contains(recovered.Result.ToString(), smtp.Received[2].Message.TextBody);
+    }
+
+    /// <summary>Cancels the run at its first progress report.</summary>
+    private sealed class CancelOnReport(CancellationTokenSource cts) : IProgress<ProgressInfo>
+    {
+        public void Report(ProgressInfo value) => cts.Cancel();
     }
 
     [Fact]

@@ -155,7 +155,11 @@ public sealed class OutlookPstSource : IMailSource
                     continue;
                 HeaderList headers;
                 try { headers = OutlookMessageConverter.BuildHeaders(msg); }   // nur die Kopfdaten lesen (billig)
-                catch { continue; }   // eine unbrauchbare Nachricht darf die ganze Sicherung nicht stoppen
+                catch (Exception ex)   // eine unbrauchbare Nachricht darf die ganze Sicherung nicht stoppen
+                {
+                    progress?.Report(new ProgressInfo(LogLine: CoreText.F("Import_MessageError", string.Join("/", path), ex.Message)));
+                    continue;
+                }
                 yield return new SourceMessage
                 {
                     FolderPath = path,

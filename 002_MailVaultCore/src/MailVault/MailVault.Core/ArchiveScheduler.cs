@@ -242,6 +242,12 @@ public sealed class ArchiveScheduler
         var updated = _profiles.Update(profile.Id, p =>
         {
             p.LastRunUtc = now;
+            // A cancelled run neither succeeds nor fails: the failure state stays as it was.
+            if (result is { Cancelled: true })
+            {
+                p.LastResult = result.ToString();
+                return;
+            }
             if (error == null)
             {
                 p.LastSuccessUtc = now;

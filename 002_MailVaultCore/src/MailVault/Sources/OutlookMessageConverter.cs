@@ -282,6 +282,7 @@ internal static partial class OutlookMessageConverter
                         {
                             sb.Append((char)(u < 0 ? u + 65536 : u));
                             if (i + 1 < rtf.Length && rtf[i + 1] == '?') i++; // Ersatzzeichen-Marker überspringen
+                            else if (i + 4 < rtf.Length && rtf[i + 1] == '\\' && rtf[i + 2] == '\'') i += 4; // Ersatzzeichen als Hex-Escape
                         }
                         break;
                 }

@@ -177,5 +177,6 @@ public partial class WebSettingsViewModel : ObservableObject
         WebHost.Users.Delete(r.UserName);
         WebHost.SignOut(r.UserName);
         ReloadUsers();
+        UpdateStatus();
     }
 }

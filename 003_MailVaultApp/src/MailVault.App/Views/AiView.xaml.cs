@@ -20,7 +20,15 @@ public partial class AiView : UserControl
     {
         InitializeComponent();
         DataContextChanged += (_, _) => Attach();
-        Loaded += (_, _) => { Attach(); _vm?.Refresh(); };
+        Loaded += (_, _) => { Attach(); _vm?.Refresh(); ThemeManager.Changed += ApplyTheme; ApplyTheme(); };
+        // Każda wizyta na stronie tworzy nowy widok: odpinamy go od statycznego zdarzenia motywu i od modelu widoku.
+        Unloaded += (_, _) =>
+        {
+            ThemeManager.Changed -= ApplyTheme;
+            if (_vm is not null)
+                _vm.PropertyChanged -= OnVmChanged;
+            _vm = null;
+        };
     }
 
     void Attach()
@@ -48,7 +56,6 @@ public partial class AiView : UserControl
         view.DefaultBackgroundColor = ThemeManager.WebBackground;
         await view.EnsureCoreWebView2Async(env);
         ApplyColorScheme(view);
-        ThemeManager.Changed += () => ApplyColorScheme(view);
         var settings = view.CoreWebView2.Settings;
         settings.AreDevToolsEnabled = false;
         settings.AreDefaultContextMenusEnabled = false;
@@ -80,6 +87,12 @@ public partial class AiView : UserControl
                     // ignorujemy zniekształcone wiadomości ze strony — odpowiedź i tak pozostaje widoczna
                 }
             };
+    }
+
+    void ApplyTheme()
+    {
+        ApplyColorScheme(ChatView);
+        ApplyColorScheme(NetworkView);
     }
 
     static void ApplyColorScheme(WebView2 view)
