@@ -1,0 +1,3 @@
+namespace MailVault.App.ViewModels;
+
+public sealed record ScopeChoice(long? FolderId, string Display);
