@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace MailVault.App.Dialogs;
 
-/// <summary>Jedna položka zoznamu priečinkov pre výber importu.</summary>
+/// <summary>One entry of the folder list to choose what to import.</summary>
 public partial class FolderItem : ObservableObject
 {
     public required string Path { get; init; }
