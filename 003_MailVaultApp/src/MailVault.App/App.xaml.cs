@@ -61,7 +61,7 @@ public partial class App : System.Windows.Application
         }
 
         var userName = Environment.UserName;
-        _instanceMutex = new Mutex(initiallyOwned: true, name: $@"Local\MailVault.Home.SingleInstance.{userName}", out bool firstInstance);
+        _instanceMutex = new Mutex(initiallyOwned: true, name: $@"Local\{InstanceName}.{userName}", out bool firstInstance);
         _showSignal = new EventWaitHandle(false, EventResetMode.AutoReset, $@"Local\{InstanceName}.{userName}.Show");
 
         if (!firstInstance)
