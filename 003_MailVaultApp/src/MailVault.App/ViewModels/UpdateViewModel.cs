@@ -53,7 +53,7 @@ public partial class UpdateViewModel : ObservableObject
     }
 
     public string ServerDisplay =>
-        new Uri(UpdateManager.FeedBaseFromEnvironment ?? "https://mailvault.example/updates/").Host;
+        new Uri(UpdateManager.FeedBaseFromEnvironment ?? UpdateManager.DefaultFeedBase).Host;
 
     private void Status(string text, bool error)
     {
