@@ -727,7 +727,7 @@ public sealed class WebArchiveServer : IAsyncDisposable
             to = MessageIndexer.FormatAddresses(msg.To),
             cc = MessageIndexer.FormatAddresses(msg.Cc),
             date = msg.Date == DateTimeOffset.MinValue
-                ? (DateTimeOffset?)new DateTimeOffset(DateTime.SpecifyKind(summary.DateUtc, DateTimeKind.Utc))
+                ? new DateTimeOffset(DateTime.SpecifyKind(summary.DateUtc, DateTimeKind.Utc))
                 : msg.Date,
             size = summary.Size,
             hasHtml = msg.HtmlBody is not null,
