@@ -759,7 +759,7 @@ public sealed class WebArchiveServer : IAsyncDisposable
             return NotFound();
         var part = atts[index];
         return Results.File(MailRenderer.GetAttachmentContent(part), "application/octet-stream",
-            MailVault.Core.Exporter.SafeName(MailRenderer.AttachmentName(part)));
+            Exporter.SafeName(MailRenderer.AttachmentName(part)));
     }
 
     private IResult Eml(HttpContext ctx, long id)
@@ -768,7 +768,7 @@ public sealed class WebArchiveServer : IAsyncDisposable
         if (summary is null)
             return NotFound();
         var raw = _archive.GetRawMessage(id);
-        var fileName = MailVault.Core.Exporter.SafeName(
+        var fileName = Exporter.SafeName(
             string.IsNullOrWhiteSpace(summary.Subject) ? CoreText.T("Web_MessageFileName") : summary.Subject, 100) + ".eml";
         return Results.File(raw, "application/octet-stream", fileName);
     }
