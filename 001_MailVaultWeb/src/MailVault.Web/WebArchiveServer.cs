@@ -251,7 +251,7 @@ public sealed class WebArchiveServer : IAsyncDisposable
         });
 
         // Static GUI files.
-        foreach (var (name, (content, contentType)) in _static)
+        foreach (var name in _static.Keys)
         {
             var path = name == "index.html" ? "/" : "/" + name;
             app.MapGet(path, (HttpContext ctx) => ServeStatic(ctx, name));
