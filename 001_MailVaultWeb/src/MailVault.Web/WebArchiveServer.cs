@@ -251,7 +251,7 @@ public sealed class WebArchiveServer : IAsyncDisposable
         });
 
         // Static GUI files.
-        foreach (var (name, (content, contentType)) in _static)
+        foreach (var name in _static.Keys)
         {
             var path = name == "index.html" ? "/" : "/" + name;
             app.MapGet(path, (HttpContext ctx) => ServeStatic(ctx, name));
@@ -727,7 +727,7 @@ public sealed class WebArchiveServer : IAsyncDisposable
             to = MessageIndexer.FormatAddresses(msg.To),
             cc = MessageIndexer.FormatAddresses(msg.Cc),
             date = msg.Date == DateTimeOffset.MinValue
-                ? (DateTimeOffset?)new DateTimeOffset(DateTime.SpecifyKind(summary.DateUtc, DateTimeKind.Utc))
+                ? new DateTimeOffset(DateTime.SpecifyKind(summary.DateUtc, DateTimeKind.Utc))
                 : msg.Date,
             size = summary.Size,
             hasHtml = msg.HtmlBody is not null,
@@ -759,7 +759,7 @@ public sealed class WebArchiveServer : IAsyncDisposable
             return NotFound();
         var part = atts[index];
         return Results.File(MailRenderer.GetAttachmentContent(part), "application/octet-stream",
-            MailVault.Core.Exporter.SafeName(MailRenderer.AttachmentName(part)));
+            Exporter.SafeName(MailRenderer.AttachmentName(part)));
     }
 
     private IResult Eml(HttpContext ctx, long id)
@@ -768,7 +768,7 @@ public sealed class WebArchiveServer : IAsyncDisposable
         if (summary is null)
             return NotFound();
         var raw = _archive.GetRawMessage(id);
-        var fileName = MailVault.Core.Exporter.SafeName(
+        var fileName = Exporter.SafeName(
             string.IsNullOrWhiteSpace(summary.Subject) ? CoreText.T("Web_MessageFileName") : summary.Subject, 100) + ".eml";
         return Results.File(raw, "application/octet-stream", fileName);
     }
