@@ -335,8 +335,7 @@ public sealed class AiArchiveTools
         _read.Add(id);
         SeenIds.Add(id);
         var msg = _archive.LoadMessage(id);
-        var (sentence, quotedPrevious) = SplitQuoted(BodyText(msg));
-        var body = sentence;
+        var (body, quotedPrevious) = SplitQuoted(BodyText(msg));
         var truncated = body.Length > MaxBodyChars;
         var result = Summary(summary);
         result["cc"] = MessageIndexer.FormatAddresses(msg.Cc);
