@@ -420,7 +420,7 @@ public sealed class AiArchiveTools
         var dateTo = D(input, "date_to");
         // Bewusst nur die Kopfzeilen-Zeitstempel – reine Datenbankabfrage ohne Dateizugriff.
         if (query == null && from == null && to == null)
-            dates = Rows().Select(r => r.DateUtc).Where(d => (dateFrom == null || d >= dateFrom) && (dateTo == null || d < dateTo!.Value.AddDays(1)));
+            dates = Rows().Select(r => r.DateUtc).Where(d => (dateFrom == null || d >= dateFrom) && (dateTo == null || d < dateTo.Value.AddDays(1)));
         else
             dates = _archive.Search(Criteria(input), 100000).Select(m => m.DateUtc);
         var groups = new JsonArray(dates.GroupBy(d => byYear ? d.ToLocalTime().ToString("yyyy") : d.ToLocalTime().ToString("yyyy-MM"))
@@ -485,7 +485,7 @@ public sealed class AiArchiveTools
         JsonArray Items(IEnumerable<long> ids) => new(ids.Select(x => _archive.GetSummary(x)).Where(s => s != null && Allowed(s.FolderId))
             .OrderBy(s => s!.DateUtc)
             .Take(limit)
-            .Select(s => { SeenIds.Add(s!.Id); return (JsonNode)Summary(s)!; }).ToArray());
+            .Select(s => { SeenIds.Add(s!.Id); return (JsonNode)Summary(s); }).ToArray());
 
         return new JsonObject
         {
