@@ -24,7 +24,7 @@ public partial class PasswordDialog : Window
         OkButton.Content = askCurrent && askNew ? Localization.L.T("Password_Change")
             : askNew ? Localization.L.T("Password_Set")
             : Localization.L.T("Password_Confirm");
-        Loaded += (_, _) => (askCurrent ? (FrameworkElement)Current : New1).Focus();
+        Loaded += (_, _) => (askCurrent ? Current : New1).Focus();
     }
 
     /// <summary>Zhoda hesla a min. dĺžka; chybová hláška lokalizovaná aplikáciou.</summary>

@@ -131,7 +131,7 @@ public partial class MessagePreview : UserControl
         {
             string? fileName = a is MimePart mpa ? mpa.FileName : (a as MessagePart)?.Message?.Subject + ".eml";
             long decodedSize = a is MimePart mp && mp.Content?.Stream != null
-                ? EstimateDecodedSize(mp.Content.Stream.Length, ((MimePart)a).ContentTransferEncoding)
+                ? EstimateDecodedSize(mp.Content.Stream.Length, mp.ContentTransferEncoding)
                 : 0;
             return new AttachmentItem(string.IsNullOrWhiteSpace(fileName) ? L.T("Common_Attachment") : fileName, decodedSize, a);
         }).ToList();
