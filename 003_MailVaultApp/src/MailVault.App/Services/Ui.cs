@@ -81,9 +81,8 @@ public static class Ui
     {
         var data = new DataObject();
         data.SetText(text);
-        var zero = new MemoryStream(BitConverter.GetBytes(0));
         data.SetData("ExcludeClipboardContentFromMonitorProcessing", new MemoryStream(BitConverter.GetBytes(1)));
-        data.SetData("CanIncludeInClipboardHistory", zero);
+        data.SetData("CanIncludeInClipboardHistory", new MemoryStream(BitConverter.GetBytes(0)));
         data.SetData("CanUploadToCloudClipboard", new MemoryStream(BitConverter.GetBytes(0)));
         Clipboard.SetDataObject(data, copy: true);
 
