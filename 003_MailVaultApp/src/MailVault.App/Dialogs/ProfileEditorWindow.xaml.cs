@@ -215,7 +215,7 @@ public partial class ProfileEditorWindow : Window
         // A POP3 profile connects to the provider's POP3 host, every other one to IMAP.
         HostBox.Text = _profile.Type == ProfileType.Pop3 ? provider.Pop3Host : provider.ImapHost;
         PortBox.Text = "";
-        SecurityBox.SelectedIndex = 1;
+        SecurityBox.SelectedIndex = (int)ConnectionSecurity.SslOnConnect;
         IgnoreCertBox.IsChecked = false;
 
         var existing = OAuthService.Current?.Store.Get(_profile.Id);
