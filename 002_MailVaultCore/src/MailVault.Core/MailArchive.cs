@@ -745,15 +745,15 @@ RETURNING id";
         cmd.CommandText = "INSERT OR REPLACE INTO blobs(message_id, data, format, dict) VALUES ($id, $data, $fmt, $dict)";
         cmd.Parameters.AddWithValue("$id", messageId);
         cmd.Parameters.AddWithValue("$data", blob.Skeleton);
-        cmd.Parameters.AddWithValue("$fmt", 3);
+        cmd.Parameters.AddWithValue("$fmt", MessageStorage.FormatZstdSkeleton);
         cmd.Parameters.AddWithValue("$dict", blob.DictId);
         cmd.ExecuteNonQuery();
     }
 
     private byte[] ReadSkeletonUnlocked(byte[] data, int format) => format switch
     {
-        2 => MessageStorage.Unbrotli(data),
-        3 => MessageStorage.DecompressSkeleton(data, GetDictUnlocked),
+        MessageStorage.FormatBrotliSkeleton => MessageStorage.Unbrotli(data),
+        MessageStorage.FormatZstdSkeleton => MessageStorage.DecompressSkeleton(data, GetDictUnlocked),
         _ => throw new InvalidDataException(CoreText.F("Archive_UnknownFormat", format)),
     };
 
@@ -859,7 +859,7 @@ RETURNING id";
             if (!r.Read()) throw new KeyNotFoundException(CoreText.F("Archive_MessageNotFound", messageId));
             var data = (byte[])r.GetValue(0);
             var format = r.GetInt32(1);
-            if (format == 1) return MessageStorage.Unbrotli(data);
+            if (format == MessageStorage.FormatLegacy) return MessageStorage.Unbrotli(data);
             return MessageStorage.Assemble(ReadSkeletonUnlocked(data, format), LoadPartUnlocked);
         }
     }
