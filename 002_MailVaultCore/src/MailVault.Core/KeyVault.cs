@@ -211,7 +211,7 @@ public static class KeyVault
     public sealed class KeyFile
     {
         public int Version { get; set; } = 1;
-        public int Iterations { get; set; } = 600_000;
+        public int Iterations { get; set; } = KeyVault.Iterations;
         public string PasswordSalt { get; set; } = "";
         public string PasswordWrapped { get; set; } = "";
         public string RecoverySalt { get; set; } = "";
