@@ -15,11 +15,11 @@ public static class ArchiveImport
     /// <summary>What <paramref name="dir"/> holds as an archive.</summary>
     public static ArchiveFolderKind Inspect(string dir)
     {
-        var db = Path.Combine(dir, "archive.db");
+        var db = Path.Combine(dir, MailArchive.DbFileName);
         if (!File.Exists(db))
             return ArchiveFolderKind.NotAnArchive;
-        var keys = Path.Combine(dir, "archive.keys.json");
-        if (File.Exists(keys) || File.Exists(keys + ".backup") || File.Exists(keys + ".pending"))
+        var keys = Path.Combine(dir, MailArchive.KeyFileName);
+        if (File.Exists(keys) || File.Exists(keys + KeyVault.BackupSuffix) || File.Exists(keys + ".pending"))
             return ArchiveFolderKind.Protected;
 
         var header = new byte[16];
@@ -48,7 +48,7 @@ public static class ArchiveImport
         switch (Inspect(sourceDir))
         {
             case ArchiveFolderKind.Protected:
-                var keys = KeyVault.Load(Path.Combine(sourceDir, "archive.keys.json"));
+                var keys = KeyVault.Load(Path.Combine(sourceDir, MailArchive.KeyFileName));
                 if (!string.IsNullOrWhiteSpace(c.RecoveryKey))
                     KeyVault.UnlockWithRecoveryKey(keys, c.RecoveryKey);
                 else

@@ -135,7 +135,7 @@ END;";
     {
         RecoverInterruptedOperation(dir);
         var keyPath = Path.Combine(dir, KeyFileName);
-        return File.Exists(keyPath) || File.Exists(keyPath + ".backup");
+        return File.Exists(keyPath) || File.Exists(keyPath + KeyVault.BackupSuffix);
     }
 
     /// <summary>Ob die Datenbank verschlüsselt ist, der Schlüsselring aber fehlt.</summary>
@@ -181,7 +181,7 @@ END;";
         if (File.Exists(dbPath + ".new")) File.Delete(dbPath + ".new");
         if (File.Exists(dbPath + ".bak"))
         {
-            if ((File.Exists(keyPath) || File.Exists(keyPath + ".backup")) && LooksPlain(dbPath))
+            if ((File.Exists(keyPath) || File.Exists(keyPath + KeyVault.BackupSuffix)) && LooksPlain(dbPath))
                 KeyVault.Delete(keyPath);
             WipeAndDelete(dbPath + ".bak");
         }
