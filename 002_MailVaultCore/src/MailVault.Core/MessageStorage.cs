@@ -19,7 +19,7 @@ internal static class MessageStorage
     public const int FormatLegacy = 1, FormatBrotliSkeleton = 2, FormatZstdSkeleton = 3;
     public const int PartRaw = 0, PartBrotli = 1, PartZstd = 2;
 
-    private const byte SegLiteral = 0, PartRef = 1, PartV2Raw = 2;
+    private const byte SegLiteral = 0, PartRef = 1, PartInline = 2;
 
     private const int MinPartBytes = 256, MinExternalBytes = 8 * 1024;
 
@@ -43,7 +43,7 @@ internal static class MessageStorage
             if (!TryCanonicalBase64(raw.AsSpan(start, end - start), out var decoded, out var layout)) continue;
             WriteLiteral(w, raw, segStart, start - segStart);
             // Text parts and small parts stay inline in the skeleton instead of being stored as shared parts.
-            if (text || decoded.Length < MinExternalBytes) { w.Write(PartV2Raw); w.Write7BitEncodedInt(decoded.Length); w.Write(decoded); }
+            if (text || decoded.Length < MinExternalBytes) { w.Write(PartInline); w.Write7BitEncodedInt(decoded.Length); w.Write(decoded); }
             else { var hash = SHA256.HashData(decoded); w.Write(PartRef); w.Write(hash); parts.Add(new Part(hash, decoded)); }
             w.Write7BitEncodedInt(layout.LineLength); w.Write(layout.Crlf); w.Write7BitEncodedInt(layout.TrailingEols);
             segStart = end;
@@ -73,7 +73,7 @@ internal static class MessageStorage
                 var layout = new Base64Layout(r.Read7BitEncodedInt(), r.ReadBoolean(), r.Read7BitEncodedInt());
                 WriteBase64(ms, loadPart(hash), layout);
             }
-            else if (seg == PartV2Raw)
+            else if (seg == PartInline)
             {
                 var n = r.Read7BitEncodedInt();
                 var inline = r.ReadBytes(n);
