@@ -51,14 +51,14 @@ public sealed class OutlookPstSource : IMailSource
         return code == 32 || code == 33;   // ERROR_SHARING_VIOLATION / LOCK_VIOLATION
     }
 
-    private XstFile File_ => _xst ?? throw new InvalidOperationException(CoreText.T("Source_NotConnected"));
+    private XstFile Xst => _xst ?? throw new InvalidOperationException(CoreText.T("Source_NotConnected"));
 
     // Die Benutzerordner liegen unter »Top of …«, »Oberste Ebene …« oder IPM_SUBTREE,
     // teils einige Ebenen tief. Gesucht wird ebenenweise; ohne Treffer gelten die Ordner
     // der obersten Ebene als Postfachordner.
     private IEnumerable<XstFolder> TopFolders()
     {
-        var root = File_.RootFolder;
+        var root = Xst.RootFolder;
         var queue = new Queue<(XstFolder Folder, int Depth)>();
         queue.Enqueue((root, 0));
         // Wir gehen bis zu 3 Ebenen tief, um den Wurzelordner der Benutzerdaten zu finden.
