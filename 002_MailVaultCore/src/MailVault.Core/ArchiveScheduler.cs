@@ -83,8 +83,7 @@ public sealed class ArchiveScheduler
             case ScheduleKind.Interval:
             {
                 var minutes = Math.Max(5, p.IntervalMinutes);
-                var anchored = p.LastRunUtc is { } last ? last.AddMinutes(minutes) : nowUtc;
-                return anchored;
+                return p.LastRunUtc is { } last ? last.AddMinutes(minutes) : nowUtc;
             }
             case ScheduleKind.Daily:
                 if (!ArchiveProfile.TryParseTime(p.DailyTime!, out var tod))

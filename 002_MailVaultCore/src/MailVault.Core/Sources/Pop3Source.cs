@@ -53,7 +53,7 @@ public sealed class Pop3Source : IMailSource
             string? d = headers[HeaderId.Date];
             // capture i
             int index = i;
-            var sm = new SourceMessage
+            yield return new SourceMessage
             {
                 FolderPath = folder,
                 Headers = headers,
@@ -65,7 +65,6 @@ public sealed class Pop3Source : IMailSource
                     return await ServerHelpers.ToBytesAsync(s, t);
                 },
             };
-            yield return sm;
         }
     }
 
