@@ -134,13 +134,13 @@ public static class AutoConfig
 
             // Ausgehend: smtp. statt imap., Submission über TLS (465)
             var smtpHost = host.StartsWith("imap.") ? "smtp." + host[5..] : host;
-            var smtpOk = await ProbeTlsAsync(smtpHost, 465, ct)
+            var smtp = await ProbeTlsAsync(smtpHost, 465, ct)
                 ? new MailServerSettings(smtpHost, 465, ConnectionSecurity.SslOnConnect, email)
                 : null;
 
             return new AutoConfigResult(
                 new MailServerSettings(host, 993, ConnectionSecurity.SslOnConnect, email),
-                pop, CoreText.T("AutoCfg_Guess"), CoreText.T("AutoCfg_GuessHint"), smtpOk);
+                pop, CoreText.T("AutoCfg_Guess"), CoreText.T("AutoCfg_GuessHint"), smtp);
         }
         return null;
     }
