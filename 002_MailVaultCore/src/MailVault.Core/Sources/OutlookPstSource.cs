@@ -185,7 +185,7 @@ public sealed class OutlookPstSource : IMailSource
     private static bool IsMail(XstMessage m)
     {
         // fehlt PR_MESSAGE_CLASS, gilt das Element als Mail
-        var cls = m.PropertyValue(XstReader.ElementProperties.PropertyCanonicalName.PR_MESSAGE_CLASS) as string ?? "IPM.Note";
+        var cls = m.PropertyValue(XstReader.ElementProperties.PropertyCanonicalName.PidTagMessageClass) as string ?? "IPM.Note";
         return !new[] { "IPM.Contact", "IPM.DistList", "IPM.Appointment", "IPM.Task", "IPM.StickyNote",
                         "IPM.Activity", "IPM.Configuration", "IPM.Microsoft", "IPM.ContentClassDef",
                         "IPM.InfoPathForm", "IPM.Aggregation" }
