@@ -51,14 +51,14 @@ public sealed class OutlookPstSource : IMailSource
         return code == 32 || code == 33;   // ERROR_SHARING_VIOLATION / LOCK_VIOLATION
     }
 
-    private XstFile File_ => _xst ?? throw new InvalidOperationException(CoreText.T("Source_NotConnected"));
+    private XstFile Xst => _xst ?? throw new InvalidOperationException(CoreText.T("Source_NotConnected"));
 
     // Die Benutzerordner liegen unter »Top of …«, »Oberste Ebene …« oder IPM_SUBTREE,
     // teils einige Ebenen tief. Gesucht wird ebenenweise; ohne Treffer gelten die Ordner
     // der obersten Ebene als Postfachordner.
     private IEnumerable<XstFolder> TopFolders()
     {
-        var root = File_.RootFolder;
+        var root = Xst.RootFolder;
         var queue = new Queue<(XstFolder Folder, int Depth)>();
         queue.Enqueue((root, 0));
         // Wir gehen bis zu 3 Ebenen tief, um den Wurzelordner der Benutzerdaten zu finden.
@@ -185,7 +185,7 @@ public sealed class OutlookPstSource : IMailSource
     private static bool IsMail(XstMessage m)
     {
         // fehlt PR_MESSAGE_CLASS, gilt das Element als Mail
-        var cls = m.PropertyValue(XstReader.ElementProperties.PropertyCanonicalName.PR_MESSAGE_CLASS) as string ?? "IPM.Note";
+        var cls = m.PropertyValue(XstReader.ElementProperties.PropertyCanonicalName.PidTagMessageClass) as string ?? "IPM.Note";
         return !new[] { "IPM.Contact", "IPM.DistList", "IPM.Appointment", "IPM.Task", "IPM.StickyNote",
                         "IPM.Activity", "IPM.Configuration", "IPM.Microsoft", "IPM.ContentClassDef",
                         "IPM.InfoPathForm", "IPM.Aggregation" }
