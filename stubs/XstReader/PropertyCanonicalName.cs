@@ -6,7 +6,6 @@ public enum PropertyCanonicalName
 {
     PidTagImportance = 0x0017,
     PidTagMessageClass = 0x001A,
-    PR_MESSAGE_CLASS = PidTagMessageClass,
     PidTagSentRepresentingName = 0x0042,
     PidTagSentRepresentingEmailAddress = 0x0065,
     PidTagTransportMessageHeaders = 0x007D,

@@ -41,7 +41,7 @@ public class OutlookPstTests
             F("Mailbox - Alice", null,
                 F("Top of Information Store", null,
                     F("Inbox", [M("note", new { PidTagMessageClass = "IPM.Note" }), M("noclass"), M("contact", new { PidTagMessageClass = "IPM.Contact" }),
-                                M("appointment", new { PR_MESSAGE_CLASS = "IPM.Appointment.Meeting" })],
+                                M("appointment", new { PidTagMessageClass = "IPM.Appointment.Meeting" })],
                         F("Projects/2024 (This computer only)", [M("project")])),
                     F("Sync Issues (This computer only)", [M("sync")]),
                     F("~MAPISP(Internal)", [M("internal")])))));
