@@ -31,6 +31,7 @@ public sealed class WebArchiveServer : IAsyncDisposable
 
     private const int MaxPageSize = 200;
     private const int MaxSearchResults = 500;
+    private const int MaxQueryLength = 500;
 
     // Content-Security-Policy: the web GUI carries no scripts, styles or images from external sources, and forbids
     // any third-party active content.
@@ -602,7 +603,7 @@ public sealed class WebArchiveServer : IAsyncDisposable
         string? Get(string key)
         {
             var v = q[key].ToString().Trim();
-            return v.Length == 0 ? null : v.Length > MaxSearchResults ? v[..MaxSearchResults] : v;
+            return v.Length == 0 ? null : v.Length > MaxQueryLength ? v[..MaxQueryLength] : v;
         }
 
         if (!TryDate(q["dateFrom"], out var dateFrom) || !TryDate(q["dateTo"], out var dateTo))
