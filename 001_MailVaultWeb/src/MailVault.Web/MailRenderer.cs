@@ -59,8 +59,8 @@ internal static class MailRenderer
                "form-action 'none'; frame-ancestors 'self'";
     }
 
-    // Gevaarlijke tags (ook die van buitenaf binnengedrongen) eruit, cid:-verwijzingen naar
-    // inline data-URI's, en verder niets aan de mail veranderd.
+    // Dangerous tags (including ones smuggled in from outside) removed, cid: references turned into
+    // inline data URIs, and nothing else in the mail changed.
     private static readonly Regex DangerousTags = new(
         @"<(script|iframe|object|embed|frame|frameset|base|form|link)\b[^>]*>(.*?</\1\s*>)?|</?(script|iframe|object|embed|frame|frameset|form)\b[^>]*>|<meta[^>]+http-equiv[^>]*>",
         RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -72,7 +72,7 @@ internal static class MailRenderer
         string bodyHtml;
         if (msg.HtmlBody is { } html)
         {
-            // Iteratief, want "<scr<script>ript>" zou een enkele doorgang overleven.
+            // Iteratively, because "<scr<script>ript>" would survive a single pass.
             for (int i = 0; i < 8; i++)
             {
                 var stripped = DangerousTags.Replace(html, "");
