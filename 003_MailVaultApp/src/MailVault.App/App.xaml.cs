@@ -26,18 +26,18 @@ public partial class App : System.Windows.Application
     {
         base.OnStartup(e);
 
-        // 언어는 아주 이른 시점에 정한다. 설치 모드가 MessageBox를 띄우기 전에
-        // 리소스를 올려야 버튼·캡션이 고른 언어로 보인다.
+        // The language is set very early: the resources must be loaded before install mode shows a
+        // MessageBox, so that its buttons and caption appear in the chosen language.
         var settings = AppSettings.Load();
         L.Apply(settings.Language);
-        // WPF는 Language XmlLanguage가 기본 en-US이므로, 숫자·날짜 표기는 시스템 언어를 따라가도록 바꿔 둔다.
+        // WPF's Language XmlLanguage defaults to en-US, so change it so that number and date formats follow the system language.
         FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement),
             new FrameworkPropertyMetadata(System.Windows.Markup.XmlLanguage.GetLanguage(
                 System.Globalization.CultureInfo.CurrentCulture.IetfLanguageTag)));
 
         DispatcherUnhandledException += OnUnhandledException;
 
-        // 설치 모드: 관리자 권한으로 다시 띄운 본체가 받는다. 이쪽은 다음 인스턴스를 막지 않는다.
+        // Install mode: handled by the program relaunched with administrator rights. This one does not block the next instance.
         if (e.Args.Contains("--install", StringComparer.OrdinalIgnoreCase))
         {
             if (InstallFromThisCopy(fromRunningApp: false, confirmed: e.Args.Contains("--confirmed"),
@@ -48,7 +48,7 @@ public partial class App : System.Windows.Application
             }
         }
 
-        // 업데이트 뒤 다시 띄워진 경우는 이전 인스턴스가 잡고 있는 뮤텍스가 풀릴 때까지 기다린다.
+        // When relaunched after an update, wait until the mutex held by the previous instance is released.
         int waitForProcess = WaitArgument(e.Args);
         if (waitForProcess > 0)
         {
@@ -66,7 +66,7 @@ public partial class App : System.Windows.Application
 
         if (!firstInstance)
         {
-            // 이미 트레이에 있는 본체를 앞으로 가져온다.
+            // Bring the instance already in the tray to the front.
             _showSignal.Set();
             Shutdown();
             return;
@@ -74,12 +74,12 @@ public partial class App : System.Windows.Application
 
         bool startedInBackground = e.Args.Contains("--background", StringComparer.OrdinalIgnoreCase);
 
-        // 창을 닫아도 트레이에 남으므로, 종료는 명시적으로만.
+        // Closing the window leaves the program in the tray, so shut down only explicitly.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
         ThemeManager.Initialize(settings.Theme);
 
-        // 첫 실행: 보관함을 고르게 한다.
+        // First run: let the user choose the archive.
         if (string.IsNullOrWhiteSpace(settings.DataDirectory))
         {
             var first = new FirstRunWindow(AppSettings.DefaultDataDirectory);
@@ -117,7 +117,7 @@ public partial class App : System.Windows.Application
         _background = new BackgroundHost(ShowMainWindow, ExitApplication);
         WebHost.StartIfEnabled();
 
-        // 두 번째 실행이 보내는 "창 보여 줘" 신호를 기다린다.
+        // Wait for the "show the window" signal sent by a second launch.
         var signal = _showSignal;
         var waiter = new Thread(() =>
         {
@@ -140,7 +140,7 @@ public partial class App : System.Windows.Application
         ArchiveCheckService.Start();
     }
 
-    // 현재 실행 파일로 설치한다. fromRunningApp이면 관리자 권한으로 다시 띄우고 자신은 끝낸다.
+    // Installs from the current executable. With fromRunningApp, relaunches with administrator rights and exits itself.
     public bool InstallFromThisCopy(bool fromRunningApp, bool confirmed = false, int waitForProcess = 0)
     {
         string source = AppContext.BaseDirectory.TrimEnd('\\', '/');
@@ -148,7 +148,7 @@ public partial class App : System.Windows.Application
         string targetExe = Path.Combine(target, "MailVault.exe");
 
         if (string.Equals(source, target, StringComparison.OrdinalIgnoreCase))
-            return false; // 이미 거기서 도는 중
+            return false; // already running from there
 
         if (!confirmed)
         {
@@ -161,7 +161,7 @@ public partial class App : System.Windows.Application
             if (System.Windows.MessageBox.Show(question, L.T("App_InstallTitle"),
                     MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
             {
-                return !fromRunningApp;  // 명령줄로 받은 경우는 취소하면 그대로 끝낸다
+                return !fromRunningApp;  // when started from the command line, cancelling simply ends it
             }
         }
 
@@ -179,7 +179,7 @@ public partial class App : System.Windows.Application
             try { Process.GetProcessById(waitForProcess).WaitForExit(60000); } catch (ArgumentException) { }
         }
 
-        // 이미 도는 인스턴스가 있으면 그 사본을 덮어쓰지 않는다.
+        // If an instance is already running, do not overwrite that copy.
         if (Mutex.TryOpenExisting($@"Local\{InstanceName}.{Environment.UserName}", out var running))
         {
             running.Dispose();
@@ -193,7 +193,7 @@ public partial class App : System.Windows.Application
             Installer.Install(source, target);
             Shortcuts.CreateStartMenu(targetExe);
 
-            // 자동 실행이 설치 전 경로를 가리키고 있으면 새 경로로 바꿔 쓴다.
+            // If autostart points to the path from before the install, rewrite it to the new path.
             var autostart = new Autostart("MailVault Home", @"Software\Microsoft\Windows\CurrentVersion\Run");
             if (autostart.RegisteredCommand != null) autostart.Set(true, targetExe);
 
@@ -245,14 +245,14 @@ public partial class App : System.Windows.Application
             window.WindowState = WindowState.Normal;
         window.Activate();
 
-        // 이미 떠 있던 창도 앞으로 나오게 한다.
+        // Bring an already open window to the front as well.
         window.Topmost = true;
         window.Topmost = false;
     }
 
     private void MainWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
     {
-        if (_exiting) return; // 종료 확인 뒤 Show()가 다시 닫기를 막지 않도록 함
+        if (_exiting) return; // so that Show() does not block closing again after the exit confirmation
 
         if (AppState.ShouldStayInTray)
         {
@@ -271,7 +271,7 @@ public partial class App : System.Windows.Application
         ExitApplication(force: false);
     }
 
-    // 설치·업데이트처럼 본체를 교체해야 하는 경로는 force로 확인 없이 끈다
+    // Paths that must replace the program, like install and update, use force to shut down without confirmation
     public void ExitApplication(bool force)
     {
         if (_exiting) return;
@@ -294,7 +294,7 @@ public partial class App : System.Windows.Application
         Shutdown();
     }
 
-    // 설정(UI·트레이 모드)처럼 다음 기동에 읽히는 값을 바꾼 뒤 호출한다
+    // Called after changing values that are read at the next start, such as settings (UI, tray mode)
     public void Restart()
     {
         Process.Start(new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!, $"--wait {Environment.ProcessId}")

@@ -12,7 +12,7 @@ namespace MailVault.App;
 public partial class MainWindow : Window
 {
     private readonly MainViewModel _vm;
-    // SyncNav가 IsChecked를 맞추는 동안에는 Checked 이벤트로 다시 페이지를 바꾸지 않는다
+    // While SyncNav sets IsChecked, the Checked event does not switch the page again
     private bool _syncingNav;
 
     public MainWindow()
@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         PreviewKeyDown += OnPreviewKeyDown;
     }
 
-    // 어느 페이지에서든 검색 칸으로 간다. 검색 페이지가 아니면 먼저 그리로 넘긴다
+    // From any page, go to the search box. If not on the search page, switch there first
     private void OnPreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
         Key key = e.Key;
@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         if (_vm.CurrentPageKind != Page.Search)
             _vm.Navigate(Page.Search);
 
-        // 페이지 전환(루트 교체)이 끝난 뒤 커서를 옮긴다
+        // Move the cursor once the page switch (root replacement) has finished
         Dispatcher.BeginInvoke(() =>
         {
             var box = FindDescendant<SearchView>(this)?.FindName("QueryBox") as System.Windows.Controls.TextBox;
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             _vm.ShowFolder(node);
     }
 
-    // TreeView 항목은 마우스 오른쪽 버튼을 눌렀을 때 선택하지 않으므로 직접 선택해 준다
+    // TreeView items are not selected by a right mouse click, so select them here
     private void FolderTree_RightClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         var hit = e.OriginalSource as System.Windows.DependencyObject;

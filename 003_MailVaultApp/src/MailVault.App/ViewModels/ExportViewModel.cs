@@ -11,7 +11,7 @@ using Microsoft.Win32;
 namespace MailVault.App.ViewModels;
 
 /// <summary>
-/// Záložka Export — export složky do EML/MBOX/PDF.
+/// Export tab — export of a folder to EML/MBOX/PDF.
 /// </summary>
 public partial class ExportViewModel : ObservableObject
 {
@@ -45,7 +45,7 @@ public partial class ExportViewModel : ObservableObject
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), L.T("Export_DefaultFolder"));
     }
 
-    /// <summary>Obnoví strom složek; při občerstvení drží předešlý výběr.</summary>
+    /// <summary>Refreshes the folder tree; on refresh it keeps the previous selection.</summary>
     public void RefreshFolders()
     {
         long? selected = SelectedFolder?.Id;
@@ -120,8 +120,8 @@ public partial class ExportViewModel : ObservableObject
     }
 }
 
-/// <summary>Položka výběru (záložka Export i AI chat).</summary>
+/// <summary>A selection item (Export tab and AI chat).</summary>
 public record FolderChoice(long? Id, string Display, string Path);
 
-/// <summary>Volba s hodnotou a zobrazeným textem.</summary>
+/// <summary>An option with a value and a display text.</summary>
 public sealed record Option<T>(T Value, string Display);

@@ -1,8 +1,8 @@
 namespace MailVault.App.ViewModels;
 
 /// <summary>
-/// Rad för en profil i Schema-rutnätet: namn, tidplan, nästa körning och
-/// status. <see cref="HasError"/> anger om profilen har felstatus.
+/// Row for a profile in the Schedule grid: name, schedule, next run and
+/// status. <see cref="HasError"/> tells whether the profile is in an error state.
 /// </summary>
 public sealed record ProfileScheduleRow(
 	string Name,

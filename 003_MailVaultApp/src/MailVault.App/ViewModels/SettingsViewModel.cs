@@ -10,29 +10,29 @@ using Microsoft.Win32;
 
 namespace MailVault.App.ViewModels;
 
-/// <summary>Einstellungen: alles nachträgliche Verwalten des Archivs.</summary>
+/// <summary>Settings: all later management of the archive.</summary>
 public partial class SettingsViewModel : ObservableObject
 {
-    /// <summary>Einstellungen zur Automatisierung.</summary>
+    /// <summary>Automation settings.</summary>
     public AutomationSettingsViewModel Automation { get; } = new();
 
-    /// <summary>Einstellungen zum lokalen Webclient.</summary>
+    /// <summary>Settings for the local web client.</summary>
     public WebSettingsViewModel Web { get; } = new();
 
-    /// <summary>Einstellungen zur KI-Anbindung.</summary>
+    /// <summary>Settings for the AI connection.</summary>
     public AiSettingsViewModel Ai { get; } = new();
 
     /// <summary>Updates.</summary>
     public UpdateViewModel Updates { get; } = new();
 
-    /// <summary>Anmeldung von Postfächern per OAuth.</summary>
+    /// <summary>Signing in to mailboxes via OAuth.</summary>
     public OAuthSettingsViewModel OAuth { get; } = new();
 
     public bool IsPortable => AppSettings.IsPortable;
 
-    // ----- Darstellung -----
+    // ----- Appearance -----
 
-    /// <summary>0 = wie Windows · 1 = hell · 2 = dunkel — der Reihenfolge des Auswahlfeldes.</summary>
+    /// <summary>0 = like Windows · 1 = light · 2 = dark — in the order of the selection box.</summary>
     public int ThemeIndex
     {
         get => AppState.Settings.Theme switch
@@ -57,7 +57,7 @@ public partial class SettingsViewModel : ObservableObject
         }
     }
 
-    /// <summary>Sprache für die Programmoberfläche; wird gespeichert und greift nach einem Neustart.</summary>
+    /// <summary>Language of the program interface; saved, and takes effect after a restart.</summary>
     public int LanguageIndex
     {
         get => Math.Max(0, Array.IndexOf(LanguageCodes, AppState.Settings.Language));
@@ -81,11 +81,11 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private bool _recoveryKeyMissing;
     [ObservableProperty] private bool _blockExternalContent;
     [ObservableProperty] private string _statsText = "";
-    /// <summary>Ausgewählter Reiter.</summary>
+    /// <summary>Selected tab.</summary>
     [ObservableProperty] private int _selectedTab;
 
     /// <summary>
-    /// Externe Inhalte sperren. Der Schalter wird sofort gespeichert.
+    /// Block external content. The switch is saved immediately.
     /// </summary>
     partial void OnBlockExternalContentChanged(bool value)
     {
@@ -94,7 +94,7 @@ public partial class SettingsViewModel : ObservableObject
         AppState.Settings.Save();
     }
 
-    /// <summary>Lädt die Anzeige neu.</summary>
+    /// <summary>Reloads the display.</summary>
     public void Refresh()
     {
         Automation.Refresh();
@@ -116,7 +116,7 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private void ChangeDataDirectory()
     {
-        // Kein automatischer Umzug — hier nur umschalten.
+        // No automatic move — only switch here.
         var dialog = new OpenFolderDialog { Title = L.T("Settings_PickArchive") };
         if (dialog.ShowDialog() != true) return;
         AppState.Settings.DataDirectory = dialog.FolderName;
@@ -124,7 +124,7 @@ public partial class SettingsViewModel : ObservableObject
         Ui.Info(L.T("Settings_LocationChanged"));
     }
 
-    /// <summary>Ein anderes Archiv in das aktuelle einlesen oder auf ein anderes Archiv umschalten.</summary>
+    /// <summary>Import another archive into the current one, or switch to another archive.</summary>
     [RelayCommand]
     private void ImportArchive()
     {
@@ -133,7 +133,7 @@ public partial class SettingsViewModel : ObservableObject
 
         if (dialog.SwitchToArchive)
         {
-            // Archivwechsel statt Import.
+            // Switch archives instead of importing.
             AppState.Settings.DataDirectory = dialog.SourceDirectory;
             AppState.Settings.Save();
             if (Ui.Confirm(L.T("ImportArchive_RestartNow"))) App.Current.Restart();
@@ -235,7 +235,7 @@ public partial class SettingsViewModel : ObservableObject
         else Ui.Error(L.T("Settings_RecoveryKeyInvalid"));
     }
 
-    /// <summary>Die Schlüsseldatei des Archivs an einem gewählten Ort sichern.</summary>
+    /// <summary>Back up the archive's key file to a chosen location.</summary>
     [RelayCommand]
     private void BackupKeyFile()
     {
@@ -281,7 +281,7 @@ public partial class SettingsViewModel : ObservableObject
         Ui.RunWithProgress(L.T("Settings_Verify"), async (p, ct) =>
         {
             p.Report(new ProgressInfo(L.T("Settings_Checking")));
-            // Geteilte Prüflogik (ArchiveCheckService).
+            // Shared check logic (ArchiveCheckService).
             var result = await ArchiveCheckService.RunAsync(p, ct, insertLog: false)
                 ?? throw new InvalidOperationException(L.T("Start_CheckRunning"));
             return result.Ok

@@ -6,7 +6,7 @@ using MailVault.Core;
 
 namespace MailVault.App.ViewModels;
 
-/// <summary>Die Start-Übersicht: kurz prüfen, archivieren, oder die Suche öffnen.</summary>
+/// <summary>The start overview: check briefly, archive, or open the search.</summary>
 public partial class StartViewModel : ObservableObject
 {
     private readonly MainViewModel _main;
@@ -20,18 +20,18 @@ public partial class StartViewModel : ObservableObject
     [ObservableProperty] private bool _checkOk;
     [ObservableProperty] private bool _checkFailed;
     [ObservableProperty] private bool _checkRunning;
-    /// <summary>Die vollen Fehlertexte, wenn <see cref="CheckFailed"/> gesetzt ist.</summary>
+    /// <summary>The full error texts when <see cref="CheckFailed"/> is set.</summary>
     [ObservableProperty] private string _checkProblems = "";
     [ObservableProperty] private string _dataDirectory = "";
     [ObservableProperty] private string _dateRange = "";
     [ObservableProperty] private string _lastArchived = "";
 
-    /// <summary>Die Schlüssel-Karte: der Verschlüsselungszustand
+    /// <summary>The key card: the encryption state
     /// (<see cref="ArchiveStats.IsProtected"/>).</summary>
     [ObservableProperty] private string _protectionText = "";
 
-    /// <summary>Die Hinweiszeile: geschützt, der
-    /// Wiederherstellungsschlüssel aber noch nicht exportiert.</summary>
+    /// <summary>The notice line: protected, but the
+    /// recovery key not yet exported.</summary>
     [ObservableProperty] private bool _showRecoveryWarning;
 
     [ObservableProperty] private System.Collections.ObjectModel.ObservableCollection<ArchiveProfile> _recentProfiles = new();
@@ -68,9 +68,9 @@ public partial class StartViewModel : ObservableObject
         RefreshCheck();
     }
 
-    /// <summary>Den Prüfkasten aus dem <i>gemerkten</i> Ergebnis bauen. Geprüft
-    /// wird hier nicht. Für ein anderes Datenverzeichnis sagt dieses Ergebnis
-    /// nichts, also Ausgangslage.</summary>
+    /// <summary>Builds the check panel from the <i>remembered</i> result. No checking
+    /// is done here. For another data directory this result says
+    /// nothing, so show the initial state.</summary>
     private void RefreshCheck()
     {
         var check = AppState.Settings.ArchiveCheck;

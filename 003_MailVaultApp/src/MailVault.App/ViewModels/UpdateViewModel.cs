@@ -8,7 +8,7 @@ using MailVault.Core.Updates;
 
 namespace MailVault.App.ViewModels;
 
-/// <summary>Einstellungen → Updates: kanal (stabil/beta) + prüfen/installieren.</summary>
+/// <summary>Settings → Updates: channel (stable/beta) + check/install.</summary>
 public partial class UpdateViewModel : ObservableObject
 {
     [ObservableProperty] private string _currentVersion = "";
@@ -20,21 +20,21 @@ public partial class UpdateViewModel : ObservableObject
     [ObservableProperty] private bool _statusIsError;
     [ObservableProperty] private bool _isBusy;
 
-    // Ergebnis der letzten Prüfung, erst bei „verfügbar“ angezeigt:
+    // Result of the last check, shown only when “available”:
     [ObservableProperty] private bool _updateAvailable;
     [ObservableProperty] private string _updateTitle = "";
     [ObservableProperty] private ObservableCollection<string> _changes = [];
     private UpdateCheck? _check;
 
-    /// <summary>Guard, sonst lösen die Zuweisungen in Refresh die Änderungs-Handler aus.</summary>
+    /// <summary>Guard, otherwise the assignments in Refresh trigger the change handlers.</summary>
     private bool _loading;
 
     public static string InstallDir => AppContext.BaseDirectory.TrimEnd('\\', '/');
 
-    /// <summary>Wo „Jetzt installieren“ hinschreibt.</summary>
+    /// <summary>Where “Install now” writes to.</summary>
     public string InstallTarget => UpdateManager.DefaultInstallDir;
 
-    /// <summary>Beim Öffnen neu aus Installation und Einstellungen lesen.</summary>
+    /// <summary>On opening, reads afresh from the installation and the settings.</summary>
     public void Refresh()
     {
         _loading = true;
@@ -120,7 +120,7 @@ public partial class UpdateViewModel : ObservableObject
         UpdateService.ApplyAndRestart(manager, staged, check.TargetVersion);
     }
 
-    // -------- Nicht so geladen worden: in die Installation holen --------
+    // -------- Not obtained this way: bring it into the installation --------
 
     [RelayCommand]
     private void InstallApp()
