@@ -6,9 +6,9 @@ using System.Text.RegularExpressions;
 namespace MailVault.Core.Ai;
 
 /// <summary>
-/// Archiv-Werkzeuge für den KI-Assistenten (Anthropic tool use). Die KI greift nie direkt auf
-/// den Archivordner oder die Datenbank zu – nur über diese geprüften, schreibgeschützten
-/// Operationen. Ausgaben sind strikt gedeckelt, damit Kontext und Datenmenge begrenzt bleiben.
+/// Archive tools for the AI assistant (Anthropic tool use). The AI never accesses the
+/// archive folder or the database directly – only through these checked, read-only
+/// operations. Outputs are strictly capped so that context and data volume stay limited.
 /// </summary>
 public sealed class AiArchiveTools
 {
@@ -17,13 +17,13 @@ public sealed class AiArchiveTools
     private const int QuotedChars = 2000;
 
     private readonly MailArchive _archive;
-    private readonly HashSet<long>? _allowedFolders;   // mit Unterordnern
+    private readonly HashSet<long>? _allowedFolders;   // with subfolders
     private readonly IReadOnlyCollection<long>? _allowedRoots;
     private readonly HashSet<long> _read = new();
     private readonly int _maxReads;
 
 
-    /// <summary>Alle in dieser Unterhaltung verwendeten E-Mail-IDs (für klickbare Verweise).</summary>
+    /// <summary>All e-mail IDs used in this conversation (for clickable links).</summary>
     public HashSet<long> SeenIds { get; } = new();
 
     public AiArchiveTools(MailArchive archive, IReadOnlyCollection<long>? allowedRootFolders = null,
@@ -125,7 +125,7 @@ public sealed class AiArchiveTools
         ["maximum"] = max
     };
 
-    /// <summary>Führt ein Werkzeug aus. Fehler werden als Text an das Modell zurückgegeben.</summary>
+    /// <summary>Runs a tool. Errors are returned to the model as text.</summary>
     public string Execute(string name, JsonElement input)
     {
         return name switch
@@ -140,7 +140,7 @@ public sealed class AiArchiveTools
         };
     }
 
-    // --- Parameter-Hilfen -----------------------------------------------------------------
+    // --- Parameter helpers ----------------------------------------------------------------
 
     private static string? S(JsonElement e, string key) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String &&
@@ -212,7 +212,7 @@ public sealed class AiArchiveTools
         return summary;
     }
 
-    // --- Werkzeuge ------------------------------------------------------------------------
+    // --- Tools ----------------------------------------------------------------------------
 
     private string Search(JsonElement input)
     {
@@ -276,7 +276,7 @@ public sealed class AiArchiveTools
     }
 
     /// <summary>
-    /// Trennt den Neuteil einer Antwort vom zitierten Verlauf.
+    /// Separates the new part of a reply from the quoted history.
     /// </summary>
     public static (string Main, string Quoted) SplitQuoted(string body)
     {
@@ -300,13 +300,13 @@ public sealed class AiArchiveTools
             }
             if (QuoteHeader.IsMatch(line))
             {
-                // „Von:/From:“ zählt nur als Zitatkopf, wenn in den nächsten drei Zeilen „Gesendet:/Sent:/Datum:/Date:“ folgt (Outlook).
+                // “Von:/From:” only counts as a quote header if “Gesendet:/Sent:/Datum:/Date:” follows within the next three lines (Outlook).
                 bool looksLikeHeader = !Regex.IsMatch(t, @"^(Von|From):", RegexOptions.IgnoreCase)
                     || Enumerable.Range(i + 1, Math.Min(3, lines.Length - i - 1))
                         .Any(j => Regex.IsMatch(lines[j].TrimStart(), @"^(Gesendet|Sent|Datum|Date):", RegexOptions.IgnoreCase));
                 if (looksLikeHeader)
                 {
-                    // „On X wrote:“ und „Am X schrieb Y:“ landen selbst im Zitat, schalten aber nicht in den Zitatmodus.
+                    // “On X wrote:” and “Am X schrieb Y:” go into the quote themselves, but do not switch to quote mode.
                     inQuote = !t.StartsWith("On ", StringComparison.OrdinalIgnoreCase)
                         && !t.StartsWith("Am ", StringComparison.OrdinalIgnoreCase);
                     quoted.Add(line);
@@ -350,8 +350,8 @@ public sealed class AiArchiveTools
             result["note"] = $"Text gekürzt: {MaxBodyChars:N0} von {body.Length:N0} Zeichen.";
         if (quotedPrevious.Length > 0)
         {
-            // Kurze Zusammenfassung des vorherigen Schreibens, damit das Modell den Gesprächsverlauf
-            // kennt, ohne den gesamten Zitatblock in den Kontext zu laden.
+            // A short summary of the previous message, so that the model knows the conversation
+            // history without loading the whole quote block into the context.
             result["quoted_previous_message"] = quotedPrevious.Length > QuotedChars
                 ? quotedPrevious[..QuotedChars] + $" … [Zitat gekürzt, {quotedPrevious.Length:N0} Zeichen]"
                 : quotedPrevious;
@@ -418,7 +418,7 @@ public sealed class AiArchiveTools
         var to = S(input, "to");
         var dateFrom = D(input, "date_from");
         var dateTo = D(input, "date_to");
-        // Bewusst nur die Kopfzeilen-Zeitstempel – reine Datenbankabfrage ohne Dateizugriff.
+        // Deliberately only the header timestamps – a pure database query without file access.
         if (query == null && from == null && to == null)
             dates = Rows().Select(r => r.DateUtc).Where(d => (dateFrom == null || d >= dateFrom) && (dateTo == null || d < dateTo.Value.AddDays(1)));
         else
@@ -434,7 +434,7 @@ public sealed class AiArchiveTools
         }.ToJsonString(JsonOut);
     }
 
-    /// <summary>Normalisierter Betreff (ohne AW:/WG:/FWD:-Präfixe), für die Gesprächssuche.</summary>
+    /// <summary>Normalized subject (without AW:/WG:/FWD: prefixes), for the conversation search.</summary>
     public static string NormalizeSubject(string? s) =>
         SubjectPrefix.Replace(s ?? "", "").Trim();
 
@@ -448,20 +448,20 @@ public sealed class AiArchiveTools
         var m = RequireMessage(id);
         var msg = _archive.LoadMessage(id);
 
-        // 1. Denselben Gesprächsverlauf (Antworten/Weiterleitungen verweisen per Message-ID).
+        // 1. The same conversation thread (replies/forwards refer to it by Message-ID).
         var refs = msg.References.Concat(msg.InReplyTo != null ? new[] { msg.InReplyTo } : Array.Empty<string>()).ToList();
         var thread = _archive.FindByMessageIds(refs).ToHashSet();
 
         var rows = Rows();
         var subject = NormalizeSubject(m.Subject);
 
-        // 2. Denselben Betreff (mit/ohne AW:/WG: davor – also über normalisierten Betreff).
+        // 2. The same subject (with/without AW:/WG: in front – i.e. via the normalized subject).
         var bySubject = subject.Length >= 4
             ? rows.Where(r => r.Id != id && string.Equals(NormalizeSubject(r.Subject), subject, StringComparison.OrdinalIgnoreCase))
                 .Select(r => r.Id).ToList()
             : [];
 
-        // Betreff-Treffer zählen nur innerhalb von 120 Tagen zum Gesprächsverlauf.
+        // Subject matches count toward the conversation only within 120 days.
         thread.UnionWith(bySubject.Where(x =>
         {
             var s = _archive.GetSummary(x);
@@ -469,7 +469,7 @@ public sealed class AiArchiveTools
         }));
         thread.Remove(id);
 
-        // 3. Dieselben Beteiligten im zeitlichen Umfeld (60 Tage).
+        // 3. The same participants around the same time (60 days).
         var people = AddressesOf(m.From + "," + m.To + "," + MessageIndexer.FormatAddresses(msg.Cc))
                 .Where(a => !ContactNetwork.IsAutomated(a)).ToHashSet();
         var ownerAddresses = ContactNetwork.Build(rows, null, 1, 2, true, null, null, 12).OwnerAddresses;

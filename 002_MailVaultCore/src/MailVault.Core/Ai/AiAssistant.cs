@@ -10,9 +10,9 @@ using MailVault.Core.Localization;
 namespace MailVault.Core.Ai;
 
 /// <summary>
-/// KI-Assistent über das E-Mail-Archiv. Anthropic-Tool-Use-Schleife: das Modell
-/// ruft die Archiv-Werkzeuge so oft auf, bis es die Frage beantworten kann.
-/// Der Verlauf bleibt erhalten (Thinking-Blöcke gehen unverändert zurück).
+/// AI assistant over the e-mail archive. Anthropic tool-use loop: the model
+/// calls the archive tools as often as needed until it can answer the question.
+/// The history is kept (thinking blocks go back unchanged).
 /// </summary>
 public sealed class AiAssistant
 {
@@ -32,7 +32,7 @@ public sealed class AiAssistant
         _client = client ?? CreateClient(settings.ApiKey);
     }
 
-    /// <summary>Client mit dem angegebenen API-Schlüssel.</summary>
+    /// <summary>Client with the given API key.</summary>
     public static AnthropicClient CreateClient(string apiKey)
     {
         if (string.IsNullOrWhiteSpace(apiKey))
@@ -40,7 +40,7 @@ public sealed class AiAssistant
         return new AnthropicClient { ApiKey = apiKey.Trim() };
     }
 
-    /// <summary>Neues Gespräch beginnen (verwirft den bisherigen Verlauf).</summary>
+    /// <summary>Starts a new conversation (discards the history so far).</summary>
     public void Reset() => _messages.Clear();
 
     public bool HasHistory => _messages.Count > 0;
@@ -48,7 +48,7 @@ public sealed class AiAssistant
     internal static string SystemPrompt(DateTime today)
         => SystemPrompt(today, CoreText.T("Ai_AnswerLanguage"));
 
-    /// <summary>System-Prompt mit expliziter Antwortsprache.</summary>
+    /// <summary>System prompt with an explicit answer language.</summary>
     internal static string SystemPrompt(DateTime today, string answerLanguage)
         => $"Du bist der KI-Assistent von MailVault Home, einem privaten E-Mail-Archiv. Heute ist der {today.ToString("dddd, d. MMMM yyyy", CultureInfo.GetCultureInfo("de-DE"))}.\r\n" +
            "Du hilfst dem Besitzer des Archivs, E-Mails zu finden, Zusammenhänge zu erkennen und Auswertungen zu erstellen.\r\n" +
@@ -85,7 +85,7 @@ public sealed class AiAssistant
             }
         }).ToList();
 
-    /// <summary>Eine Frage beantworten; das Gespräch bleibt im Verlauf erhalten.</summary>
+    /// <summary>Answers a question; the conversation stays in the history.</summary>
     public async Task<AiAnswer> AskAsync(string question, IProgress<string>? progress, CancellationToken ct)
     {
         _tools.ResetBudget();
@@ -114,7 +114,7 @@ public sealed class AiAssistant
             inputTokens += response.Usage.InputTokens;
             outputTokens += response.Usage.OutputTokens;
 
-            // Antwortblöcke 1:1 in den Verlauf zurückgeben (Thinking brauchen Signatur).
+            // Return the response blocks 1:1 into the history (thinking blocks need their signature).
             var assistant = new List<BetaContentBlockParam>();
             var toolResults = new List<BetaContentBlockParam>();
             var roundText = new StringBuilder();
@@ -170,7 +170,7 @@ public sealed class AiAssistant
                 _messages.Add(new BetaUserMessageParam { Content = toolResults });
                 if (roundText.Length > 0)
                     answer.Append(roundText).Append("\n\n");
-                continue;   // Modell soll mit den Ergebnissen weiterarbeiten
+                continue;   // the model is to carry on with the results
             }
 
             answer.Append(roundText);
@@ -183,19 +183,19 @@ public sealed class AiAssistant
         if (text.Length == 0)
             text = CoreText.T("Ai_NoAnswer");
 
-        // Nur IDs, die im Gespräch wirklich vorkamen – vom Modell erfunden ist möglich.
+        // Only IDs that really came up in the conversation – the model may have made some up.
         var cited = Citations(text).Where(_tools.SeenIds.Contains).Distinct().ToList();
         return new AiAnswer(text, cited, inputTokens, outputTokens, toolCalls, _tools.ReadCount);
     }
 
-    /// <summary>Letzten im Verlauf noch offenen assistant-Aufruf entfernen.</summary>
+    /// <summary>Removes the last assistant call still open in the history.</summary>
     private void RollbackOpenToolUse()
     {
         if (_messages.Count > 0 && _messages[^1].TryPickAssistant(out _))
             _messages.RemoveAt(_messages.Count - 1);
     }
 
-    /// <summary>Einzelner Aufruf mit verständlichen Meldungen für die häufigsten Fehlerfälle.</summary>
+    /// <summary>A single call with understandable messages for the most common error cases.</summary>
     private async Task<BetaMessage> CallAsync(MessageCreateParams p, CancellationToken ct)
     {
         try
@@ -224,12 +224,12 @@ public sealed class AiAssistant
         }
     }
 
-    /// <summary>Zitierte E-Mail-IDs ([#123]) in Antworttext-Reihenfolge.</summary>
+    /// <summary>Cited e-mail IDs ([#123]) in the order of the answer text.</summary>
     public static IEnumerable<long> Citations(string text)
         => CitationRx.Matches(text).Select(m => long.TryParse(m.Groups[1].Value, out var id) ? id : -1)
                      .Where(id => id > 0);
 
-    /// <summary>Kurze Beschreibung eines Werkzeugaufrufs für die Statusanzeige.</summary>
+    /// <summary>Short description of a tool call for the status display.</summary>
     private static string Describe(string tool, IReadOnlyDictionary<string, System.Text.Json.JsonElement> input)
     {
         string V(string k) => input.TryGetValue(k, out var v)
@@ -251,7 +251,7 @@ public sealed class AiAssistant
         };
     }
 
-    /// <summary>Einzelner Abfrageaufruf ohne Verlauf.</summary>
+    /// <summary>A single query call without history.</summary>
     public static async Task<(string Answer, long InputTokens, long OutputTokens)> CompleteAsync(
         AiSettings settings, string system, string user, CancellationToken ct)
     {
@@ -270,7 +270,7 @@ public sealed class AiAssistant
         return (text, response.Usage.InputTokens, response.Usage.OutputTokens);
     }
 
-    /// <summary>Verbindung und Modell testen (ein einfacher, kleiner Aufruf).</summary>
+    /// <summary>Tests the connection and the model (one simple, small call).</summary>
     public static async Task<string> TestAsync(string apiKey, string model, CancellationToken ct)
     {
         var r = await CompleteAsync(new AiSettings { Model = model, ApiKey = apiKey },
