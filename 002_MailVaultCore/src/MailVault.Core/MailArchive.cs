@@ -8,14 +8,14 @@ using Microsoft.Data.Sqlite;
 namespace MailVault.Core;
 
 /// <summary>
-/// Das komplette Archiv: genau EINE SQLite-Datei mit der gesamten Ordnerstruktur (Ordner mit
-/// unbegrenzter Verschachtelung), den Kopfdaten der E-Mails und den komprimierten originalen
-/// Nachrichten - plus dem Volltextindex.
+/// The complete archive: exactly ONE SQLite file with the entire folder structure (folders with
+/// unlimited nesting), the header data of the e-mails and the compressed original
+/// messages - plus the full-text index.
 ///
-/// Verschlüsselung: Optional ist die Datei SQLCipher-verschlüsselt; der Datenbankschlüssel liegt
-/// geschützt im Schlüsselring (<see cref="KeyFileName"/>, siehe <see cref="KeyVault"/>).
+/// Encryption: optionally the file is SQLCipher-encrypted; the database key is kept
+/// protected in the keyring (<see cref="KeyFileName"/>, see <see cref="KeyVault"/>).
 ///
-/// Thread-Sicherheit: Alle Methoden synchronisieren intern (lock).
+/// Thread safety: all methods synchronize internally (lock).
 /// </summary>
 public sealed class MailArchive : IDisposable
 {
@@ -23,8 +23,8 @@ public sealed class MailArchive : IDisposable
     public const string KeyFileName = "archive.keys.json";
 
     /// <summary>
-    /// Schemaversion (Tabelle meta, Schlüssel schema_version). Ein Archiv mit höherer Version öffnet
-    /// diese Programmversion nicht.
+    /// Schema version (table meta, key schema_version). This program version does not open an
+    /// archive with a higher version.
     /// </summary>
     private const int SchemaVersion = 2;
 
@@ -56,13 +56,13 @@ CREATE TABLE IF NOT EXISTS blobs(
     data BLOB NOT NULL,
     format INTEGER NOT NULL DEFAULT 1,
     dict INTEGER NOT NULL DEFAULT 0);
--- Je Archiv gelerntes zstd-Wörterbuch für die Nachrichtenskelette
+-- zstd dictionary trained per archive for the message skeletons
 CREATE TABLE IF NOT EXISTS dicts(
     id INTEGER PRIMARY KEY,
     trained_on INTEGER NOT NULL,
     created_utc TEXT NOT NULL,
     data BLOB NOT NULL);
--- Single-Instance-Speicher: jeder große MIME-Teil (Anhang, Bild) nur einmal, refs = Anzahl Nachrichten
+-- Single-instance storage: each large MIME part (attachment, image) only once, refs = number of messages
 CREATE TABLE IF NOT EXISTS parts(
     id INTEGER PRIMARY KEY,
     hash BLOB NOT NULL UNIQUE,
@@ -88,7 +88,7 @@ END;";
     content = '', contentless_delete = 1,
     tokenize = 'unicode61 remove_diacritics 2');";
 
-    /// <summary>Ab so vielen Nachrichten wird ein Wörterbuch gelernt.</summary>
+    /// <summary>A dictionary is trained once there are this many messages.</summary>
     internal static int DictionaryTrainThreshold = 200;
 
     public string DataDirectory { get; }
@@ -102,7 +102,7 @@ END;";
     private string DbPath => Path.Combine(DataDirectory, DbFileName);
     private string KeyPath => Path.Combine(DataDirectory, KeyFileName);
 
-    /// <summary>Ob das Archiv per Passwort geschützt ist.</summary>
+    /// <summary>Whether the archive is password-protected.</summary>
     public bool IsProtected => _dbKey != null;
 
     static MailArchive()
@@ -128,8 +128,8 @@ END;";
     }
 
     /// <summary>
-    /// Ob im Verzeichnis ein Schlüsselring (oder dessen Sicherung) liegt. Schließt vorher eine
-    /// unterbrochene Umverschlüsselung ab.
+    /// Whether the directory contains a keyring (or its backup). First completes an
+    /// interrupted re-encryption.
     /// </summary>
     public static bool IsProtectedArchive(string dir)
     {
@@ -138,7 +138,7 @@ END;";
         return File.Exists(keyPath) || File.Exists(keyPath + KeyVault.BackupSuffix);
     }
 
-    /// <summary>Ob die Datenbank verschlüsselt ist, der Schlüsselring aber fehlt.</summary>
+    /// <summary>Whether the database is encrypted but the keyring is missing.</summary>
     public static bool IsKeyFileMissing(string dir)
     {
         if (IsProtectedArchive(dir)) return false;
@@ -146,7 +146,7 @@ END;";
         return File.Exists(dbPath) && new FileInfo(dbPath).Length >= 16 && !LooksPlain(dbPath);
     }
 
-    /// <summary>Ob die Datei mit dem Kopf einer unverschlüsselten SQLite-Datenbank beginnt.</summary>
+    /// <summary>Whether the file starts with the header of an unencrypted SQLite database.</summary>
     private static bool LooksPlain(string path)
     {
         var header = new byte[16];
@@ -155,8 +155,8 @@ END;";
     }
 
     /// <summary>
-    /// Räumt nach einem Abbruch während des Umverschlüsselns auf: stellt die Datenbankdatei wieder her,
-    /// übernimmt einen vorgemerkten Schlüsselring und entfernt Zwischendateien.
+    /// Cleans up after an abort during re-encryption: restores the database file,
+    /// adopts a pending keyring and removes intermediate files.
     /// </summary>
     internal static void RecoverInterruptedOperation(string dir)
     {
@@ -187,7 +187,7 @@ END;";
         }
     }
 
-    /// <summary>Überschreibt die Datei mit Nullen und löscht sie; Fehler werden ignoriert.</summary>
+    /// <summary>Overwrites the file with zeros and deletes it; errors are ignored.</summary>
     private static void WipeAndDelete(string path)
     {
         try
@@ -222,8 +222,8 @@ END;";
     }
 
     /// <summary>
-    /// Öffnet das Archiv nach vergessenem Passwort mit dem Wiederherstellungsschlüssel und setzt ein
-    /// neues Passwort im Schlüsselring.
+    /// Opens the archive after a forgotten password using the recovery key and sets a
+    /// new password in the keyring.
     /// </summary>
     public static MailArchive OpenWithRecoveryKey(string dir, string recoveryKey, string newPassword)
     {
@@ -237,8 +237,8 @@ END;";
     }
 
     /// <summary>
-    /// Stellt einen verlorenen Schlüsselring wieder her: entsperrt ihn mit dem Wiederherstellungsschlüssel,
-    /// prüft durch Öffnen, dass er zu diesem Archiv gehört, setzt ein neues Passwort und speichert ihn.
+    /// Restores a lost keyring: unlocks it with the recovery key, checks by opening that it
+    /// belongs to this archive, sets a new password and saves it.
     /// </summary>
     public static MailArchive RestoreKeyFile(string dir, KeyVault.KeyFile kf, string recoveryKey, string newPassword)
     {
@@ -258,8 +258,8 @@ END;";
     }
 
     /// <summary>
-    /// Öffnet ein anderes Archiv zum Übernehmen seiner Nachrichten. Entsperrt wird über den Schlüssel
-    /// eines Schlüsselblatts, den Wiederherstellungsschlüssel oder das Passwort.
+    /// Opens another archive to take over its messages. It is unlocked via the key of an
+    /// emergency sheet, the recovery key or the password.
     /// </summary>
     internal static MailArchive OpenCopyForImport(string dir, string? password, string? recoveryKey, KeyVault.KeyFile? sheetKeyFile)
     {
@@ -292,7 +292,7 @@ END;";
     }
 
     /// <summary>
-    /// Id, Ordner und Header-Hash aller Nachrichten, nach Ordner und Datum sortiert.
+    /// Id, folder and header hash of all messages, sorted by folder and date.
     /// </summary>
     internal List<(long Id, long FolderId, string HeaderHash)> ListMessageHashes()
     {
@@ -314,15 +314,15 @@ END;";
         var cn = new SqliteConnection(new SqliteConnectionStringBuilder
         {
             DataSource = path,
-            Pooling = false, // die Datei muss beim Umverschlüsseln wirklich geschlossen werden
+            Pooling = false, // the file must really be closed when re-encrypting
             Mode = SqliteOpenMode.ReadWriteCreate,
         }.ToString());
         cn.Open();
         if (key != null)
         {
-            // PRAGMA muss ganz vorn stehen; SQLCipher im Format-4-Modus.
+            // PRAGMA must come first; SQLCipher in format 4 mode.
             Exec(cn, $"PRAGMA cipher='sqlcipher'; PRAGMA legacy=4; PRAGMA key='{Quote(key)}';");
-            // Ein falscher Schlüssel fällt erst bei dieser Abfrage auf.
+            // A wrong key is only noticed by this query.
             try { Exec(cn, "SELECT COUNT(*) FROM sqlite_master;"); }
             catch { cn.Dispose(); throw; }
         }
@@ -355,16 +355,16 @@ END;";
                 cmd.CommandText = "SELECT sql FROM sqlite_master WHERE name = 'fts'";
                 if (cmd.ExecuteScalar() is string ftsDef && !ftsDef.Contains("contentless_delete", StringComparison.OrdinalIgnoreCase))
                 {
-                    // Migration: FTS-Tabelle älterer Versionen ohne contentless_delete neu anlegen
+                    // Migration: recreate the FTS table of older versions without contentless_delete
                     Exec(_cn, "DROP TABLE fts;");
                     ftsBefore = true;
                 }
                 cmd.CommandText = "SELECT COUNT(*) FROM pragma_table_info('blobs') WHERE name = 'format'";
                 var hasBlobs = TableExists("blobs");
-                if (hasBlobs && Convert.ToInt64(cmd.ExecuteScalar(), CultureInfo.InvariantCulture) == 0) // Migration: Blob-Format für ältere Datenbanken
+                if (hasBlobs && Convert.ToInt64(cmd.ExecuteScalar(), CultureInfo.InvariantCulture) == 0) // Migration: blob format for older databases
                     Exec(_cn, "ALTER TABLE blobs ADD COLUMN format INTEGER NOT NULL DEFAULT 1;");
                 cmd.CommandText = "SELECT COUNT(*) FROM pragma_table_info('blobs') WHERE name = 'dict'";
-                if (hasBlobs && Convert.ToInt64(cmd.ExecuteScalar(), CultureInfo.InvariantCulture) == 0) // Migration: Wörterbuchskennung
+                if (hasBlobs && Convert.ToInt64(cmd.ExecuteScalar(), CultureInfo.InvariantCulture) == 0) // Migration: dictionary id
                     Exec(_cn, "ALTER TABLE blobs ADD COLUMN dict INTEGER NOT NULL DEFAULT 0;");
             }
             Exec(_cn, FtsSql);
@@ -379,7 +379,7 @@ END;";
 
     public static int CurrentSchemaVersion => SchemaVersion;
 
-    /// <summary>Schemaversion der Datenbank, oder <c>null</c> wenn keine bekannt ist.</summary>
+    /// <summary>Schema version of the database, or <c>null</c> if none is known.</summary>
     private int? StoredSchemaVersionUnlocked()
     {
         if (!TableExists("meta")) return null;
@@ -389,9 +389,9 @@ END;";
     }
 
     /// <summary>
-    /// Sichert die Datenbank vor der Formatanpassung ("archive.db.vor-update-format1.bak" neben der
-    /// Datenbank); liegt ein Schlüsselring daneben, wird er ebenso gesichert. WAL-Inhalte werden vorher
-    /// in die Datenbank übernommen.
+    /// Backs up the database before the format migration ("archive.db.vor-update-format1.bak" next to the
+    /// database); if a keyring lies next to it, it is backed up as well. WAL contents are first
+    /// merged into the database.
     /// </summary>
     private void BackupBeforeMigrationUnlocked(int fromVersion)
     {
@@ -423,9 +423,9 @@ END;";
         _folders = map;
     }
 
-    // --- Ordner ---
+    // --- Folders ---
 
-    /// <summary>Legt den gegebenen Ordnerpfad an (vorhandene Ordner werden wiederverwendet) und liefert die Id des inneren Ordners.</summary>
+    /// <summary>Creates the given folder path (existing folders are reused) and returns the id of the innermost folder.</summary>
     public long EnsureFolderPath(IReadOnlyList<string> path)
     {
         if (path.Count == 0) throw new ArgumentException(CoreText.T("Archive_EmptyPath"), nameof(path));
@@ -454,7 +454,7 @@ END;";
         }
     }
 
-    /// <summary>Der Ordnerpfad einer Id, durch "/" getrennt, z.B. "Archiv/Konto/Posteingang".</summary>
+    /// <summary>The folder path of an id, separated by "/", e.g. "Archive/Account/Inbox".</summary>
     public string GetFolderPath(long folderId)
     {
         lock (_sync) return FolderPathUnlocked(folderId);
@@ -476,7 +476,7 @@ END;";
     public IReadOnlyList<string> GetFolderPathParts(long folderId)
         => GetFolderPath(folderId).Split('/');
 
-    /// <summary>Ordnerbaum mit Nachrichtenanzahl (TotalCount = inklusive Unterordner).</summary>
+    /// <summary>Folder tree with message counts (TotalCount = including subfolders).</summary>
     public List<ArchiveFolder> GetFolderTree()
     {
         lock (_sync)
@@ -535,7 +535,7 @@ END;";
         }
     }
 
-    /// <summary>Löscht den Ordner inklusive Unterordner und allen Nachrichten; liefert die Anzahl gelöschter Nachrichten.</summary>
+    /// <summary>Deletes the folder including subfolders and all messages; returns the number of deleted messages.</summary>
     public int DeleteFolder(long folderId)
     {
         lock (_sync)
@@ -544,7 +544,7 @@ END;";
             using var tx = _cn.BeginTransaction();
             using var cmd = _cn.CreateCommand();
             cmd.Transaction = tx;
-            // Nachrichten zuerst: Trigger räumen FTS und Teilepool auf
+            // Messages first: triggers clean up FTS and the part pool
             cmd.CommandText = $"DELETE FROM messages WHERE folder_id IN ({string.Join(",", ids)})";
             var deleted = cmd.ExecuteNonQuery();
             cmd.CommandText = $"DELETE FROM folders WHERE id IN ({string.Join(",", ids)})";
@@ -563,9 +563,9 @@ END;";
         return result;
     }
 
-    // --- Nachrichten ---
+    // --- Messages ---
 
-    /// <summary>Ob der Header-Hash schon im Archiv liegt.</summary>
+    /// <summary>Whether the header hash is already in the archive.</summary>
     public bool ContainsHash(string headerHash)
     {
         lock (_sync)
@@ -578,8 +578,8 @@ END;";
     }
 
     /// <summary>
-    /// Fügt eine Nachricht in den Ordner ein. Liefert die Nachrichten-Id oder <c>null</c>, wenn der Header-Hash schon vorhanden ist.
-    /// Kopfdaten, Inhalt und Volltextindex werden in einer Transaktion geschrieben.
+    /// Inserts a message into the folder. Returns the message id, or <c>null</c> if the header hash already exists.
+    /// Header data, content and full-text index are written in one transaction.
     /// </summary>
     public long? StoreMessage(long folderId, byte[] raw, MimeMessage? parsed = null, string? headerHash = null)
     {
@@ -587,7 +587,7 @@ END;";
         headerHash ??= MessageIndexer.ComputeHeaderHash(msg.Headers, raw.Length);
         var idx = MessageIndexer.Index(msg);
         if (ContainsHash(headerHash)) return null;
-        var blob = PrepareBlob(raw); // Zerlegung, Pooling und Kompression laufen ohne Sperre
+        var blob = PrepareBlob(raw); // splitting, pooling and compression run without the lock
         long id;
         lock (_sync)
         {
@@ -610,7 +610,7 @@ RETURNING id";
             cmd.Parameters.AddWithValue("$to", idx.To);
             cmd.Parameters.AddWithValue("$cc", idx.Cc);
             cmd.Parameters.AddWithValue("$subj", idx.Subject);
-            if (cmd.ExecuteScalar() is not long newId) // Hash inzwischen vorhanden (Wettlauf)
+            if (cmd.ExecuteScalar() is not long newId) // hash exists by now (race)
             {
                 tx.Rollback();
                 return null;
@@ -620,11 +620,11 @@ RETURNING id";
             tx.Commit();
             id = newId;
         }
-        MaybeTrainDictionary(); // außerhalb der Sperre: Training braucht selbst Zugriff
+        MaybeTrainDictionary(); // outside the lock: training needs access itself
         return id;
     }
 
-    // --- Wörterbuch für die Nachrichtenskelette ---
+    // --- Dictionary for the message skeletons ---
 
     private void LoadDictionaryUnlocked()
     {
@@ -649,11 +649,11 @@ RETURNING id";
         return dict;
     }
 
-    /// <summary>Zerlegt und komprimiert eine Nachricht - die rechnerisch schwere Stufe, liegt bewusst ausserhalb der Archivsperre.</summary>
+    /// <summary>Splits and compresses a message - the computationally heavy stage, deliberately outside the archive lock.</summary>
     private PreparedBlob PrepareBlob(byte[] raw)
     {
         var encoded = MessageStorage.Encode(raw);
-        // gleiche Teile, die in einer Nachricht mehrfach vorkommen, nur einmal behandeln
+        // identical parts that occur several times in one message are handled only once
         var parts = encoded.Parts.DistinctBy(p => Convert.ToHexString(p.Hash)).ToList();
         HashSet<string> existing;
         (int Id, byte[] Data)? dict;
@@ -718,7 +718,7 @@ DELETE FROM message_parts WHERE message_id = $m;";
                 int packedCodec;
                 if (data == null)
                 {
-                    (packed, packedCodec) = MessageStorage.PackPart(decoded); // Teil wurde zwischenzeitlich entfernt: neu packen
+                    (packed, packedCodec) = MessageStorage.PackPart(decoded); // part was removed in the meantime: pack again
                 }
                 else
                 {
@@ -783,8 +783,8 @@ RETURNING id";
     }
 
     /// <summary>
-    /// Packt alle Skelette, die ohne oder mit einem älteren Wörterbuch gespeichert sind, mit dem aktuellen
-    /// Wörterbuch neu und entfernt danach nicht mehr benutzte Wörterbücher.
+    /// Repacks all skeletons stored without a dictionary or with an older one using the current
+    /// dictionary, then removes dictionaries that are no longer used.
     /// </summary>
     private void RecompressSkeletonsUnlocked()
     {
@@ -815,7 +815,7 @@ RETURNING id";
             }
             tx.Commit();
         }
-        // nicht mehr benutzte Wörterbücher entfernen
+        // remove dictionaries that are no longer used
         Exec(_cn, $"DELETE FROM dicts WHERE id <> {dictId} AND id NOT IN (SELECT DISTINCT dict FROM blobs);");
         _dictCache.Clear();
     }
@@ -825,12 +825,12 @@ RETURNING id";
         if (_dict != null) return;
         lock (_sync)
         {
-            // erneut prüfen: ein anderer Aufruf kann inzwischen trainiert haben
+            // check again: another call may have trained in the meantime
             if (_dict != null) return;
             using var cmd = _cn.CreateCommand();
             cmd.CommandText = "SELECT COUNT(*) FROM blobs WHERE format IN (2, 3)";
             if ((long)cmd.ExecuteScalar()! < DictionaryTrainThreshold) return;
-            if (!TrainDictionaryUnlocked()) DictionaryTrainThreshold *= 2; // zu wenig Vielfalt für ein Wörterbuch: Training verschieben
+            if (!TrainDictionaryUnlocked()) DictionaryTrainThreshold *= 2; // too little variety for a dictionary: postpone training
         }
     }
 
@@ -847,7 +847,7 @@ RETURNING id";
         cmd.ExecuteNonQuery();
     }
 
-    /// <summary>Originalnachricht als Byte-Array, aus Skelett und gespeicherten Teilen zusammengesetzt.</summary>
+    /// <summary>Original message as a byte array, assembled from the skeleton and the stored parts.</summary>
     public byte[] GetRawMessage(long messageId)
     {
         lock (_sync)
@@ -864,7 +864,7 @@ RETURNING id";
         }
     }
 
-    /// <summary>Ein gespeicherter Teil, über seinen Hash geladen.</summary>
+    /// <summary>A stored part, loaded by its hash.</summary>
     private byte[] LoadPartUnlocked(byte[] hash)
     {
         using var cmd = _cn.CreateCommand();
@@ -877,7 +877,7 @@ RETURNING id";
 
     public MimeMessage LoadMessage(long messageId) => MimeMessage.Load(new MemoryStream(GetRawMessage(messageId)));
 
-    /// <summary>Löscht die Nachrichten; liefert die Anzahl gelöschter Nachrichten.</summary>
+    /// <summary>Deletes the messages; returns the number of deleted messages.</summary>
     public int DeleteMessages(IEnumerable<long> ids)
     {
         var list = ids.Distinct().ToList();
@@ -898,12 +898,12 @@ RETURNING id";
         }
     }
 
-    // --- Suche und Abfrage ---
+    // --- Search and query ---
 
     private const string SummaryColumns =
         "m.id, m.folder_id, m.date_utc, m.arc_date_utc, m.from_addr, m.to_addr, m.subject, m.size, m.has_attachments, m.priority";
 
-    /// <summary>Nachrichtenliste eines Ordners, optional mit Unterordnern, neueste zuerst.</summary>
+    /// <summary>Message list of a folder, optionally with subfolders, newest first.</summary>
     public List<MessageSummary> GetMessages(long folderId, bool recursive = false, int limit = 100_000)
     {
         lock (_sync)
@@ -918,7 +918,7 @@ RETURNING id";
         }
     }
 
-    /// <summary>Nachrichten-IDs eines Ordners (optional mit Unterordnern), chronologisch.</summary>
+    /// <summary>Message IDs of a folder (optionally with subfolders), chronological.</summary>
     public List<long> GetMessageIds(long folderId, bool recursive)
     {
         lock (_sync)
@@ -934,8 +934,8 @@ RETURNING id";
     }
 
     /// <summary>
-    /// Alle Ordner-Ids der gegebenen Ordner inklusive ihrer Unterordner (nicht gefundene
-    /// Ordner werden stillschweigend ignoriert).
+    /// All folder ids of the given folders including their subfolders (folders that are not
+    /// found are silently ignored).
     /// </summary>
     public HashSet<long> GetFolderIdsWithDescendants(IEnumerable<long> roots)
     {
@@ -946,8 +946,8 @@ RETURNING id";
     }
 
     /// <summary>
-    /// Kopfdatensätze (ohne Nachrichteninhalt) aller Nachrichten, chronologisch; liest nur Metadaten.
-    /// <paramref name="folderIds"/> beschränkt auf bestimmte Ordner; null = alle.
+    /// Header records (without message content) of all messages, chronological; reads metadata only.
+    /// <paramref name="folderIds"/> restricts to certain folders; null = all.
     /// </summary>
     public List<HeaderRow> GetHeaderRows(IReadOnlyCollection<long>? folderIds = null)
     {
@@ -979,7 +979,7 @@ RETURNING id";
         }
     }
 
-    /// <summary>Zusammenfassung einer Nachricht (null bei unbekannter Id).</summary>
+    /// <summary>Summary of a message (null for an unknown id).</summary>
     public MessageSummary? GetSummary(long messageId)
     {
         lock (_sync)
@@ -991,7 +991,7 @@ RETURNING id";
         }
     }
 
-    /// <summary>Sucht nach Kriterien; sortiert nach Datum, mit FTS-Text und SortByRelevance nach Treffergenauigkeit.</summary>
+    /// <summary>Searches by criteria; sorted by date, or by relevance with FTS text and SortByRelevance.</summary>
     public List<MessageSummary> Search(SearchCriteria c, int limit = 10_000)
     {
         var where = new List<string>();
@@ -1063,11 +1063,11 @@ RETURNING id";
 
     private static string Like(string s) => "%" + s.Trim().Replace("[", "").Replace("%", "") + "%"; // "_" stays: as a wildcard it still matches itself
 
-    /// <summary>Datumsspanne (lokale Uhrzeit, wie die Anzeige) aus einem Suchkriterium.</summary>
+    /// <summary>Date range (local time, like the display) from a search criterion.</summary>
     public static (DateTime? From, DateTime? To) ResolveDateRange(SearchCriteria c, DateTime now)
     {
         var today = now.Date;
-        // die Woche beginnt am Montag
+        // the week starts on Monday
         var mondayOffset = ((int)today.DayOfWeek + 6) % 7;
         var week = today.AddDays(-mondayOffset);
         var month = new DateTime(today.Year, today.Month, 1);
@@ -1092,7 +1092,7 @@ RETURNING id";
     private List<MessageSummary> ReadSummaries(SqliteCommand cmd)
     {
         var result = new List<MessageSummary>();
-        var paths = new Dictionary<long, string>(); // Ordnerpfad-Cache für mehrere Nachrichten im selben Ordner
+        var paths = new Dictionary<long, string>(); // folder path cache for several messages in the same folder
         using var r = cmd.ExecuteReader();
         while (r.Read())
         {
@@ -1106,9 +1106,9 @@ RETURNING id";
         return result;
     }
 
-    // --- Statistik, Indexpflege ---
+    // --- Statistics, index maintenance ---
 
-    /// <summary>Kennzahlen des Archivs: Anzahl, Größe, Dateigröße, Zeitraum und Schutzstatus.</summary>
+    /// <summary>Key figures of the archive: count, size, file size, time span and protection status.</summary>
     public ArchiveStats GetStats()
     {
         lock (_sync)
@@ -1126,7 +1126,7 @@ RETURNING id";
     }
 
     /// <summary>
-    /// Baut den Volltextindex vollständig neu auf, aus den gespeicherten Original-E-Mails.
+    /// Rebuilds the full-text index completely from the stored original e-mails.
     /// </summary>
     public void RebuildIndex(IProgress<ProgressInfo>? progress = null, CancellationToken ct = default)
     {
@@ -1147,7 +1147,7 @@ RETURNING id";
             IndexedMessage idx;
             try
             {
-                idx = MessageIndexer.Index(LoadMessage(ids[i])); // bewusst ausserhalb der Sperre: Laden und Indizieren dauern, andere Zugriffe sollen nicht blockieren
+                idx = MessageIndexer.Index(LoadMessage(ids[i])); // deliberately outside the lock: loading and indexing take time, other access should not be blocked
             }
             catch (Exception ex)
             {
@@ -1164,7 +1164,7 @@ RETURNING id";
         }
     }
 
-    /// <summary>Diagnose: Seitenanzahl, Seitengröße und freie Seiten der Datenbankdatei.</summary>
+    /// <summary>Diagnostics: page count, page size and free pages of the database file.</summary>
     internal string PageStats()
     {
         lock (_sync)
@@ -1175,7 +1175,7 @@ RETURNING id";
         }
     }
 
-    /// <summary>Diagnose: Summe der Datenlängen je Tabelle (ohne virtuelle Tabellen).</summary>
+    /// <summary>Diagnostics: sum of the data lengths per table (without virtual tables).</summary>
     internal Dictionary<string, long> StorageBreakdown()
     {
         lock (_sync)
@@ -1209,8 +1209,8 @@ RETURNING id";
     }
 
     /// <summary>
-    /// Packt Nachrichten im alten Format ins aktuelle um, lernt bei Bedarf das Wörterbuch neu,
-    /// optimiert den Volltextindex und verkleinert die Datei.
+    /// Repacks messages in the old format into the current one, retrains the dictionary if needed,
+    /// optimizes the full-text index and shrinks the file.
     /// </summary>
     public void Compact(IProgress<ProgressInfo>? progress = null, CancellationToken ct = default)
     {
@@ -1241,14 +1241,14 @@ RETURNING id";
             progress?.Report(new ProgressInfo(CoreText.T("Archive_OptimizingCompression"), 0, 0, null));
             using (var c = _cn.CreateCommand())
             {
-                // noch kein Wörterbuch, oder das vorhandene wurde an deutlich weniger Nachrichten gelernt: neu lernen
+                // no dictionary yet, or the existing one was trained on far fewer messages: retrain
                 c.CommandText = "SELECT (SELECT COUNT(*) FROM messages), IFNULL((SELECT trained_on FROM dicts ORDER BY id DESC LIMIT 1), 0)";
                 using var r = c.ExecuteReader();
                 r.Read();
                 long n = r.GetInt64(0), trained = r.GetInt64(1);
                 r.Close();
                 if (!((_dict == null ? n >= DictionaryTrainThreshold : n >= 1000 && trained * 5 < n) && TrainDictionaryUnlocked()))
-                    RecompressSkeletonsUnlocked(); // nach erfolgreichem Lernen ist das Neupacken schon erledigt
+                    RecompressSkeletonsUnlocked(); // after successful training the repacking is already done
             }
             progress?.Report(new ProgressInfo(CoreText.T("Archive_Shrinking"), 0, 0, null));
             Exec(_cn, "INSERT INTO fts(fts) VALUES('optimize');");
@@ -1257,11 +1257,11 @@ RETURNING id";
         }
     }
 
-    /// <summary>Prüft die Dateistruktur, alle Nachrichten und alle gespeicherten Teile.</summary>
+    /// <summary>Checks the file structure, all messages and all stored parts.</summary>
     public ArchiveCheckResult CheckArchive(IProgress<ProgressInfo>? progress = null, CancellationToken ct = default)
     {
         var problems = new List<string>();
-        // höchstens 20 Probleme melden, danach nur noch eine Auslassungsmarke
+        // report at most 20 problems, after that only an ellipsis marker
         void Problem(string text) { if (problems.Count < 20) problems.Add(text); else if (problems.Count == 20) problems.Add("…"); }
 
         progress?.Report(new ProgressInfo(CoreText.T("Check_Structure"), 0, null, null));
@@ -1316,7 +1316,7 @@ RETURNING id";
         return new ArchiveCheckResult(DateTime.UtcNow, messages.Count, parts.Count, problems);
     }
 
-    /// <summary>Integritätsprüfung der Datenbankdatei (PRAGMA integrity_check).</summary>
+    /// <summary>Integrity check of the database file (PRAGMA integrity_check).</summary>
     public bool VerifyIntegrity(out string details)
     {
         lock (_sync)
@@ -1328,12 +1328,12 @@ RETURNING id";
         }
     }
 
-    // --- Passwortschutz ---
+    // --- Password protection ---
 
     /// <summary>
-    /// Aktiviert den Passwortschutz: erzeugt Datenbankschlüssel, Wiederherstellungsschlüssel und
-    /// Schlüsselring und verschlüsselt die Datenbank neu. Liefert den Wiederherstellungsschlüssel.
-    /// Der Schlüsselring wird vorher als ".pending" abgelegt, damit ein Abbruch wiederhergestellt werden kann.
+    /// Enables password protection: creates the database key, recovery key and
+    /// keyring and re-encrypts the database. Returns the recovery key.
+    /// The keyring is first stored as ".pending" so that an abort can be recovered.
     /// </summary>
     public string EnableProtection(string password)
     {
@@ -1361,7 +1361,7 @@ RETURNING id";
         KeyVault.Save(ring, KeyPath);
     }
 
-    /// <summary>Vermerkt im Schlüsselring, dass der Wiederherstellungsschlüssel gesichert wurde.</summary>
+    /// <summary>Records in the keyring that the recovery key has been backed up.</summary>
     public void MarkRecoveryKeyExported()
     {
         if (!IsProtected) return;
@@ -1372,7 +1372,7 @@ RETURNING id";
 
     public bool RecoveryKeyExported => !IsProtected || KeyVault.Load(KeyPath).RecoveryKeyExported;
 
-    /// <summary>Erzeugt einen neuen Wiederherstellungsschlüssel (der alte wird ungültig) und liefert ihn.</summary>
+    /// <summary>Creates a new recovery key (the old one becomes invalid) and returns it.</summary>
     public string CreateNewRecoveryKey(string currentPassword)
     {
         if (!IsProtected) throw new InvalidOperationException(CoreText.T("Archive_NotProtected"));
@@ -1384,11 +1384,11 @@ RETURNING id";
         return recovery;
     }
 
-    /// <summary>Ob der Wiederherstellungsschlüssel zum Schlüsselring des Archivs passt.</summary>
+    /// <summary>Whether the recovery key matches the archive's keyring.</summary>
     public bool CheckRecoveryKey(string recoveryKey)
         => IsProtected && KeyVault.CheckRecoveryKey(KeyVault.Load(KeyPath), recoveryKey);
 
-    /// <summary>Ob das Passwort den Schlüsselring des Archivs entsperrt.</summary>
+    /// <summary>Whether the password unlocks the archive's keyring.</summary>
     public bool CheckPassword(string password)
     {
         if (!IsProtected) return false;
@@ -1396,10 +1396,10 @@ RETURNING id";
         catch (CryptographicException) { return false; }
     }
 
-    /// <summary>Der Schlüsselring des Archivs oder <c>null</c>, wenn es nicht geschützt ist.</summary>
+    /// <summary>The archive's keyring, or <c>null</c> if it is not protected.</summary>
     public KeyVault.KeyFile? CurrentKeyFile => IsProtected ? KeyVault.Load(KeyPath) : null;
 
-    /// <summary>Hebt den Passwortschutz auf: entschlüsselt die Datenbank und löscht den Schlüsselring.</summary>
+    /// <summary>Removes password protection: decrypts the database and deletes the keyring.</summary>
     public void DisableProtection(string currentPassword)
     {
         if (!IsProtected) return;
@@ -1412,8 +1412,8 @@ RETURNING id";
     }
 
     /// <summary>
-    /// Kopiert die Datenbank in eine neue Datei mit dem neuen Schlüssel (null = unverschlüsselt), tauscht
-    /// die Dateien aus und öffnet die neue. Die alte Datei wird überschrieben und gelöscht.
+    /// Copies the database into a new file with the new key (null = unencrypted), swaps
+    /// the files and opens the new one. The old file is overwritten and deleted.
     /// </summary>
     private void ReEncrypt(string? newKey)
     {
@@ -1475,7 +1475,7 @@ RETURNING id";
         WipeAndDelete(bak);
     }
 
-    // --- Hilfsfunktionen ---
+    // --- Helpers ---
 
     private static void Exec(SqliteConnection cn, string sql)
     {

@@ -51,7 +51,7 @@ public static partial class MessageIndexer
                     if (!string.IsNullOrWhiteSpace(t))
                         attText.AppendLine(Truncate(t, MaxAttachmentChars - attText.Length));
                 }
-                catch { /* нечитаемое вложение — пропускаем */ }
+                catch { /* unreadable attachment - skip it */ }
             }
         }
 
@@ -93,7 +93,7 @@ public static partial class MessageIndexer
         string.Join(", ", list.Mailboxes.Select(m =>
             string.IsNullOrWhiteSpace(m.Name) ? m.Address : $"{m.Name} <{m.Address}>"));
 
-    /// <summary>Нормализация Message-ID для ключа дедупликации: без угловых скобок, нижний регистр.</summary>
+    /// <summary>Normalizes the Message-ID for the deduplication key: without angle brackets, lower case.</summary>
     private static string? NormalizeMessageId(string? id)
     {
         if (string.IsNullOrWhiteSpace(id)) return null;
@@ -101,9 +101,9 @@ public static partial class MessageIndexer
     }
 
     /// <summary>
-    /// Стабильный отпечаток заголовков. Включается в ключ дедупликации, чтобы копии письма
-    /// без Message-ID, но с разным содержимым, НЕ склеивались, а рассылка одного письма на
-    /// разные ящики тоже не образовывала «вариантов».
+    /// Stable fingerprint of the headers. Included in the deduplication key so that copies of a message
+    /// without a Message-ID but with different content are NOT merged, while one message sent to
+    /// different mailboxes does not produce "variants" either.
     /// </summary>
     public static string ComputeHeaderHash(HeaderList headers, long size)
     {
@@ -118,8 +118,8 @@ public static partial class MessageIndexer
             .Append("to:").Append(H(headers, HeaderId.To)).Append('\n')
             .Append("cc:").Append(H(headers, HeaderId.Cc)).Append('\n')
             .Append("subject:").Append(H(headers, HeaderId.Subject)).Append('\n');
-        // Когда Message-ID есть, его достаточно; без него добавляем размер, чтобы
-        // разные письма с пустыми полями (например bounce) не считались одинаковыми.
+        // When there is a Message-ID it is enough; without one we add the size so that
+        // different messages with empty fields (e.g. bounces) are not treated as identical.
         if (mid.Length == 0) sb.Append("size:").Append(size);
         return Convert.ToHexString(
             SHA256.HashData(Encoding.UTF8.GetBytes(sb.ToString()))).ToLowerInvariant();
@@ -138,7 +138,7 @@ public static partial class MessageIndexer
 
     private static string? ExtractAttachmentText(MimeEntity entity)
     {
-        // Вложенное сообщение — индексируем его заголовки и текст
+        // Embedded message - index its headers and text
         if (entity is MessagePart mp && mp.Message is { } inner)
         {
             var ii = Index(inner);
