@@ -8,15 +8,15 @@ using XstReader.ElementProperties;
 namespace MailVault.Core.Sources;
 
 /// <summary>
-/// Wandelt eine aus einer .ost-PST gelesene Outlook-Nachricht (XstMessage) in
-/// eine MimeKit-Nachricht, damit der normale Import-/Einsortier-Pfad wie für
-/// jede andere Quelle greift. Reine Funktion ohne DB- oder IO-Zugriff außer
-/// <see cref="ToMime"/> (baut eine MimeMessage im Arbeitsspeicher).
+/// Converts an Outlook message read from an .ost/PST (XstMessage) into
+/// a MimeKit message, so that the normal import/sorting path applies as for
+/// any other source. Pure function without DB or IO access, except
+/// <see cref="ToMime"/> (builds a MimeMessage in memory).
 /// </summary>
 internal static partial class OutlookMessageConverter
 {
-    // Content- und MIME-Header beschreiben den Body; sie werden nicht aus den
-    // Transport-Headern übernommen, da der Body neu aufgebaut wird.
+    // Content and MIME headers describe the body; they are not taken over from the
+    // transport headers, since the body is rebuilt.
     private static readonly HeaderId[] ContentHeaders =
     {
         HeaderId.ContentType, HeaderId.ContentTransferEncoding, HeaderId.ContentDisposition,
@@ -29,7 +29,7 @@ internal static partial class OutlookMessageConverter
         var d = m.SubmittedTime ?? m.ReceivedTime ?? m.Date;
         if (d == null) return null;
         DateTime u = d.Value;
-        // Lokale Zeitangaben werden nach UTC umgerechnet, unbestimmte als UTC behandelt.
+        // Local times are converted to UTC, unspecified ones are treated as UTC.
         if (u.Kind == DateTimeKind.Local) u = u.ToUniversalTime();
         else if (u.Kind == DateTimeKind.Unspecified) u = DateTime.SpecifyKind(u, DateTimeKind.Utc);
         return new DateTimeOffset(u);
@@ -46,23 +46,23 @@ internal static partial class OutlookMessageConverter
             try
             {
                 var parsed = HeaderList.Load(new MemoryStream(Encoding.UTF8.GetBytes(raw.TrimEnd() + "\r\n\r\n")));
-                // Plausibilitätscheck: nur Transport-Header mit From oder Message-ID verwenden;
-                // sind die Header entstellt oder unvollständig, ist der Fallback auf die
-                // aus den Outlook-Eigenschaften gebauten Header besser.
+                // Plausibility check: only use transport headers with From or Message-ID;
+                // if the headers are garbled or incomplete, falling back to the headers
+                // built from the Outlook properties is better.
                 if (parsed[HeaderId.From] != null || parsed[HeaderId.MessageId] != null)
                 {
                     foreach (var h in ContentHeaders) parsed.RemoveAll(h);
                     return parsed;
                 }
             }
-            catch (FormatException) { /* Transport-Header beschädigt → Header synthetisieren */ }
+            catch (FormatException) { /* transport headers damaged → synthesize headers */ }
         }
         return Synthesize(m);
     }
 
     private static HeaderList Synthesize(XstMessage m)
     {
-        // Ohne Kopfzeilen beginnen: new MimeMessage() erfindet Message-Id und Date, die das Element nicht hat.
+        // Start without headers: new MimeMessage() invents a Message-Id and Date that the item does not have.
         var mime = new MimeMessage(Enumerable.Empty<Header>());
         var from = Sender(m);
         if (from != null) mime.From.Add(from);
@@ -83,9 +83,9 @@ internal static partial class OutlookMessageConverter
         return result;
     }
 
-    // Absenderauflösung: zuerst die SMTP-Adressfelder. Die E-Mail-Adressfelder enthalten
-    // bei Exchange oft bloß einen `/o=…/ou=…/cn=…`-X.500-DN, den MimeKit als ungültige
-    // Adresse ablehnt; sie werden daher nur übernommen, wenn sie eine SMTP-Adresse tragen.
+    // Sender resolution: the SMTP address fields first. With Exchange the e-mail address fields
+    // often hold just a `/o=…/ou=…/cn=…` X.500 DN, which MimeKit rejects as an invalid
+    // address; they are therefore only used when they carry an SMTP address.
     private static MailboxAddress Sender(XstMessage m)
     {
         string? Str(PropertyCanonicalName n) => m.PropertyValue(n) as string;
@@ -109,8 +109,8 @@ internal static partial class OutlookMessageConverter
             if (!IsSmtp(smtp)) smtp = IsSmtp(r.Address) ? r.Address : null;
             list.Add(Mailbox(r.DisplayName, smtp));
         }
-        // Fallback auf den "*To"-Anzeigenamen, nur wenn der Recipient-Index der PST leer ist
-        // (z.B. besonders alte Exports) — immer noch als parsebarer Ersatz, nicht als wörtlicher Header.
+        // Fall back to the "*To" display name only when the PST's recipient index is empty
+        // (e.g. very old exports) — still as a parseable substitute, not as a literal header.
         if (list.Count == 0 && !string.IsNullOrWhiteSpace(fallbackDisplay))
             foreach (var part in fallbackDisplay.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 list.Add(InternetAddress.TryParse(part, out var ia) && ia is MailboxAddress ma && IsSmtp(ma.Address) ? ia : Mailbox(part, null));
@@ -118,8 +118,8 @@ internal static partial class OutlookMessageConverter
 
     private static bool IsSmtp(string? a) => !string.IsNullOrWhiteSpace(a) && a.Contains('@') && !a.StartsWith('/');
 
-    // Stabile Platzhalteradresse, wenn gar nichts Brauchbares verfügbar ist — gleichmäßig
-    // für To/Cc/From, damit dieselbe Person in jedem Feld derselben erfundenen Adresse entspricht.
+    // Stable placeholder address when nothing usable is available at all — consistent
+    // for To/Cc/From, so that the same person maps to the same invented address in every field.
     private static MailboxAddress Mailbox(string? name, string? address)
     {
         string? label = string.IsNullOrWhiteSpace(name) ? null : name.Trim().Trim('\'', '"');
@@ -128,7 +128,7 @@ internal static partial class OutlookMessageConverter
         return new MailboxAddress(label, (slug.Length == 0 ? "unbekannt" : slug) + "@outlook.invalid");
     }
 
-    /// <summary>Baut die MIME-Nachricht und leert danach die XstReader-Cache-Daten des Eintrags.</summary>
+    /// <summary>Builds the MIME message and then clears the entry's XstReader cache data.</summary>
     public static byte[] ToMime(XstMessage m, HeaderList headers)
     {
         var body = BuildBody(m, 0);
@@ -145,8 +145,8 @@ internal static partial class OutlookMessageConverter
         string msgClass = m.PropertyValue(PropertyCanonicalName.PidTagMessageClass) as string ?? "";
         List<XstAttachment> atts = SafeAttachments(m);
 
-        // S/MIME-Nachricht: der Inhalt liegt als einziger Anhang vor. Bei multipart/signed
-        // ist das die vollständige MIME-Struktur, sonst ein pkcs7-mime-Container.
+        // S/MIME message: the content is the only attachment. For multipart/signed
+        // that is the complete MIME structure, otherwise a pkcs7-mime container.
         if (msgClass.StartsWith("IPM.Note.SMIME", StringComparison.OrdinalIgnoreCase) &&
             atts.Count == 1 && atts[0].IsFile)
         {
@@ -154,7 +154,7 @@ internal static partial class OutlookMessageConverter
             if (msgClass.Contains("MultipartSigned", StringComparison.OrdinalIgnoreCase))
             {
                 try { return MimeEntity.Load(new MemoryStream(p7)); }
-                catch (FormatException) { /* entstellte Signatur → als pkcs7-mime-Behelf ablegen */ }
+                catch (FormatException) { /* garbled signature → store as a pkcs7-mime stopgap */ }
             }
             return new ApplicationPkcs7Mime(SecureMimeType.EnvelopedData, new MemoryStream(p7));
         }
@@ -201,7 +201,7 @@ internal static partial class OutlookMessageConverter
                     if (inline) entity.ContentId = att.ContentId;
                 }
             }
-            catch { /* beschädigter Anhang wird übersprungen, ohne die übrigen abzubrechen */ }
+            catch { /* a damaged attachment is skipped without aborting the others */ }
         }
 
         return builder.ToMessageBody() ?? new TextPart("plain") { Text = "" };
@@ -230,9 +230,9 @@ internal static partial class OutlookMessageConverter
         bytes == null ? "" : (enc ?? Encoding.UTF8).GetString(bytes);
 
     /// <summary>
-    /// Minimaler RTF-zu-Text-Konverter: Absätze, Zeilenumbrüche, Tabulatoren, Hex- und
-    /// Unicode-Escapes werden übernommen; Schrift-, Farb- und Formattabellen, Bilder sowie
-    /// Kopf- und Fußzeilen werden weggelassen. Kein RTF → Text unverändert.
+    /// Minimal RTF-to-text converter: paragraphs, line breaks, tabs, hex and
+    /// Unicode escapes are kept; font, color and style tables, pictures as well as
+    /// headers and footers are left out. Not RTF → text unchanged.
     /// </summary>
     internal static string RtfToText(string rtf)
     {
@@ -281,8 +281,8 @@ internal static partial class OutlookMessageConverter
                         if (!skip && int.TryParse(arg, out int u))
                         {
                             sb.Append((char)(u < 0 ? u + 65536 : u));
-                            if (i + 1 < rtf.Length && rtf[i + 1] == '?') i++; // Ersatzzeichen-Marker überspringen
-                            else if (i + 4 < rtf.Length && rtf[i + 1] == '\\' && rtf[i + 2] == '\'') i += 4; // Ersatzzeichen als Hex-Escape
+                            if (i + 1 < rtf.Length && rtf[i + 1] == '?') i++; // skip the replacement character marker
+                            else if (i + 4 < rtf.Length && rtf[i + 1] == '\\' && rtf[i + 2] == '\'') i += 4; // replacement character as a hex escape
                         }
                         break;
                 }

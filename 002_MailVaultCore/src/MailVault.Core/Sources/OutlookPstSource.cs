@@ -7,10 +7,10 @@ using XstReader;
 namespace MailVault.Core.Sources;
 
 /// <summary>
-/// Quelle für klassische Outlook-Datendateien (.pst/.ost, typisch viele GB).
-/// Liest direkt aus der Datei, ohne Outlook: XstReader liefert Ordner und Nachrichten,
-/// OutlookMessageConverter baut daraus Header und RFC822. Headerabruf und Bodyabruf
-/// sind getrennt, damit der große Body nur bei Bedarf erzeugt wird.
+/// Source for classic Outlook data files (.pst/.ost, typically many GB).
+/// Reads directly from the file, without Outlook: XstReader supplies folders and messages,
+/// OutlookMessageConverter builds headers and RFC822 from them. Header retrieval and body retrieval
+/// are separate, so that the large body is only generated when needed.
 /// </summary>
 public sealed class OutlookPstSource : IMailSource
 {
@@ -25,12 +25,12 @@ public sealed class OutlookPstSource : IMailSource
     {
         if (!File.Exists(_file))
             throw new FileNotFoundException(CoreText.F("Source_OutlookMissing", _file), _file);
-        // Outlook hält eine geöffnete .pst gesperrt. XstFile liest lazy; deshalb wird hier
-        // einmal zugegriffen, damit eine Sperre jetzt gemeldet wird und nicht erst während des Exports.
+        // Outlook keeps an open .pst locked. XstFile reads lazily; so it is accessed once here,
+        // so that a lock is reported now and not only during the export.
         try
         {
             _xst = new XstFile(_file);
-            _ = _xst.RootFolder.DisplayName;   // ersten Zugriff erzwingen
+            _ = _xst.RootFolder.DisplayName;   // force the first access
         }
         catch (IOException ex) when (IsSharingViolation(ex))
         {
@@ -53,43 +53,43 @@ public sealed class OutlookPstSource : IMailSource
 
     private XstFile Xst => _xst ?? throw new InvalidOperationException(CoreText.T("Source_NotConnected"));
 
-    // Die Benutzerordner liegen unter »Top of …«, »Oberste Ebene …« oder IPM_SUBTREE,
-    // teils einige Ebenen tief. Gesucht wird ebenenweise; ohne Treffer gelten die Ordner
-    // der obersten Ebene als Postfachordner.
+    // The user folders lie under »Top of …«, »Oberste Ebene …« or IPM_SUBTREE,
+    // sometimes a few levels deep. The search goes level by level; without a hit the
+    // top-level folders count as mailbox folders.
     private IEnumerable<XstFolder> TopFolders()
     {
         var root = Xst.RootFolder;
         var queue = new Queue<(XstFolder Folder, int Depth)>();
         queue.Enqueue((root, 0));
-        // Wir gehen bis zu 3 Ebenen tief, um den Wurzelordner der Benutzerdaten zu finden.
+        // We go up to 3 levels deep to find the root folder of the user data.
         const int maxDepth = 2;
         while (queue.Count > 0)
         {
             var (folder, depth) = queue.Dequeue();
             foreach (var sub in folder.Folders)
             {
-                // IPM_SUBTREE / Top of — das ist der Wurzelordner der Outlook-Benutzerdaten.
+                // IPM_SUBTREE / Top of — this is the root folder of the Outlook user data.
                 if (IsTopOfStore(sub.DisplayName))
                     return sub.Folders;
-                // Root - Public Folders (oder NON_IPM_SUBTREE) nicht weiter durchsuchen
+                // do not search Root - Public Folders (or NON_IPM_SUBTREE) any further
                 if (depth < maxDepth && !IsPublicOrSystemRoot(sub.DisplayName))
                     queue.Enqueue((sub, depth + 1));
             }
         }
-        // Fallback: die Top-Level-Ordner sind direkte Postfachordner
+        // Fallback: the top-level folders are the mailbox folders themselves
         return root.Folders.Where(f => !IsHiddenSystemFolder(f.DisplayName) && !IsPublicOrSystemRoot(f.DisplayName));
     }
 
-    /// <summary>Erkennt Root - Public Folders, NON_IPM_SUBTREE und ähnliche Systemordner.</summary>
+    /// <summary>Recognizes Root - Public Folders, NON_IPM_SUBTREE and similar system folders.</summary>
     private static bool IsPublicOrSystemRoot(string? name)
     {
         if (name is null) return false;
-        // »Root - Public Folders«, »NON_IPM_SUBTREE« — enthalten öffentliche/globale Ordner.
+        // »Root - Public Folders«, »NON_IPM_SUBTREE« — contain public/global folders.
         return name.StartsWith("Root - Public", StringComparison.OrdinalIgnoreCase)
             || name.Equals("NON_IPM_SUBTREE", StringComparison.OrdinalIgnoreCase);
     }
 
-    /// <summary>Erkennt den Wurzelordner einer Outlook-Datendatei: »Top of … Folders« (EN/DE).</summary>
+    /// <summary>Recognizes the root folder of an Outlook data file: »Top of … Folders« (EN/DE).</summary>
     private static bool IsTopOfStore(string? name)
         => name is not null && (name.StartsWith("Top of", StringComparison.OrdinalIgnoreCase)
             || name.StartsWith("Oberste Ebene", StringComparison.OrdinalIgnoreCase)
@@ -100,8 +100,8 @@ public sealed class OutlookPstSource : IMailSource
            || HiddenFolders.Contains(name.Replace(" (This computer only)", "")
                                          .Replace(" (Nur dieser Computer)", ""));
 
-    // Entfernt den Speicherort-Zusatz »(Nur dieser Computer)« und ersetzt Schrägstriche
-    // im Namen durch »-«, da »/« als Pfadtrenner dient.
+    // Removes the storage location suffix »(Nur dieser Computer)« and replaces slashes
+    // in the name with »-«, since »/« serves as the path separator.
     private static string Clean(string? name)
     {
         if (string.IsNullOrWhiteSpace(name)) return "(ohne Namen)";
@@ -124,7 +124,7 @@ public sealed class OutlookPstSource : IMailSource
         }
     }
 
-    // Alle sichtbaren Ordnerpfade in Baumreihenfolge.
+    // All visible folder paths in tree order.
     public Task<IReadOnlyList<IReadOnlyList<string>>> ListFoldersAsync(CancellationToken ct)
         => Task.FromResult<IReadOnlyList<IReadOnlyList<string>>>(Walk().Select(w => w.Path).ToList());
 
@@ -154,8 +154,8 @@ public sealed class OutlookPstSource : IMailSource
                 if (!IsMail(msg))
                     continue;
                 HeaderList headers;
-                try { headers = OutlookMessageConverter.BuildHeaders(msg); }   // nur die Kopfdaten lesen (billig)
-                catch (Exception ex)   // eine unbrauchbare Nachricht darf die ganze Sicherung nicht stoppen
+                try { headers = OutlookMessageConverter.BuildHeaders(msg); }   // read only the header data (cheap)
+                catch (Exception ex)   // one unusable message must not stop the whole backup
                 {
                     progress?.Report(new ProgressInfo(LogLine: CoreText.F("Import_MessageError", string.Join("/", path), ex.Message)));
                     continue;
@@ -166,14 +166,14 @@ public sealed class OutlookPstSource : IMailSource
                     Headers = headers,
                     Size = OutlookMessageConverter.SizeOf(msg),
                     Date = OutlookMessageConverter.DateOf(msg),
-                    // Der große Body — ToMime — erst hier, wenn er wirklich gebraucht wird.
+                    // The large body — ToMime — only here, when it is really needed.
                     LoadRawAsync = _ => Task.FromResult(OutlookMessageConverter.ToMime(msg, headers)),
                 };
             }
             }
             finally { messages.Dispose(); }
-            folder.ClearContents();   // geladenen Ordnerinhalt freigeben: spart in riesigen Posteingängen sonst Hunderte MB
-            await Task.Yield();       // Fortschrittsanzeige aktualisieren lassen
+            folder.ClearContents();   // release the loaded folder contents: otherwise costs hundreds of MB in huge inboxes
+            await Task.Yield();       // let the progress display update
             }
         }
         finally
@@ -184,7 +184,7 @@ public sealed class OutlookPstSource : IMailSource
 
     private static bool IsMail(XstMessage m)
     {
-        // fehlt PR_MESSAGE_CLASS, gilt das Element als Mail
+        // if PR_MESSAGE_CLASS is missing, the item counts as mail
         var cls = m.PropertyValue(XstReader.ElementProperties.PropertyCanonicalName.PidTagMessageClass) as string ?? "IPM.Note";
         return !new[] { "IPM.Contact", "IPM.DistList", "IPM.Appointment", "IPM.Task", "IPM.StickyNote",
                         "IPM.Activity", "IPM.Configuration", "IPM.Microsoft", "IPM.ContentClassDef",
@@ -198,8 +198,8 @@ public sealed class OutlookPstSource : IMailSource
         return ValueTask.CompletedTask;
     }
 
-    // Schließt den internen Lese-Stream von XstFile (per Reflection ermittelt).
-    // Fallback (Xst-Version ohne dieses Feld): XstFile selbst schließen.
+    // Closes XstFile's internal read stream (found via reflection).
+    // Fallback (Xst version without this field): close XstFile itself.
     private void Release()
     {
         var xst = _xst;
@@ -212,8 +212,8 @@ public sealed class OutlookPstSource : IMailSource
         else { try { xst.Dispose(); } catch { } }
     }
 
-    // Übliche Speicherorte von Outlook-Datendateien, neueste zuerst — Vorschläge für die
-    // Auswahl, damit die Datei nicht per Dateidialog gesucht werden muss.
+    // Usual locations of Outlook data files, newest first — suggestions for the
+    // selection, so that the file does not have to be searched for with a file dialog.
     public static IReadOnlyList<string> FindDataFiles()
     {
         var docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
@@ -229,7 +229,7 @@ public sealed class OutlookPstSource : IMailSource
 
     private static readonly HashSet<string> HiddenFolders = new(StringComparer.OrdinalIgnoreCase)
     {
-        // Outlook-Systemordner — kein Postfach-Inhalt
+        // Outlook system folders — no mailbox content
         "Search Root", "SPAM Search Folder 2", "Finder", "Views", "Common Views", "Shortcuts",
         "Schedule", "Freebusy Data", "Reminders", "To-Do Search", "Tracked Mail Processing",
         "Deferred Action", "Spooler Queue", "ItemProcSearch", "Recoverable Items", "Sync Issues",
@@ -239,7 +239,7 @@ public sealed class OutlookPstSource : IMailSource
 
     internal static IEnumerable<string> Glob(string dir, string pattern)
     {
-        // bei einem Fehler (z. B. fehlende Rechte) leere Liste statt Abbruch
+        // on an error (e.g. missing permissions) an empty list instead of aborting
         try { return Directory.EnumerateFiles(dir, pattern, SearchOption.AllDirectories).ToList(); }
         catch (Exception) { return Array.Empty<string>(); }
     }

@@ -5,8 +5,8 @@ using MimeKit;
 namespace MailVault.Core.Sources;
 
 /// <summary>
-/// Connector POP3. POP3 nie ma folderów ani anchorów – każda wiadomość w skrzynce jest enumerowana po kolejnym indeksie.
-/// Folder zawsze "INBOX".
+/// POP3 connector. POP3 has no folders or anchors – every message in the mailbox is enumerated by its sequential index.
+/// The folder is always "INBOX".
 /// </summary>
 public sealed class Pop3Source : IMailSource
 {
@@ -40,7 +40,7 @@ public sealed class Pop3Source : IMailSource
 
         int count = _client.Count;
 
-        // Pobranie rozmiarów zanim zaczniemy.
+        // Fetch the sizes before we start.
         IList<int> sizes = count > 0 ? await _client.GetMessageSizesAsync(ct) : new List<int>();
 
         for (int i = 0; i < count; i++)

@@ -6,7 +6,7 @@ using MailKit.Security;
 
 namespace MailVault.Core.Sources;
 
-// Gemeinsame Hilfsfunktionen für den IMAP- und POP3-Abruf.
+// Shared helper functions for IMAP and POP3 retrieval.
 internal static class ServerHelpers
 {
     public static (int port, SecureSocketOptions opts) Resolve(ArchiveProfile p, int sslPort, int plainPort)
@@ -22,8 +22,8 @@ internal static class ServerHelpers
 
     public static async Task AuthenticateAsync(MailService client, ArchiveProfile p, CancellationToken ct)
     {
-        // Passwort-Profile melden sich mit Benutzername/Passwort an; alle anderen holen
-        // ein Zugriffstoken und authentifizieren sich per XOAUTH2.
+        // Password profiles sign in with user name/password; all others fetch
+        // an access token and authenticate via XOAUTH2.
         if (p.AuthMethod == MailAuth.Password)
         {
             await client.AuthenticateAsync(p.UserName, p.Password, ct);

@@ -1,7 +1,7 @@
 namespace MailVault.Core.Sources;
 
 /// <summary>
-/// Erzeugt die Quelle passend zum Profiltyp.
+/// Creates the source matching the profile type.
 /// </summary>
 public static class SourceFactory
 {

@@ -3,18 +3,18 @@ namespace MailVault.Core.Sources;
 using MimeKit;
 
 /// <summary>
-/// Eine Nachricht aus einer Quelle. Die Rohdaten werden lazy geladen, damit große Postfächer
-/// nicht komplett im Speicher landen.
+/// A message from a source. The raw data is loaded lazily so that large mailboxes
+/// do not end up entirely in memory.
 /// </summary>
 public sealed class SourceMessage
 {
-    /// <summary>Ordnerpfad der Nachricht, z.B. ["INBOX", "Projekte"].</summary>
+    /// <summary>Folder path of the message, e.g. ["INBOX", "Projects"].</summary>
     public required IReadOnlyList<string> FolderPath { get; init; }
 
-    /// <summary>Optional bereits bekannte Header.</summary>
+    /// <summary>Optionally, headers that are already known.</summary>
     public HeaderList? Headers { get; init; }
 
-    /// <summary>Rohgröße der Nachricht in Bytes, falls bekannt.</summary>
+    /// <summary>Raw size of the message in bytes, if known.</summary>
     public long Size { get; init; }
 
     public required Func<CancellationToken, Task<byte[]>> LoadRawAsync { get; init; }

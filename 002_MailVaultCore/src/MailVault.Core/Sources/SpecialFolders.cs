@@ -12,7 +12,7 @@ public static class SpecialFolders
         "templates", "vorlagen",
     ];
 
-    /// <summary>Papierkorb, Entwürfe, Spam, Outbox und Vorlagen erkennen.</summary>
+    /// <summary>Recognizes trash, drafts, spam, outbox and templates.</summary>
     public static bool IsSpecial(IReadOnlyList<string> path)
     {
         var full = string.Join("/", path).ToLowerInvariant();

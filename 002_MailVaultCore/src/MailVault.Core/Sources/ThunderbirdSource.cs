@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using MailVault.Core.Localization;
 
 /// <summary>
-/// Liest Thunderbird-Postfächer per mbox- und Maildir-Zugriff.
+/// Reads Thunderbird mailboxes via mbox and Maildir access.
 /// </summary>
 public sealed class ThunderbirdSource(string? profileDir) : IMailSource
 {
@@ -49,7 +49,7 @@ public sealed class ThunderbirdSource(string? profileDir) : IMailSource
             var name = Path.GetFileName(file);
             if (IgnoredExtensions.Contains(Path.GetExtension(name).ToLowerInvariant()) || name.StartsWith('.'))
                 continue;
-            // mbox-Datei hat keine Endung oder wird von .msf begleitet
+            // an mbox file has no extension or is accompanied by a .msf
             if (Path.HasExtension(name) && !File.Exists(file + ".msf"))
                 continue;
             if (new FileInfo(file).Length == 0)
@@ -111,7 +111,7 @@ public sealed class ThunderbirdSource(string? profileDir) : IMailSource
 
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 
-    /// <summary>Begleit-/Index-Dateien, die keine Nachrichten sind.</summary>
+    /// <summary>Companion/index files that are not messages.</summary>
     private static readonly string[] IgnoredExtensions =
         [".msf", ".dat", ".json", ".sqlite", ".html", ".js", ".txt", ".bak", ".rdf", ".mab", ".lock"];
 
