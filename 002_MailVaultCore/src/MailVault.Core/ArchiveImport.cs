@@ -40,7 +40,7 @@ public static class ArchiveImport
 
     /// <summary>
     /// Checks whether <paramref name="c"/> unlocks the archive at <paramref name="sourceDir"/>.
-    /// Throws the <see cref="KeyFileException"/> matching the folder's key state otherwise -
+    /// Throws the <see cref="KeyFileMissingException"/> matching the folder's key state otherwise -
     /// used by the UI to validate a pasted recovery key immediately.
     /// </summary>
     public static void CheckCredentials(string sourceDir, ArchiveCredentials c)

@@ -10,11 +10,11 @@ using MailVault.Core.OAuth;
 namespace MailVault.Core;
 
 /// <summary>
-/// Ermittelt IMAP-/POP3-/SMTP-Server zu einer E-Mail-Adresse: erst die
-/// Autoconfig-Dateien der Mail-Anbieter (Mozilla-Autoconfig-Format, bekannt
-/// aus Thunderbird) und die Thunderbird-Datenbank, danach dieselbe Datenbank
-/// für den Anbieter hinter dem MX-Eintrag, dann SRV-Einträge, zuletzt
-/// typische Hostnamen mit TLS-Probe.
+/// Determines the IMAP/POP3/SMTP servers for an e-mail address: first the
+/// mail providers' autoconfig files (Mozilla autoconfig format, known
+/// from Thunderbird) and the Thunderbird database, then the same database
+/// for the provider behind the MX record, then SRV records, finally
+/// typical host names with a TLS probe.
 /// </summary>
 public static class AutoConfig
 {
@@ -24,7 +24,7 @@ public static class AutoConfig
         DefaultRequestHeaders = { { "User-Agent", "MailVault-Autoconfig/1.0" } }
     };
 
-    /// <summary>Ermittelt Einstellungen automatisch, <c>null</c> wenn nichts gefunden wurde.</summary>
+    /// <summary>Determines the settings automatically, <c>null</c> if nothing was found.</summary>
     public static async Task<AutoConfigResult?> DiscoverAsync(string email, CancellationToken ct = default)
     {
         var at = email.LastIndexOf('@');
@@ -33,7 +33,7 @@ public static class AutoConfig
         var local = email[..at].Trim();
         var domain = email[(at + 1)..].Trim().ToLowerInvariant();
 
-        // 1) Dateien des Anbieters und Thunderbird-Datenbank (parallel) -----
+        // 1) Provider's files and Thunderbird database (in parallel) -----
         var providerFetches = new[]
         {
             (FetchConfigAsync("https://autoconfig." + domain + "/mail/config-v1.1.xml", ct),
@@ -53,7 +53,7 @@ public static class AutoConfig
                 return WithHint(fromProvider, domain);
         }
 
-        // 2) Thunderbird-Datenbank für den Anbieter hinter dem MX-Eintrag ---
+        // 2) Thunderbird database for the provider behind the MX record ---
         var dns = new LookupClient(new LookupClientOptions { Timeout = TimeSpan.FromSeconds(4), Retries = 1, UseCache = true });
         try
         {
@@ -78,7 +78,7 @@ public static class AutoConfig
         catch (DnsResponseException) { }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
 
-        // 3) SRV-Records (inkl. submissions) --------------------------------
+        // 3) SRV records (incl. submissions) --------------------------------
         try
         {
             MailServerSettings? imap = null, pop = null;
@@ -120,7 +120,7 @@ public static class AutoConfig
         catch (DnsResponseException) { }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
 
-        // 4) Typische Hostnamen raten ---------------------------------------
+        // 4) Guess typical host names ---------------------------------------
         var imapHosts = new[] { "imap." + domain, "mail." + domain, "imap.mail." + domain, domain };
         var tlsChecks = imapHosts.Select(h => (Host: h, Ok: ProbeTlsAsync(h, 993, ct))).ToList();
         foreach (var (host, ok) in tlsChecks)
@@ -132,7 +132,7 @@ public static class AutoConfig
             var popOk = await ProbeTlsAsync(popHost, 995, ct);
             MailServerSettings? pop = popOk ? new MailServerSettings(popHost, 995, ConnectionSecurity.SslOnConnect, email) : null;
 
-            // Ausgehend: smtp. statt imap., Submission über TLS (465)
+            // Outgoing: smtp. instead of imap., submission over TLS (465)
             var smtpHost = host.StartsWith("imap.") ? "smtp." + host[5..] : host;
             var smtp = await ProbeTlsAsync(smtpHost, 465, ct)
                 ? new MailServerSettings(smtpHost, 465, ConnectionSecurity.SslOnConnect, email)
@@ -200,8 +200,8 @@ public static class AutoConfig
                     return (Settings: settings, Security: sec);
                 })
                 .Where(x => x.Settings is not null)
-                // Reihenfolge: Klartext zuletzt, Angaben mit Passwort-Anmeldung
-                // vor reinen OAuth-Angaben; sonst Reihenfolge der Datei.
+                // Order: plain text last, entries with password sign-in
+                // before OAuth-only entries; otherwise the order of the file.
                 .OrderBy(x => x.Security == ConnectionSecurity.None)
                 .ThenBy(x => !x.Settings!.PasswordAllowed)
                 .Select(x => x.Settings);
@@ -241,14 +241,14 @@ public static class AutoConfig
         return r with { Hint = replace ? hint : r.Hint + " " + hint };
     }
 
-    /// <summary>Registrierbare Domain ohne Subdomains (Public-Suffix-Heuristik für gängige Länder-TLDs).</summary>
+    /// <summary>Registrable domain without subdomains (public suffix heuristic for common country TLDs).</summary>
     internal static string BaseDomain(string host)
     {
         var parts = host.Split('.', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length <= 2)
             return host;
         var secondLevelCc = parts[^2] is "co" or "ac" or "or" or "ne" or "com" or "net" or "org" or "gov"
-                            && parts[^1].Length == 2;   // nur ccTLD wie .de/.uk, nicht .org/.net
+                            && parts[^1].Length == 2;   // only ccTLDs like .de/.uk, not .org/.net
         return string.Join('.', parts[^(secondLevelCc ? 3 : 2)..]);
     }
 

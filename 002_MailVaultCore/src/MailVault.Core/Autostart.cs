@@ -3,10 +3,10 @@ using Microsoft.Win32;
 namespace MailVault.Core;
 
 /// <summary>
-/// Autostart beim Windows-Login über den Registry-Schlüssel
-/// HKCU\Software\Microsoft\Windows\CurrentVersion\Run (kein Admin nötig).
-/// Gestartet wird mit dem Schalter <c>--background</c>
-/// (Start im Tray, Fenster bleibt zu) — siehe <see cref="BackgroundArgument"/>.
+/// Autostart at Windows login via the registry key
+/// HKCU\Software\Microsoft\Windows\CurrentVersion\Run (no admin needed).
+/// It is started with the switch <c>--background</c>
+/// (starts in the tray, the window stays closed) — see <see cref="BackgroundArgument"/>.
 /// </summary>
 public sealed class Autostart
 {
@@ -15,20 +15,20 @@ public sealed class Autostart
     private readonly string _keyPath;
     private readonly string _valueName;
 
-    /// <param name="keyPath">Pfad unter HKCU (eigener Schlüssel für Tests).</param>
+    /// <param name="keyPath">Path under HKCU (a separate key for tests).</param>
     public Autostart(string valueName = "MailVault Home", string keyPath = DefaultKey)
     {
         _valueName = valueName;
         _keyPath = keyPath;
     }
 
-    /// <summary>Startbefehl für die angegebene EXE — Pfad in Anführungszeichen,
-    /// Hintergrundschalter angehängt, damit der Start beim Anmelden nur im Tray
-    /// landet und das Fenster zu bleibt.</summary>
+    /// <summary>Start command for the given EXE — path in quotes,
+    /// background switch appended, so that the start at sign-in only lands
+    /// in the tray and the window stays closed.</summary>
     public static string CommandFor(string exePath) => $"\"{exePath}\" {BackgroundArgument}";
 
-    /// <summary>Prüft, ob der Autostart exakt auf den Startbefehl für
-    /// <paramref name="exePath"/> zeigt (Groß-/Kleinschreibung spielt keine Rolle).</summary>
+    /// <summary>Checks whether the autostart points exactly to the start command for
+    /// <paramref name="exePath"/> (upper/lower case does not matter).</summary>
     public bool IsEnabled(string exePath)
     {
         using var key = Registry.CurrentUser.OpenSubKey(_keyPath);
@@ -36,8 +36,8 @@ public sealed class Autostart
         return current is not null && string.Equals(current, CommandFor(exePath), StringComparison.OrdinalIgnoreCase);
     }
 
-    /// <summary>Der aktuell eingetragene Startbefehl (<c>null</c> wenn kein Eintrag) —
-    /// so kann die Oberfläche warnen, wenn er auf einen veralteten Pfad zeigt.</summary>
+    /// <summary>The currently registered start command (<c>null</c> if there is no entry) —
+    /// so the UI can warn when it points to an outdated path.</summary>
     public string? RegisteredCommand
     {
         get
@@ -47,7 +47,7 @@ public sealed class Autostart
         }
     }
 
-    /// <summary>Aktiviert (Startbefehl für <paramref name="exePath"/>) oder deaktiviert den Autostart.</summary>
+    /// <summary>Enables (start command for <paramref name="exePath"/>) or disables the autostart.</summary>
     public void Set(bool enabled, string exePath)
     {
         using var key = Registry.CurrentUser.CreateSubKey(_keyPath, writable: true);

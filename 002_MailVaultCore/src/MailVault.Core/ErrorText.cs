@@ -9,8 +9,8 @@ using MailVault.Core.Localization;
 namespace MailVault.Core;
 
 /// <summary>
-/// Wandelt technische Exceptions in eine kurze, verständliche Meldung für den
-/// Benutzer um (statt der rohen Stack-Trace-Fragmente der Bibliotheken).
+/// Turns technical exceptions into a short, understandable message for the
+/// user (instead of the libraries' raw stack trace fragments).
 /// </summary>
 public static class ErrorText
 {

@@ -8,14 +8,14 @@ namespace MailVault.Core;
 /// The search words that are typed INTO THE SEARCH FIELD: fixed keys in German
 /// and English, nothing is translated.
 /// <code>
-/// von:info@example.com         Absender
-/// an:"Team Einkauf"            Empfänger
-/// betreff:rechnung             Betreff
-/// anhang:ja  anhang:nein       mit/ohne Anhang
-/// jahr:2024                    ein Kalenderjahr
-/// nach:2024-06-17              ab einem Tag   (seit:…  ab:… auch)
-/// vor:2026-07-01               älter als …    (bis:…  auch)
-/// rechnung jährlich 2025       ohne Schlüssel: nach Wörtern suchen
+/// von:info@example.com         sender
+/// an:"Team Einkauf"            recipient
+/// betreff:rechnung             subject
+/// anhang:ja  anhang:nein       with/without attachment
+/// jahr:2024                    one calendar year
+/// nach:2024-06-17              from a day on  (also seit:…  ab:…)
+/// vor:2026-07-01               older than …   (also bis:…)
+/// rechnung jährlich 2025       no key: search for words
 /// </code>
 /// </summary>
 public static class SearchSyntax

@@ -1,11 +1,11 @@
 namespace MailVault.Core.OAuth;
 
 /// <summary>
-/// Access/refresh token z datą jego ważności.
+/// Access/refresh token with its expiry date.
 /// </summary>
 public sealed record OAuthTokens(string AccessToken, DateTime ExpiresUtc, string? RefreshToken, string? Account);
 
-/// <summary>Błąd OAuth / konta.</summary>
+/// <summary>OAuth / account error.</summary>
 public sealed class OAuthException : Exception
 {
     public bool ReauthRequired { get; }
