@@ -1019,9 +1019,9 @@ RETURNING id";
         if (!string.IsNullOrWhiteSpace(c.From)) { where.Add("m.from_addr LIKE $from"); parms.Add(("$from", Like(c.From))); }
         if (!string.IsNullOrWhiteSpace(c.To)) { where.Add("(m.to_addr LIKE $to OR m.cc_addr LIKE $to)"); parms.Add(("$to", Like(c.To))); }
         if (!string.IsNullOrWhiteSpace(c.Subject)) { where.Add("m.subject LIKE $subj"); parms.Add(("$subj", Like(c.Subject))); }
-        var (from2, to2) = ResolveDateRange(c, DateTime.Now);
-        if (from2 is { } df) { where.Add("m.date_utc >= $df"); parms.Add(("$df", ToUnix(df.ToUniversalTime()))); }
-        if (to2 is { } dt) { where.Add("m.date_utc < $dt"); parms.Add(("$dt", ToUnix(dt.ToUniversalTime()))); }
+        var (dateFrom, dateTo) = ResolveDateRange(c, DateTime.Now);
+        if (dateFrom is { } df) { where.Add("m.date_utc >= $df"); parms.Add(("$df", ToUnix(df.ToUniversalTime()))); }
+        if (dateTo is { } dt) { where.Add("m.date_utc < $dt"); parms.Add(("$dt", ToUnix(dt.ToUniversalTime()))); }
         if (c.HasAttachments is { } ha) where.Add(ha ? "m.has_attachments = 1" : "m.has_attachments = 0");
         if (c.SizeMinBytes is { } smin) { where.Add("m.size >= $smin"); parms.Add(("$smin", smin)); }
         if (c.SizeMaxBytes is { } smax) { where.Add("m.size <= $smax"); parms.Add(("$smax", smax)); }

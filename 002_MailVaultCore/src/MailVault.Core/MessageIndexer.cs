@@ -141,8 +141,8 @@ public static partial class MessageIndexer
         // Embedded message - index its headers and text
         if (entity is MessagePart mp && mp.Message is { } inner)
         {
-            var ii = Index(inner);
-            return ii.Subject + "\n" + ii.From + "\n" + ii.Body + "\n" + ii.AttachmentContent;
+            var indexed = Index(inner);
+            return indexed.Subject + "\n" + indexed.From + "\n" + indexed.Body + "\n" + indexed.AttachmentContent;
         }
         if (entity is not MimePart part || part.Content == null) return null;
 

@@ -205,10 +205,10 @@ internal static class MessageStorage
     {
         var r = new BinaryReader(new MemoryStream(stored));
         int dictId = r.Read7BitEncodedInt();
-        int com = (int)r.BaseStream.Position;
+        int dataStart = (int)r.BaseStream.Position;
         using var d = new ZstdSharp.Decompressor();
         if (dictId != 0) d.LoadDictionary(getDict(dictId)!);
-        return d.Unwrap(stored.AsSpan(com), int.MaxValue).ToArray();
+        return d.Unwrap(stored.AsSpan(dataStart), int.MaxValue).ToArray();
     }
 
     /// <summary>Dict id used to compress a format 3 skeleton (0 = no dictionary).</summary>
