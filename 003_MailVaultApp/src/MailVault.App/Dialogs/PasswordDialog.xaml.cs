@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace MailVault.App.Dialogs;
 
-/// <summary>Diálog pre nastavenie / zmenu / potvrdenie hesla.</summary>
+/// <summary>Dialog for setting / changing / confirming a password.</summary>
 public partial class PasswordDialog : Window
 {
     public const int MinLength = 8;
@@ -27,7 +27,7 @@ public partial class PasswordDialog : Window
         Loaded += (_, _) => (askCurrent ? Current : New1).Focus();
     }
 
-    /// <summary>Zhoda hesla a min. dĺžka; chybová hláška lokalizovaná aplikáciou.</summary>
+    /// <summary>Password match and minimum length; the error message is localized by the app.</summary>
     public static string? Validate(string pw, string confirm)
     {
         if (pw.Length < MinLength)
@@ -67,7 +67,7 @@ public partial class PasswordDialog : Window
                 return;
             }
         }
-        // Slabé heslo: varovanie s možnosťou vrátiť sa a zvoliť silnejšie.
+        // Weak password: a warning with the option to go back and choose a stronger one.
         if (_askNew && Core.PasswordStrength.Rate(New1.Password) <= Core.PasswordStrength.Level.Weak &&
             MessageBox.Show(this, Localization.L.T("Password_WeakConfirm"), "MailVault",
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)

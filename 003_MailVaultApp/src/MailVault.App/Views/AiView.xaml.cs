@@ -8,8 +8,8 @@ using Microsoft.Web.WebView2.Wpf;
 
 namespace MailVault.App.Views;
 
-/// Asystent AI: pole pytania + dwa widoki (odpowiedź i mapa sieci). Widoki to WebView2 renderujące HTML
-/// z modelu; nawigacja jest zablokowana (poza danymi wewnątrz), a kliknięcie wiadomości woła model.
+/// AI assistant: a question box + two views (the answer and the network map). The views are WebView2 panes rendering HTML
+/// from the model; navigation is blocked (except for inline data), and clicking a message calls the model.
 public partial class AiView : UserControl
 {
     AiViewModel? _vm;
@@ -21,7 +21,7 @@ public partial class AiView : UserControl
         InitializeComponent();
         DataContextChanged += (_, _) => Attach();
         Loaded += (_, _) => { Attach(); _vm?.Refresh(); ThemeManager.Changed += ApplyTheme; ApplyTheme(); };
-        // Każda wizyta na stronie tworzy nowy widok: odpinamy go od statycznego zdarzenia motywu i od modelu widoku.
+        // Every visit to the page creates a new view: we detach it from the static theme event and from the view model.
         Unloaded += (_, _) =>
         {
             ThemeManager.Changed -= ApplyTheme;
@@ -84,7 +84,7 @@ public partial class AiView : UserControl
                 catch (Exception ex) when (ex is System.Text.Json.JsonException or KeyNotFoundException
                     or InvalidOperationException or ArgumentException)
                 {
-                    // ignorujemy zniekształcone wiadomości ze strony — odpowiedź i tak pozostaje widoczna
+                    // we ignore malformed messages from the page — the answer stays visible anyway
                 }
             };
     }
@@ -127,7 +127,7 @@ public partial class AiView : UserControl
         }
         catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException or Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
         {
-            // brak gotowej przeglądarki (np. brak WebView2) — widok zostaje pusty
+            // no browser ready (e.g. no WebView2) — the view stays empty
         }
     }
 

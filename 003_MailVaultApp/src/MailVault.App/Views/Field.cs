@@ -16,8 +16,8 @@ public static class Field
 
     private static void OnPlaceholderChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        // Placeholder jest opisem pola dla technologii asystujących i można go przesłonić
-        // własnym AutomationProperties.HelpText.
+        // The placeholder describes the field for assistive technologies and can be overridden
+        // by an AutomationProperties.HelpText of its own.
         if (!string.IsNullOrEmpty(AutomationProperties.GetHelpText(d)))
             return;
 

@@ -21,7 +21,7 @@ public partial class MessageListView : UserControl
 
     private void Grid_DoubleClick(object sender, MouseButtonEventArgs e)
     {
-        // Tylko dwuklik na wierszu wiadomości, nie na nagłówku ani pustym obszarze.
+        // Only a double-click on a message row, not on the header or an empty area.
         if (e.OriginalSource is FrameworkElement { DataContext: MessageSummary })
             Vm?.OpenCommand.Execute(null);
     }
